@@ -1,0 +1,33 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+namespace BBLogLibraryCore {
+	public enum BBLogMode { SubSessionManual, SubSessionPerProcess };
+	public enum BBLogCollect {
+		/// <summary>
+		/// Last2Sessions is pinned to 0, so it is the default value of an unset BBLogCollect field.
+		/// </summary>
+		Last2Sessions = 0,
+		Today,
+		Last2Days,
+		Last5Days,
+		PrevSession,
+		Prev2Sessions,
+		Prev3Sessions,
+		Prev4Sessions,
+	};
+	public enum BBLogLevel {
+		Info = 0, Debug, Verbose
+	};
+    public enum BBLogNotify {
+        /// <summary>
+        /// Explicit values 9 and 10, likely matched against numbers exchanged with the server.
+        /// </summary>
+        ServerStop = 9, ServerSendLog = 10,
+    };
+
+	public enum BBLogLibState {
+		ReadThreadExited, SendReport
+	};
+}
