@@ -25,6 +25,14 @@ namespace BBLogLibraryCore {
         /// Explicit values 9 and 10, likely matched against numbers exchanged with the server.
         /// </summary>
         ServerStop = 9, ServerSendLog = 10,
+        /// <summary>
+        /// Asks the running server for its send-report dialog, like ServerSendLog with no message.
+        /// </summary>
+        Refresh,
+        /// <summary>
+        /// The host failed to start; the server writes it into the host's log.
+        /// </summary>
+        FatalError,
     };
 
 	public enum BBLogLibState {

@@ -95,19 +95,19 @@ namespace VCLogServer
                 bbLog = new BBLog();
                 // The same logPath is read here and later scanned by GetLogSessions, so sessions
                 // are collected from the folder this server reads.
-                BBLog.StartReadMessages(logPath, 52428800, BBLogMode.Server);
+                BBLog.StartReadMessages(logPath, 52428800, BBLogMode.SubSessionPerProcess);
                 bbLog.StateChanged += BBLog_StateChanged;
                 BBLog.SetThreadName("main");
                 BBLog.Info(MethodInfo.GetCurrentMethod(), "Before FBStyleHelper.Init()");
                 FBStyleHelper.Init();
                 timer = new Timer(OnTimerTime, null, 2000, 2000);
 
-                // This raises a RED state with no Msg, so the request runs on default
+                // This raises a SendReport state with no Msg, so the request runs on default
                 // BBSendLogParams.
                 if (bRunAfterInstall)
                 {
                     //simulate property change
-                    BBLog_StateChanged(null, new BBLogLibStateEventArgs() { State = BBLogLibState.RED });
+                    BBLog_StateChanged(null, new BBLogLibStateEventArgs() { State = BBLogLibState.SendReport });
                 }
             }
             catch (Exception ex)
@@ -126,7 +126,7 @@ namespace VCLogServer
             //  then we manually call Application.Current.Shutdown() to finish app execution
             base.OnSessionEnding(e);
             // Cancelling keeps the process alive past session end. Shutdown happens later, from
-            // the INITED state or after a pending report finishes.
+            // the ReadThreadExited state or after a pending report finishes.
             e.Cancel = true;
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
@@ -212,9 +212,9 @@ namespace VCLogServer
             {
                 switch (e.State)
                 {
-                    case BBLogLibState.INITED:
+                    case BBLogLibState.ReadThreadExited:
                     {
-                        // INITED means the host is gone. While a report is being sent, shutdown is
+                        // ReadThreadExited means the host is gone. While a report is being sent, shutdown is
                         // deferred: the Complete or Error handler, or the dialog-cancel branch,
                         // checks threadExitReceived and shuts down then.
                         threadExitReceived = true;
@@ -225,7 +225,7 @@ namespace VCLogServer
                         }
                         break;
                     }
-                    case BBLogLibState.RED:
+                    case BBLogLibState.SendReport:
                     {
                         if (!bSendingReport)
                         {
@@ -246,7 +246,7 @@ namespace VCLogServer
                             if (!sendLogParams.Silent && !sendLogParams.NoDialog)
                             {
                                 // This is set before the modal dialog opens. ShowDialog runs a
-                                // nested message loop, so another RED request can arrive
+                                // nested message loop, so another SendReport request can arrive
                                 // meanwhile, and it only brings the open window forward.
                                 bSendingReport = true;
                                 sendReportWindow = new SendReportWindow();

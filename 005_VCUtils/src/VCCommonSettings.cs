@@ -35,7 +35,7 @@ namespace VCUtils
 
             AllowAlphaUpdates = false;
 
-            LogLevel = BBLogLevel.INFO;
+            LogLevel = BBLogLevel.Info;
 
             UsageDataAllowed = true;
             AutoUpdateAllowed = true;

@@ -124,10 +124,10 @@ namespace VideoConverterUI
 
 						switch (logCollect)
 						{
-							case BBLogCollect.Last_2_Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, who); break;
-							case BBLogCollect.Last_Day: item.Content = string.Format(Properties.Resources.Last_day_p, who); break;
-							case BBLogCollect.Last_2_Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, who); break;
-							case BBLogCollect.Last_5_Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, who); break;
+							case BBLogCollect.Last2Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, who); break;
+							case BBLogCollect.Today: item.Content = string.Format(Properties.Resources.Last_day_p, who); break;
+							case BBLogCollect.Last2Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, who); break;
+							case BBLogCollect.Last5Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, who); break;
 						}
 					}
 				}
@@ -283,7 +283,7 @@ namespace VideoConverterUI
 			// from this process.
 			string jsonOptions = JsonConvert.SerializeObject(logOptions);
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Send logs");
-			BBLog.Notify(BBLogNotify.Message, jsonOptions);
+			BBLog.Notify(BBLogNotify.ServerSendLog, jsonOptions);
 
 			// The send button stays disabled while the confirmation dialog is open.
 			btnReportSend.IsEnabled = false;
