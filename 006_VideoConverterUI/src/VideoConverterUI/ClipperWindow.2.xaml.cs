@@ -414,7 +414,7 @@ namespace VideoConverterUI
                     // that is deleted whether or not extraction worked.
                     if (!File.Exists(Path.Combine(TaskItem.Task.GetClipThumbsPath(), sThumbName)))
                     {
-                        string tempThumb = BBUtils.GetTempFile("vc_clip_thumb.bmp");
+                        string tempThumb = VCSettings.GetTempFile("vc_clip_thumb.bmp");
                         if (AVUtils.GetFrameFromVideo(TaskManager.FFMpegPath, TaskItem.Task.SourceFile, 0, globalTime, tempThumb))
                             TaskItem.Task.AddClipThumb(tempThumb, sThumbName);
                         BBUtils.TryDeleteFile(tempThumb);

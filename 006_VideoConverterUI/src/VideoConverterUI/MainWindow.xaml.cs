@@ -121,6 +121,7 @@ namespace VideoConverterUI
       this.Title2 = VCConst.AppNameLong.Substring(index + 1);
 
       wndProcUtil = new WndProcUtil(this);
+      wndProcUtil.SessionChanged += SessionNotificationUtil_SessionChanged;
 
             // TaskManager must exist before LoadSettings, because loading reads ExportFormats and
             // GetProfileGroup from it.

@@ -544,7 +544,7 @@ namespace VideoConverterUI.Data
         {
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
-            string fileName = PrideVex.BBUtils.GetTempFile("vc_thumb.bmp");
+            string fileName = VCSettings.GetTempFile("vc_thumb.bmp");
             double pos = GetThumbPosFromDuration(task.SourceData.Duration);
             // When the first clip starts later, its start is used, capped at the duration.
             if (task.Clips.Count > 0 && task.Clips[0].Start > 0)
@@ -872,7 +872,7 @@ namespace VideoConverterUI.Data
         {
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
-            string fileName = PrideVex.BBUtils.GetTempFile("wm.png");
+            string fileName = VCSettings.GetTempFile("wm.png");
             BitmapImage thumb = new BitmapImage();
             System.Windows.Resources.StreamResourceInfo imageStreamSource = Application.GetResourceStream(new Uri("Images/FBWatermark.png", UriKind.Relative));
             using (FileStream fileStream = new FileStream(fileName, FileMode.Create))
@@ -1101,7 +1101,7 @@ namespace VideoConverterUI.Data
                     VCConversionEffect subTitlesEffect = item.Task.EffectsAfterProfile.FirstOrDefault(x => x.Name == "hardsubs");
                     if (subTitlesEffect != null && File.Exists(subTitlesEffect.Parameters["subtitles"] as string))
                     {
-                        tmpSubtitlesPath = PrideVex.BBUtils.GetTempFile("vc_temp.srt");
+                        tmpSubtitlesPath = VCSettings.GetTempFile("vc_temp.srt");
 
                         VideoLibrary.AVSubtitles.CutterAndMerger subTitlesCutter = new VideoLibrary.AVSubtitles.CutterAndMerger(FFMpegPath,
                             "", 0, subTitlesEffect.Parameters["subtitles"] as string,
@@ -1733,7 +1733,7 @@ namespace VideoConverterUI.Data
 
                 if (!profile.IsAudioOnly)
                 {
-                    string thumbFile = PrideVex.BBUtils.GetTempFile("vc_thumb.bmp");
+                    string thumbFile = VCSettings.GetTempFile("vc_thumb.bmp");
                     BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Before GetFrameFromVideo");
                     double pos = GetThumbPosFromDuration(completedFile.Duration);
                     if (AVUtils.GetFrameFromVideo(FFMpegPath, filePath, 0, pos, thumbFile))
