@@ -222,7 +222,7 @@ namespace PrideVex
       if (owner == null)
         dlgOptions.Topmost = true;
       dlgOptions.Caption = productFriendlyName;
-      dlgOptions.Buttons = BBMessageBoxButtons.Ok;
+      dlgOptions.Buttons = BBMessageBoxButtons.OK;
       dlgOptions.Button1Style = BBMessageBoxButtonStyle.Accent;
 
       switch (error)

@@ -440,7 +440,7 @@ namespace VideoConverterUI
                 }
                 msg = string.Format(msg, VCConst.AppNameLong);
               }
-              BBDialog.Show(msg, VCConst.AppNameLong, BBMessageBoxButtons.OK, BBMessageBoxIcon.WARNING);
+              BBDialog.Show(msg, VCConst.AppNameLong, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
             }
           }
           gridTop.IsEnabled = true;
@@ -1063,7 +1063,7 @@ namespace VideoConverterUI
             if (!app.IsAutoStarted) {
                 if (app.LicenseStatus == LicenseStatus.Full) {
                     if (app.commonSettings.MessageOnFullLicense) {
-                        BBDialog.Show(string.Format(Properties.Resources.Thanks_for_buying_p, VCConst.AppNameLong), this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.QUESTION);
+                        BBDialog.Show(string.Format(Properties.Resources.Thanks_for_buying_p, VCConst.AppNameLong), this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Question);
                     }
                     app.commonSettings.MessageOnFullLicense = false;
                 } else {

@@ -1022,7 +1022,7 @@ namespace VideoConverterUI.Data
                             message = string.Format(Resources.Failed_conversion_undefined_p, Path.GetFileName(item.Task.SourceFile));
                             break;
                     }
-                    BBCustomControlsNew.BBDialog.Show(message, VCConst.AppNameLong, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Exclamation);
+                    BBCustomControlsNew.BBDialog.Show(message, VCConst.AppNameLong, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Exclamation);
                     BBLogLibraryCore.BBLog.Warning(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit, AVUtils.CheckSupportedDimensions returned {0}", dimensionsLimit);
                     OnComplete(false, VCConversionTaskError.VideoDimensions);
                     return;
@@ -1654,7 +1654,7 @@ namespace VideoConverterUI.Data
                 if (!progressDlg.CancelToken.IsCancellationRequested)
                 {
                     BBLogLibraryCore.BBLog.Error(System.Reflection.MethodInfo.GetCurrentMethod(), "Failed merging files");
-                    BBCustomControlsNew.BBDialog.Show(Resources.Failed_merging_files, VCConst.AppNameLong, BBCustomControlsNew.BBMessageBoxButtons.Ok, BBCustomControlsNew.BBMessageBoxIcon.Exclamation);
+                    BBCustomControlsNew.BBDialog.Show(Resources.Failed_merging_files, VCConst.AppNameLong, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Exclamation);
                 }
                 else
                     BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Cancelled merging files");
