@@ -53,5 +53,27 @@ namespace VCUtils
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
         }
+
+        public void Save(bool checkLoad)
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+
+            Save(SettingsPath, this, null, checkLoad);
+
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+        }
+
+        public static VCCommonSettings Load()
+        {
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
+
+            VCCommonSettings settings = (VCCommonSettings)VCSettings.Load(SettingsPath, typeof(VCCommonSettings), (string)null);
+
+            settings.Version = PrideVex.BBUtils.GetApplicationVersion();
+
+            BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+
+            return (settings);
+        }
     }
 }

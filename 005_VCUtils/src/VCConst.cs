@@ -7,6 +7,12 @@ namespace VCUtils
     public class VCConst
     {
         /// <summary>
+        /// The VC_SERVER_URL setting, e.g. http://127.0.0.1:5000, replaces the licence, statistics
+        /// and report servers with one stand-in; without it the addresses below are used.
+        /// </summary>
+        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("VC_SERVER_URL")?.TrimEnd('/');
+
+        /// <summary>
         /// Null means the registry has not been read yet; after the first call it holds the cached
         /// answer for the process lifetime.
         /// </summary>
@@ -50,6 +56,8 @@ namespace VCUtils
         {
             get
             {
+                if (ServerUrl != null)
+                    return ServerUrl;
                 // Each URL getter reads the registry only on first use; later calls return the
                 // cached flag.
                 UpdateUseTestUrl();
@@ -64,6 +72,8 @@ namespace VCUtils
         {
             get
             {
+                if (ServerUrl != null)
+                    return ServerUrl;
                 UpdateUseTestUrl();
                 if ((bool)bUseTestSiteURL)
                     return "http://ws.test.contoso.example";
@@ -89,7 +99,7 @@ namespace VCUtils
         public static string CompletedThumbsFolder = "CompletedThumbs";
         public static string OverlaysFolder = "Overlays";
 
-        public static string SendReportUrl2 = "https://logsys.contoso-consult.example/api/log/create";
+        public static string SendReportUrl2 = (ServerUrl ?? "https://logsys.contoso-consult.example") + "/api/log/create";
         public static string SendReportEmail = "support@videoconverter.example";
 
         public static string ProgramRunningMutexName = "FBVideoConverter Running";

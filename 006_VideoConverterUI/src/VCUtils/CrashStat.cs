@@ -93,12 +93,12 @@ namespace VCUtils
         }
 
         /// <summary>
-        /// Assumes the VCAppState values are ordered so that Conv and every value above it outrank
+        /// Assumes the VCAppState values are ordered so that Converting and every value above it outrank
         /// the lower ones.
         /// </summary>
         public static bool IsHigherPriorityState(VCAppState state)
         {
-            return state >= VCAppState.Conv;
+            return state >= VCAppState.Converting;
         }
 
         public void BeginState(VCAppState state)

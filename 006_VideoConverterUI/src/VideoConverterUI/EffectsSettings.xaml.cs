@@ -11,7 +11,6 @@
   using VCUtils;
   using PrideVex;
   using VideoConverterUI.Properties;
-  using VCSettings;
   using Microsoft.Win32;
   using BBLogLibraryCore;
   using System.ComponentModel;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using VCSettings;
 using VideoConverterUI.Data;
 using System.Windows.Controls.Primitives;
 using VideoConverterUI.Views;

@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using VCSettings;
 using VCUtils;
 using VideoConverterUI.Data;
 using VideoLibrary.AVHWEncoders;

@@ -193,8 +193,8 @@ namespace VideoConverterUI.Data
             // to the settings, which already hold them.
             foreach (VCConversionTask task in app.conversionList.Tasks)
             {
-                if (task.State == VCConversionTaskState.Progress || task.State == VCConversionTaskState.IsPending)
-                    task.State = VCConversionTaskState.IsWaiting;
+                if (task.State == VCConversionTaskState.Converting || task.State == VCConversionTaskState.Queued)
+                    task.State = VCConversionTaskState.Idle;
                 CreateTaskItemInternal(task, false);
             }
             // Each entry is inserted at the front, so the newest entry ends up at the top of the
@@ -215,7 +215,7 @@ namespace VideoConverterUI.Data
             // from the persisted list.
             foreach (ConversionTaskItem taskItem in this.Tasks)
                 taskItem.Close();
-            foreach (ConversionTaskItem convertedTaskItem in this.Tasks.Where(x => x.State == VCConversionTaskState.IsConverted).ToArray())
+            foreach (ConversionTaskItem convertedTaskItem in this.Tasks.Where(x => x.State == VCConversionTaskState.Completed).ToArray())
                 DeleteTask(convertedTaskItem, false);
 
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
@@ -421,7 +421,7 @@ namespace VideoConverterUI.Data
         {
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
-            this.IsConverting = this.Tasks.Any(x => x.State == VCConversionTaskState.Progress || x.State == VCConversionTaskState.IsPending);
+            this.IsConverting = this.Tasks.Any(x => x.State == VCConversionTaskState.Converting || x.State == VCConversionTaskState.Queued);
 
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
         }
@@ -643,7 +643,7 @@ namespace VideoConverterUI.Data
             {
                 // A running task is stopped through its converter. The actual state change happens
                 // in OnComplete, which reads the flags set here.
-                if (item.State == VCConversionTaskState.Progress)
+                if (item.State == VCConversionTaskState.Converting)
                 {
                     stopTaskStartNextTask = startNextTask;
                     stopTaskAction = StopTaskAction.Cancel;
@@ -656,8 +656,8 @@ namespace VideoConverterUI.Data
                 }
                 else
                 {
-                    if (item.State == VCConversionTaskState.IsPending)
-                        item.State =  VCConversionTaskState.IsWaiting;
+                    if (item.State == VCConversionTaskState.Queued)
+                        item.State =  VCConversionTaskState.Idle;
                 }
             }
 
@@ -668,9 +668,9 @@ namespace VideoConverterUI.Data
         {
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
-            foreach (ConversionTaskItem task in this.Tasks.Where(x => x.State != VCConversionTaskState.Progress))
-                task.State = VCConversionTaskState.IsPending;
-            if (!this.Tasks.Any(x => x.State == VCConversionTaskState.IsPending))
+            foreach (ConversionTaskItem task in this.Tasks.Where(x => x.State != VCConversionTaskState.Converting))
+                task.State = VCConversionTaskState.Queued;
+            if (!this.Tasks.Any(x => x.State == VCConversionTaskState.Queued))
             {
                 BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit, no tasks to convert");
                 return;
@@ -702,7 +702,7 @@ namespace VideoConverterUI.Data
 
             lock (this)
             {
-                if (item.State == VCConversionTaskState.Progress)
+                if (item.State == VCConversionTaskState.Converting)
                 {
                     stopTaskStartNextTask = startNextTask;
                     stopTaskAction = StopTaskAction.Delete;
@@ -722,7 +722,7 @@ namespace VideoConverterUI.Data
                 item.Delete();
                 if (startNextTask)
                 {
-                    if (this.Tasks.Any(x => x.State == VCConversionTaskState.IsPending))
+                    if (this.Tasks.Any(x => x.State == VCConversionTaskState.Queued))
                     {
                         StartNextTask(ConvertTaskMode.Normal);
                         UpdateProps();
@@ -771,7 +771,7 @@ namespace VideoConverterUI.Data
 
             // Only one conversion runs at a time. A call while a task is in Progress is ignored,
             // and OnComplete is what starts the next one.
-            if (this.Tasks.Any(x => x.State == VCConversionTaskState.Progress))
+            if (this.Tasks.Any(x => x.State == VCConversionTaskState.Converting))
             {
                 BBLogLibraryCore.BBLog.Warning(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit, have conversion task running");
                 return;
@@ -785,7 +785,7 @@ namespace VideoConverterUI.Data
                 // Per-clip output continues only while the previous clip converted, clips are not
                 // merged and another clip remains. For example, with 3 clips curConvClip goes 0,
                 // 1, 2 and then the task is released.
-                if (curConvTask.State == VCConversionTaskState.IsConverted && 
+                if (curConvTask.State == VCConversionTaskState.Completed && 
                     !this.curConvTask.Task.MergeClips && curConvClip + 1 < this.curConvTask.Task.Clips.Count)
                     curConvClip++;
                 else
@@ -796,7 +796,7 @@ namespace VideoConverterUI.Data
             }
             if(this.curConvTask == null)
             {
-                this.curConvTask = this.Tasks.FirstOrDefault(x => x.State == VCConversionTaskState.IsPending);
+                this.curConvTask = this.Tasks.FirstOrDefault(x => x.State == VCConversionTaskState.Queued);
                 if (this.curConvTask != null)
                 {
                     curConvClip = -1;
@@ -810,7 +810,7 @@ namespace VideoConverterUI.Data
 
             if (this.curConvTask != null)
             {
-                curConvTask.State = VCConversionTaskState.Progress;
+                curConvTask.State = VCConversionTaskState.Converting;
                 int clip = curConvClip;
                 // With merged clips curConvClip stays -1 for progress math, but StartConversion
                 // still needs a non-negative clip so it builds the clip list from all clips.
@@ -943,7 +943,7 @@ namespace VideoConverterUI.Data
             if (!System.IO.File.Exists(item.Task.SourceFile))
             {
                 BBLogLibraryCore.BBLog.Warning(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit, source file doesn't exist");
-                OnComplete(false, VCConversionTaskError.SourceNotExit);
+                OnComplete(false, VCConversionTaskError.NoSourceFile);
                 return;
             }
 
@@ -1024,7 +1024,7 @@ namespace VideoConverterUI.Data
                     }
                     BBCustomControlsNew.BBDialog.Show(message, VCConst.AppNameLong, BBCustomControlsNew.BBMessageBoxButtons.OK, BBCustomControlsNew.BBMessageBoxIcon.Exclamation);
                     BBLogLibraryCore.BBLog.Warning(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit, AVUtils.CheckSupportedDimensions returned {0}", dimensionsLimit);
-                    OnComplete(false, VCConversionTaskError.VideoDimensions);
+                    OnComplete(false, VCConversionTaskError.NotSupportedDimensions);
                     return;
                 }
             }
@@ -1307,7 +1307,7 @@ namespace VideoConverterUI.Data
 
         private void OnComplete(bool result)
         {
-            OnComplete(result, VCConversionTaskError.NoError);
+            OnComplete(result, VCConversionTaskError.Undefined);
         }
 
         private void OnComplete(bool result, VCConversionTaskError errorCode)
@@ -1335,7 +1335,7 @@ namespace VideoConverterUI.Data
 
             // The finished task is found by its Progress state, so this must run before item.State
             // is changed below.
-            ConversionTaskItem item = this.Tasks.FirstOrDefault(x => x.State == VCConversionTaskState.Progress);
+            ConversionTaskItem item = this.Tasks.FirstOrDefault(x => x.State == VCConversionTaskState.Converting);
             // Soft subtitles are muxed into the finished output as a second pass. They go to a
             // "_subs" file first and replace the output only if that pass succeeded.
             if(result && !item.Profile.IsAudioOnly && item.HasEffects && item.Task.Subtitle.IsSoft && item.Subtitles.IsSoftAllowed)
@@ -1392,7 +1392,7 @@ namespace VideoConverterUI.Data
                 PrideVex.BBUtils.TryDeleteFile(this.tmpSubtitlesPath);
 
             item.ConversionTime = PrideVex.BBUtils.TimeToStringSecondDecimal((DateTime.Now - item.conversionStartTime).TotalSeconds, PrideVex.BBUtils.TimeRoundKind.Hundredth, 0, true);
-            item.State = result ? VCConversionTaskState.IsConverted : VCConversionTaskState.FailedConvert;
+            item.State = result ? VCConversionTaskState.Completed : VCConversionTaskState.Error;
             item.ErrorCode = errorCode;
             // A failed run, or a run stopped by cancel or delete, drops its partial output file. A
             // successful run is counted for the end-of-batch merge and recorded as completed.
@@ -1418,7 +1418,7 @@ namespace VideoConverterUI.Data
             switch(this.stopTaskAction)
             {
                 case StopTaskAction.Cancel:
-                    item.State = VCConversionTaskState.IsWaiting;
+                    item.State = VCConversionTaskState.Idle;
                     break;
                 case StopTaskAction.Delete:
                     app.Dispatcher.Invoke(new Action(() =>
@@ -1442,7 +1442,7 @@ namespace VideoConverterUI.Data
                         this.curConvMode++;
                     // The failed task is set back to pending so the StartNextTask call below picks
                     // it up again under the stronger mode instead of moving on.
-                    item.State = VCConversionTaskState.IsPending;
+                    item.State = VCConversionTaskState.Queued;
                 }
                 else
                     this.curConvMode = ConvertTaskMode.Normal;
@@ -1603,7 +1603,7 @@ namespace VideoConverterUI.Data
                 return;
             }
 
-            ConversionTaskItem[] videos = this.Tasks.Where(x => x.State == VCConversionTaskState.IsConverted).ToArray();
+            ConversionTaskItem[] videos = this.Tasks.Where(x => x.State == VCConversionTaskState.Completed).ToArray();
             List<string> files = new List<string>();
             foreach(ConversionTaskItem video in videos)
                 files.AddRange(video.Task.DestinationFiles);
