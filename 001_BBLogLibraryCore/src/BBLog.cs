@@ -26,7 +26,7 @@ namespace BBLogLibraryCore
 
         // Frames of the protocol, each a type byte followed by BinaryWriter values.
         const byte FrameHello = (byte)'H', FrameLine = (byte)'L', FrameNotify = (byte)'N';
-        const int ConnectTimeoutMs = 1000;
+        const int AnswerTimeoutMs = 5000;
         const int ServerExitTimeoutMs = 10000;
 
         [ThreadStatic] static string threadName;
@@ -221,10 +221,10 @@ namespace BBLogLibraryCore
             TcpClient client = new TcpClient();
             try
             {
-                if (!client.ConnectAsync(IPAddress.Loopback, Port).Wait(ConnectTimeoutMs))
-                    throw new TimeoutException("The log server does not answer");
+                // On loopback a connect is accepted or refused at once.
+                client.Connect(IPAddress.Loopback, Port);
                 NetworkStream stream = client.GetStream();
-                stream.ReadTimeout = ConnectTimeoutMs;
+                stream.ReadTimeout = AnswerTimeoutMs;
                 writer = new BinaryWriter(stream);
                 writer.Write(FrameHello);
                 writer.Write(Environment.ProcessId);
