@@ -111,7 +111,7 @@ namespace VideoLibrary
           {
             sUseTimestampAndLength += string.Format(NumberFormatInfo.InvariantInfo, " -t {0:0.00}", dInGopLengthSecs);
           }
-          string sEncoder = AVUtils.FindEncoderByAVCodecID((int)pAVInputFile.InputVideoStream->codecpar->codec_id);
+          string sEncoder = AVUtils.FindEncoderByAVCodecID((int)pAVInputFile.VideoCodecID);
           if (sEncoder.Length == 0)
           {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Unable to find the encoder");

@@ -951,7 +951,7 @@ namespace VideoLibrary
                 }
                 else
                 {
-                    sEncoder = GetDefaultEncoderById(iCodecID);
+                    sEncoder = FindEncoderByAVCodecID(iCodecID);
                 }
 
                 return sEncoder;

@@ -144,7 +144,9 @@ namespace VideoLibrary
                     // invalid.
                     if (iAudioStreamIndex > -1)
                     {
-                        pParser.AppendAudioFilter("asetpts=PTS-STARTPTS");
+                        // A first audio chain reads the chosen track; without a label ffmpeg
+                        // would feed it the first one.
+                        pParser.AppendAudioFilter(pParser.ConstructAudio().Length == 0 ? string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, "[0:a:{0}]asetpts=PTS-STARTPTS", iAudioStreamIndex) : "asetpts=PTS-STARTPTS");
                     }
                     if (bExportVideo)
                     {
@@ -307,9 +309,9 @@ namespace VideoLibrary
                                 {
                                     sConcatFilter += ";";
                                 }
-                                // Audio trims always read audio stream 0 of the input, whatever
-                                // iAudioStreamIndex selects.
-                                sConcatFilter += string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, "[0:a:0]atrim={0:0.00}:{1:0.00},asetpts=PTS-STARTPTS{2}", pClip.StartSecs, pClip.StartSecs + pClip.LengthSecs, sLabelOut);
+                                // Audio trims read the audio stream that iAudioStreamIndex
+                                // selects.
+                                sConcatFilter += string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, "[0:a:{3}]atrim={0:0.00}:{1:0.00},asetpts=PTS-STARTPTS{2}", pClip.StartSecs, pClip.StartSecs + pClip.LengthSecs, sLabelOut, iAudioStreamIndex);
                                 sConcatAudioInput += sLabelOut;
                             }
                         }

@@ -179,6 +179,8 @@ namespace VideoConverterUI.Data
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
             FFmpeg.AutoGen.ffmpeg.RootPath = FFMpegPath;
+            foreach (KeyValuePair<string, int> library in VideoLibrary.AVUtils.ShippedLibraryVersions)
+                FFmpeg.AutoGen.ffmpeg.LibraryVersionMap[library.Key] = library.Value;
 
             VideoLibrary.AVLog.SetFFMPEGLogCallback();
 
@@ -528,7 +530,7 @@ namespace VideoConverterUI.Data
             // Lossless merging requires every audio and video stream to start at PTS zero.
             task.SourceData.LosslessMergeAllowed = streamsInfo.Where(
                 x => x.StreamType == TStreamType.Video || x.StreamType == TStreamType.Audio).
-                All(x => x.firstPacketPTS == TFirstPacketPTS.Zero);
+                All(x => x.firstPacketPTS == TFirstPacketPTS.zero);
 
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Exit");
         }
@@ -963,7 +965,7 @@ namespace VideoConverterUI.Data
 
             string ch_info = item.GetChannelsInfo();
 
-            VideoLibrary.AVAudio.ChannelsLayout layout = VideoLibrary.AVAudio.ChannelsLayout.Stereo;
+            VideoLibrary.AVAudio.ChannelsLayout layout = VideoLibrary.AVAudio.ChannelsLayout.AV_CH_LAYOUT_STEREO;
             try
             {
                 layout = VideoLibrary.AVAudio.GetChannelsLayoutByString(ch_info);
@@ -1012,10 +1014,10 @@ namespace VideoConverterUI.Data
                     string message;
                     switch (dimensionsLimit)
                     {
-                        case CheckSupportedDimensionsStatus.DimensionsNotSupported:
+                        case CheckSupportedDimensionsStatus.InvalidDimensions:
                             message = string.Format(Resources.Failed_conversion_invalid_dimensions_p, Path.GetFileName(item.Task.SourceFile));
                             break;
-                        case CheckSupportedDimensionsStatus.EncoderNotSupported:
+                        case CheckSupportedDimensionsStatus.InvalidEncoder:
                             message = string.Format(Resources.Failed_conversion_invalid_encoder_p, Path.GetFileName(item.Task.SourceFile));
                             break;
                         default:
@@ -1047,7 +1049,7 @@ namespace VideoConverterUI.Data
             if (clip >= 0)
             {
                 BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Convert clip {0}", clip);
-                curAVClips = new AVClips();
+                curAVClips = new AVClips(0, 0, 0);
                 if (item.Task.MergeClips)
                 {
                     foreach(VCClip vcClip in item.Task.Clips)
@@ -1060,7 +1062,7 @@ namespace VideoConverterUI.Data
             else if (app.IsLicenseLimitedFor(VCLimitation.OneThirdConversion))
             {
                 BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Define clip for a video due to the lengthLimiter");
-                curAVClips = new AVClips();
+                curAVClips = new AVClips(0, 0, 0);
                 curAVClips.Clips.Add(new AVClips.AVClip(0, item.Task.SourceData.Duration * lengthLimiter));
             }
 
