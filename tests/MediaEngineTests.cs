@@ -240,6 +240,17 @@ namespace VideoConverter.Tests
         }
 
         [Fact]
+        public void CutsVideoLosslesslyBetweenKeyframes()
+        {
+            // Keyframes every second; the clip starts between two of them.
+            AVClips clips = new AVClips(0, 0, 0);
+            clips.Clips.Add(new AVClips.AVClip(0.5, 2.2));
+            string sOutput = Output("lossless.mkv");
+            Assert.True(new AVLosslessConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, sOutput, (current, total) => true, null).ConvertAsync().Result);
+            Assert.Equal(2.2, Video(sOutput).dDurationSecs, 0);
+        }
+
+        [Fact]
         public void EncodersAndDimensionsAreChecked()
         {
             AVUtils.ContainerAndEncoders mp4 = AVUtils.GetContainersAndEncoders().First(x => x.Name == "mp4");
