@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using BBLogLibraryCore;
 using Newtonsoft.Json.Linq;
 
