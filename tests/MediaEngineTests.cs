@@ -239,15 +239,38 @@ namespace VideoConverter.Tests
             Assert.Equal(2, audio.dDurationSecs, 0);
         }
 
-        [Fact]
-        public void CutsVideoLosslesslyBetweenKeyframes()
+        /// <summary>
+        /// The packets ffprobe counts in each stream of a file: what a player gets to show.
+        /// </summary>
+        int[] CountPackets(string sFile)
         {
-            // Keyframes every second; the clip starts between two of them.
+            using (Process process = Process.Start(new ProcessStartInfo("ffprobe", "-v error -count_packets -show_entries stream=nb_read_packets -of csv=p=0 \"" + sFile + "\"") { RedirectStandardOutput = true }))
+            {
+                string sOutput = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return sOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(x => int.Parse(x.Trim(' ', ','))).ToArray();
+            }
+        }
+
+        [Theory]
+        [InlineData("mov")]
+        [InlineData("mkv")]
+        public void CutsVideoLosslesslyBetweenKeyframes(string sContainer)
+        {
+            // 30 fps with a keyframe every second. The first clip starts between two of them, the
+            // second ends before the next whole GOP and the third lies inside one.
+            string sSource = Output("holiday." + sContainer);
+            MediaFixture.FFmpeg("-f lavfi -i testsrc2=size=320x240:rate=30:duration=6 -f lavfi -i sine=frequency=300:duration=6 -c:v libx264 -g 30 -c:a aac \"" + sSource + "\"");
             AVClips clips = new AVClips(0, 0, 0);
-            clips.Clips.Add(new AVClips.AVClip(0.5, 2.2));
-            string sOutput = Output("lossless.mkv");
-            Assert.True(new AVLosslessConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, sOutput, (current, total) => true, null).ConvertAsync().Result);
-            Assert.Equal(2.2, Video(sOutput).dDurationSecs, 0);
+            clips.Clips.Add(new AVClips.AVClip(1.5, 2.0));
+            clips.Clips.Add(new AVClips.AVClip(4.2, 1.0));
+            clips.Clips.Add(new AVClips.AVClip(5.3, 0.4));
+            string sOutput = Output("cut_" + sContainer + "." + sContainer);
+            Assert.True(new AVLosslessConverterAndMerger(media.FFmpegPath, sSource, 0, clips, sOutput, (current, total) => true, null).ConvertAsync().Result);
+            // 3.4 s of clips: 102 frames, give or take the frames at the cuts.
+            Assert.InRange(CountPackets(sOutput)[0], 99, 105);
+            AVUtils.TStreamInfo audio = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false).Single(x => x.StreamType == AVUtils.TStreamType.Audio);
+            Assert.InRange(audio.dDurationSecs, 3.3, 3.5);
         }
 
         [Fact]

@@ -73,9 +73,9 @@ namespace VideoLibrary
             BBLog.Warning(MethodBase.GetCurrentMethod(), "dInGopOffsetSecs {0} < 0 -> set it to 0", dInGopOffsetSecs);
             dInGopOffsetSecs = 0;
           }
-          // This runs from the clip start to the GOP's right keyframe. It can be 0 or negative,
-          // and Reencode then omits -t.
-          dInGopLengthSecs = dRightKeyframeSecs - dTimestampSecs;
+          // This runs from the clip start to the GOP's right keyframe, or to the clip's end where
+          // the clip ends inside the GOP. It can be 0 or negative, and Reencode then omits -t.
+          dInGopLengthSecs = Math.Min(dRightKeyframeSecs - dTimestampSecs, dReencodedLengthMaximumSecs);
           if (bReencode)
           {
             if (!Reencode())
@@ -620,6 +620,9 @@ namespace VideoLibrary
               BBLog.Error(MethodBase.GetCurrentMethod(), "RawConvertFromKeyframeToKeyframe error for first part {0}", pClip.StartSecs);
               goto Finish;
             }
+            // No whole GOP between the start GOPs and the tail: there is no middle to merge.
+            if (dMiddlePartLengthSecs == 0)
+              sMiddlePartFilename = "";
             // What is left after the middle is the tail past the last keyframe that the copied
             // section covers. Only that tail needs re-encoding.
             dLeftLengthSecs -= dMiddlePartLengthSecs;

@@ -88,6 +88,7 @@ namespace VideoLibrary
                         double dDuration = pClips.Clips.Count + 1;
                         double dCurrent = 0.0;
                         bool bContinue = true;
+                        bool bCutsDone = true;
                         for (int i = 0; i < pClips.Clips.Count; i++)
                         {
                             // Pieces are always .mkv so any mix of streams can be stored without
@@ -104,12 +105,14 @@ namespace VideoLibrary
                                 sTempFile,
                                 null,
                                 null);
-                            // A failed cut is only logged and does not stop the merge. Its file is
-                            // still written to the concat list.
+                            // A failed cut fails the whole result, so that the caller converts
+                            // the clips another way.
                             if (pAVLosslessConverter.ConvertTask() == false)
                             {
                                 BBLog.Error(MethodBase.GetCurrentMethod(), "pAVLosslessConverter.ConvertTask error {0}, {1}:{2}",
                                     sInputFile, pClips.Clips[i].StartSecs, pClips.Clips[i].LengthSecs);
+                                bCutsDone = false;
+                                break;
                             }
 
                             if (pConvertProgress != null)
@@ -132,7 +135,7 @@ namespace VideoLibrary
                             }
                         }
 
-                        if (bContinue)
+                        if (bContinue && bCutsDone)
                         {
                             sConcat = sOutputFile + ".txt";
 
@@ -226,7 +229,7 @@ namespace VideoLibrary
                             bContinue = pConvertProgress(dDuration, dDuration);
                         }
 
-                        if (bContinue == true)
+                        if (bContinue == true && bCutsDone && File.Exists(sOutputFile))
                         {
                             bRet = true;
                         }
