@@ -279,6 +279,12 @@ namespace VCLogServer
                                         Application.Current.Shutdown();
                                 }
                             }
+                            else
+                            {
+                                // Without the dialog, TextBottom follows the request's own text
+                                // the same way.
+                                sendLogParams.Text += "\r\n\r\n" + sendLogParams.TextBottom;
+                            }
 
                             if (bProceed)
                             {
