@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 using Newtonsoft.Json.Linq;
 using VideoLibrary;
@@ -30,8 +31,10 @@ namespace VideoConverter.Tests
             Directory.CreateDirectory(FFmpegPath);
             File.CreateSymbolicLink(FFmpegPath + "ffmpeg.exe", "/usr/bin/ffmpeg");
             File.CreateSymbolicLink(FFmpegPath + "ffprobe.exe", "/usr/bin/ffprobe");
+            // Debian's multiarch folder of the machine the tests run on.
+            string sLibraries = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "/usr/lib/aarch64-linux-gnu" : "/usr/lib/x86_64-linux-gnu";
             foreach (KeyValuePair<string, int> library in AVUtils.ShippedLibraryVersions)
-                File.CreateSymbolicLink($"{FFmpegPath}lib{library.Key}.so.{library.Value}", $"/usr/lib/x86_64-linux-gnu/lib{library.Key}.so.{library.Value}");
+                File.CreateSymbolicLink($"{FFmpegPath}lib{library.Key}.so.{library.Value}", $"{sLibraries}/lib{library.Key}.so.{library.Value}");
             // As TaskManager sets the binding up.
             ffmpeg.RootPath = FFmpegPath;
             foreach (KeyValuePair<string, int> library in AVUtils.ShippedLibraryVersions)

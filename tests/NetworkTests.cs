@@ -15,6 +15,7 @@ namespace VideoConverter.Tests
     /// <summary>
     /// The BBUtils network classes against the stand-in servers on loopback.
     /// </summary>
+    [Collection("VC_SERVER_URL")]
     public class NetworkTests : IDisposable
     {
         readonly StandInServer server = StandInServer.Start();

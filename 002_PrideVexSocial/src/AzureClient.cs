@@ -25,7 +25,8 @@ namespace PrideVex.Social
         private const string api_key = "YOUR_AZURE_SUBSCRIPTION_KEY"; // Azure Search Apiv7
         public AzureClient() : base()
         {
-            httpClient.BaseAddress = new Uri("https://api.cognitive.microsoft.com/bing/v7.0/images/");
+            // VC_SERVER_URL points it, like the program's other servers, at another host.
+            httpClient.BaseAddress = new Uri((Environment.GetEnvironmentVariable("VC_SERVER_URL") ?? "https://api.cognitive.microsoft.com").TrimEnd('/') + "/bing/v7.0/images/");
             httpClient.DefaultRequestHeaders.Add("Ocp-Apim-Subscription-Key", api_key);
         }
 

@@ -17,7 +17,8 @@ namespace PrideVex.Social
     {
         public OpenAIClient(string apiKey)
         {
-            httpClient.BaseAddress = new Uri("https://api.openai.com/v1/");
+            // VC_SERVER_URL points it, like the program's other servers, at another host.
+            httpClient.BaseAddress = new Uri((Environment.GetEnvironmentVariable("VC_SERVER_URL") ?? "https://api.openai.com").TrimEnd('/') + "/v1/");
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
         }
         public override void Cancel()

@@ -1,6 +1,7 @@
 // Stand-in for the vendor's servers that can't be reached from here: the update feed, the
-// problem-report upload, the statistics API and the licence API, which always refuses. It
-// listens on 127.0.0.1 only; VC_SERVER_URL points the program at it.
+// problem-report upload, the statistics API and the licence API, which always refuses; and, in
+// StandInServer.Social.cs, the web APIs of the social clients. It listens on 127.0.0.1 only;
+// VC_SERVER_URL points the program at it.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -17,7 +18,7 @@ using Microsoft.Extensions.Logging;
 
 namespace StandInServers
 {
-    public sealed class StandInServer : IDisposable
+    public sealed partial class StandInServer : IDisposable
     {
         readonly WebApplication app;
         int reportCount;
@@ -67,6 +68,7 @@ namespace StandInServers
             app.MapPost("/api/licence/getlicence", () => Results.Json(new { result = 2 }));
             app.MapPost("/api/licence/createguestlicence", () => Results.Json(new { result = 1 }));
 
+            MapSocial();
             app.StartAsync().Wait();
             Url = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First().TrimEnd('/');
         }
