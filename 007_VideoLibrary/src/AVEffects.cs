@@ -29,6 +29,49 @@ namespace VideoLibrary
                 EffectName = sEffectName;
                 Parameters = new Dictionary<string, object>(parameters ?? new Dictionary<string, object>());
             }
+
+            /// <summary>
+            /// The effect whose parameters an update starts from. CreateEffect makes each effect
+            /// whole, so an effect is its own base.
+            /// </summary>
+            public AVEffect BaseEffect
+            {
+                get { return this; }
+            }
+
+            /// <summary>
+            /// The base effect's parameters with the given ones over them.
+            /// </summary>
+            public void UpdateParameters(AVEffect pBaseEffect, Dictionary<string, object> parameters)
+            {
+                Dictionary<string, object> updated = new Dictionary<string, object>(pBaseEffect.Parameters);
+                foreach (KeyValuePair<string, object> parameter in parameters)
+                    updated[parameter.Key] = parameter.Value;
+                Parameters.Clear();
+                foreach (KeyValuePair<string, object> parameter in updated)
+                    Parameters[parameter.Key] = parameter.Value;
+            }
+
+            /// <summary>
+            /// True when the effect's filter takes the option as a command while it runs.
+            /// </summary>
+            public unsafe bool IsCommandSupported(string sCommand)
+            {
+                FFmpeg.AutoGen.AVFilter* pFilter = FFmpeg.AutoGen.ffmpeg.avfilter_get_by_name(EffectName);
+                return pFilter != null && pFilter->priv_class != null &&
+                    FFmpeg.AutoGen.ffmpeg.av_opt_find(&pFilter->priv_class, sCommand, null, FFmpeg.AutoGen.ffmpeg.AV_OPT_FLAG_RUNTIME_PARAM, FFmpeg.AutoGen.ffmpeg.AV_OPT_SEARCH_FAKE_OBJ) != null;
+            }
+
+            /// <summary>
+            /// Sends the command to each named instance of the effect's filters in the graph.
+            /// </summary>
+            public unsafe bool SendCommand(FFmpeg.AutoGen.AVFilterGraph* pFilterGraph, Dictionary<string, string> dictFilterNames, string sCommand, string sCommandParameter)
+            {
+                bool bRes = false;
+                foreach (string sInstanceName in dictFilterNames.Values.Where(x => x.Length > 0))
+                    bRes = FFmpeg.AutoGen.ffmpeg.avfilter_graph_send_command(pFilterGraph, sInstanceName, sCommand, sCommandParameter, null, 0, 0) >= 0;
+                return bRes;
+            }
         }
 
         private string sImagesPath;
@@ -96,6 +139,37 @@ namespace VideoLibrary
         {
             AVProfile pAVProfile = new AVProfile(pAVEffects, jsonUserProfile, jsonExportFormats, iSourceWidth, iSourceHeight, PaddingColor);
             return GenerateFilterComplex(sImagesPath, listEffectsBeforeProfile.Concat(pAVProfile.Effects).Concat(listEffectsAfterProfile), out listExtraInputs);
+        }
+
+        /// <summary>
+        /// The player's graph for the same effects a conversion applies: the filter text of
+        /// GenerateFilterComplex, with each image read by a movie source, between the decoded
+        /// frames and the RGB24 sink, scaled by dReduceDimsPercent_0_1. An audio source (anullsrc)
+        /// has no place in a picture and stays out.
+        /// </summary>
+        public static void GenerateGraph(string sImagesPath, AVFilters.AVFiltersGraphParameters pGraphParameters, int iSourceWidth, int iSourceHeight,
+            List<AVEffect> listEffectsBeforeProfile, AVProfile pAVProfile, List<AVEffect> listEffectsAfterProfile,
+            FFmpeg.AutoGen.AVPixelFormat PixelFormat, int iTimeBaseNum, int iTimeBaseDen, int iPixelAspectNum, int iPixelAspectDen, double dReduceDimsPercent_0_1)
+        {
+            using (new LogAuto(MethodBase.GetCurrentMethod()))
+            {
+                IEnumerable<AVEffect> listEffects = listEffectsBeforeProfile.Concat(pAVProfile.Effects).Concat(listEffectsAfterProfile).Where(x => x.EffectName != "anullsrc");
+                pGraphParameters.sFFMPEGArguments = GenerateFilterComplex(sImagesPath, listEffects, out pGraphParameters.listInputFiles);
+                // The main chain comes first and starts at input [0], which the graph's link
+                // replaces; image input [n] becomes a movie source.
+                string sFilters = pGraphParameters.sFFMPEGArguments.Length == 0 ? "copy" : pGraphParameters.sFFMPEGArguments.Substring("-filter_complex \"".Length).TrimEnd('"').Substring("[0]".Length);
+                for (int i = 1; i <= pGraphParameters.listInputFiles.Count; i++)
+                    sFilters = sFilters.Replace(string.Format(CultureInfo.InvariantCulture, ";[{0}]scale=", i), string.Format(";movie=filename='{0}',scale=", EscapeFilterPath(pGraphParameters.listInputFiles[i - 1])));
+                if (sFilters.StartsWith("[") || sFilters.StartsWith(";"))
+                    sFilters = "copy" + sFilters;
+                if (dReduceDimsPercent_0_1 != 1.0)
+                    sFilters += string.Format(CultureInfo.InvariantCulture, ",scale=w=trunc(iw*{0}/2)*2:h=trunc(ih*{0}/2)*2", dReduceDimsPercent_0_1);
+                pGraphParameters.iCurrentWidth = iSourceWidth;
+                pGraphParameters.iCurrentHeight = iSourceHeight;
+                pGraphParameters.lBuffers.Add(new AVFilters.BufferFilter(AVFilters.sMainInput, iSourceWidth, iSourceHeight, new AVFilters.AVVideoSourceParameters(PixelFormat, iTimeBaseNum, iTimeBaseDen, iPixelAspectNum, iPixelAspectDen), 0));
+                pGraphParameters.lFiltersSequence.Add(new AVFilters.Filter("effects", AVFilters.TFilterType.Video, sFilters, new int[1] { 0 }, 1));
+                pGraphParameters.lBufferSinks.Add(new AVFilters.BufferSinkFilter(AVFilters.sMainOutput, new int[1] { 1 }));
+            }
         }
 
         /// <summary>

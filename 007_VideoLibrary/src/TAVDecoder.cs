@@ -416,8 +416,9 @@ namespace VideoLibrary
             AVFrame *pSourceRGB24Frame = null;
 
             // The timestamp is read before any conversion, since the converted frame may not keep
-            // it and pAVFrame can be set to null below.
-            long iTimestamp = pAVFrame->best_effort_timestamp;
+            // it and pAVFrame can be set to null below. The decode thread put the best-effort
+            // timestamp in pts, whose place the shipped FFmpeg and the binding share.
+            long iTimestamp = pAVFrame->pts;
 
             WriteableBitmap pBitmap = null;
 
@@ -447,7 +448,7 @@ namespace VideoLibrary
             pFrameImage.pSourceBitmap = pSourceBitmap;
             // Convert from packet time base ticks to seconds. For example, 90000 ticks with time
             // base 1/90000 gives 1.0 s, and 3003 ticks with 1/30000 gives 0.1001 s.
-            pFrameImage.dTimestampSecs = (double)(iTimestamp)*pdecoder_ctx->pkt_timebase.num / pdecoder_ctx->pkt_timebase.den;
+            pFrameImage.dTimestampSecs = (double)(iTimestamp)*rPacketTimeBase.num / rPacketTimeBase.den;
             pFrameImage.bFirstFrameAfterClipSeek = bFirstFrameAfterClipSeek;
             // The flag is cleared once used, so only the first frame pushed after a clip switch
             // carries it.
@@ -465,9 +466,7 @@ namespace VideoLibrary
         /// </summary>
         public double GetDurationSecs()
         {
-            // ffmpeg reports duration in AV_TIME_BASE units of microseconds, so 5,000,000 becomes
-            // 5.0 s.
-            return pifmt_ctx->duration / 1e+06;
+            return dDurationSecs;
         }
 
         /// <summary>
@@ -646,12 +645,12 @@ namespace VideoLibrary
         /// <summary>
         /// [get] Time base numerator
         /// </summary>
-        public int DecodedTimeBaseNum { get{ return pdecoder_ctx->pkt_timebase.num; } }
+        public int DecodedTimeBaseNum { get{ return rPacketTimeBase.num; } }
 
         /// <summary>
         /// [get] Time base denominator
         /// </summary>
-        public int DecodedTimeBaseDen { get{ return pdecoder_ctx->pkt_timebase.den; } }
+        public int DecodedTimeBaseDen { get{ return rPacketTimeBase.den; } }
 
         /// <summary>
         /// [get] Pixel aspect numerator
