@@ -138,6 +138,12 @@ namespace PrideVex
 
         [DataMember(Name = "licencetype")]
         public int LicenceType { get; set; }
+
+        [DataMember(Name = "productlicence")]
+        public LicenceData ProductLicence { get; set; }
+
+        [DataMember(Name = "extradetails")]
+        public ExtraLicenceDetails ExtraDetails { get; set; }
     }
 
     public enum LicenceState

@@ -1135,7 +1135,9 @@ namespace VideoConverterUI
                         , VCConst.AccountUrl
                         , VideoConverterUI.MainWindow.SalesLink
                         , VideoConverterUI.MainWindow.UpgradeLink
-                        , LicenseDetails);
+                        , LicenseDetails
+                        , false
+                        , false);
 
                     break;
                 }

@@ -17,7 +17,7 @@ namespace VideoConverterUI
 
     public enum OnSettingCloseMode
     {
-        Normal = 0,
+        Nothing = 0,
         RestartApp = 1,
         UpdateApp = 2,
     }

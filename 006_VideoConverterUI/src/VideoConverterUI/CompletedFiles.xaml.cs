@@ -130,7 +130,7 @@ namespace VideoConverterUI
                 {
                     if (File.Exists(path))
                     {
-                        BBDialog.Show(string.Format(Resources.Error_file_already_exists_p, Path.GetFileName(path)), 
+                        BBDialog.Show(string.Format(Properties.Resources.Error_file_already_exists_p, Path.GetFileName(path)), 
                             this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Warning);
                     }
                     else
@@ -187,7 +187,7 @@ namespace VideoConverterUI
             var item = ((FrameworkElement)sender).DataContext as CompletedItem;
             if (!File.Exists(item.Path))
             {
-                BBDialog.Show(Resources.The_file_does_not_exist, 
+                BBDialog.Show(Properties.Resources.The_file_does_not_exist, 
                     this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
             }
             else
@@ -221,7 +221,7 @@ namespace VideoConverterUI
             BBLog.Info(MethodBase.GetCurrentMethod(), "Open folder for file: {0}", item.Path);
             if (!File.Exists(item.Path))
             {
-                BBDialog.Show(Resources.The_file_does_not_exist,
+                BBDialog.Show(Properties.Resources.The_file_does_not_exist,
                     this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
             }
             else

@@ -111,7 +111,7 @@ namespace VideoConverterUI
                 if (app.LicenseStatus == RegSysLicenceStatus.Valid)
                     app.commonSettings.MessageOnFullLicense = false;
             }
-            else if (Dialogs.LicenseErrorDialog.Show(verifyLicenseResult, Dialogs.LicenseErrorDialogKind.Error) == BBDialogResult.Yes)
+            else if (Dialogs.LicenseErrorDialog.Show(verifyLicenseResult, Dialogs.LicenseErrorDialogKind.Error) == Dialogs.LicenseErrorDialogResult.Diagnostics)
             {
                 CDSLicense.ShowLicenseErrorMessage(this, verifyLicenseResult, VCConst.AppNameLong, VCConst.AppNameLong,
                     MainWindow.SupportLink, MainWindow.LicenseHelpLink, VCConst.AccountUrl, MainWindow.SalesLink, MainWindow.UpgradeLink,

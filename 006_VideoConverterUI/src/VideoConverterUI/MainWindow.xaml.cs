@@ -1061,7 +1061,7 @@ namespace VideoConverterUI
             // licence is not Full and is cleared once it is, so the thank-you appears on the first
             // manual launch after the licence becomes Full.
             if (!app.IsAutoStarted) {
-                if (app.LicenseStatus == LicenseStatus.Full) {
+                if (app.LicenseStatus == RegSysLicenceStatus.Valid) {
                     if (app.commonSettings.MessageOnFullLicense) {
                         BBDialog.Show(string.Format(Properties.Resources.Thanks_for_buying_p, VCConst.AppNameLong), this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Question);
                     }

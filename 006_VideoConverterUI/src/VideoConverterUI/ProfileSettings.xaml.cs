@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using VideoConverterUI.Data;
 using System.Windows.Controls.Primitives;
-using VideoConverterUI.Views;
 using VCUtils;
 
 

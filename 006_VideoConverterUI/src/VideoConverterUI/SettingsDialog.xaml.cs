@@ -15,7 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using VCUtils;
 using VideoConverterUI.Data;
-using VideoLibrary.AVHWEncoders;
+using static VideoLibrary.AVHWEncoders;
 
 namespace VideoConverterUI
 {
@@ -540,7 +540,7 @@ namespace VideoConverterUI
 			this.pnlMaintenance.Visibility = string.IsNullOrEmpty(app.MaintenanceId) ? Visibility.Collapsed : Visibility.Visible;
 
 			// A trial license counts as having no license, so the add/upgrade grid is shown.
-			bool hasLicense = app.LicenseStatus == App.TLicenseStatus.OK && !app.IsLicenseTrial;
+			bool hasLicense = app.LicenseStatus == RegSysLicenceStatus.Valid && !app.IsLicenseTrial;
 			this.gridLicenseAdd.Visibility = !hasLicense ? Visibility.Visible : Visibility.Collapsed;
 			this.gridLicenseExists.Visibility = hasLicense ? Visibility.Visible : Visibility.Collapsed;
 

@@ -255,7 +255,7 @@ namespace VideoConverterUI
                         for (int i=0;i<lines.Count;)
                         {
                             var res = cli.AddUsageStat(app.LicenseDetails.LicenceInfo.Key, lines[i].Version, lines[i].Stats, cancelToken.Token);
-                            if (res == null || res.Result != RegSysAPIResult.Success)
+                            if (res == null || res.Result != AddUsageStatResults.Success)
                                 break;
                             lines.RemoveAt(i);
 
@@ -315,7 +315,7 @@ namespace VideoConverterUI
                         }
                         else
                         {
-                            if (res.Result == RegSysAPIResult.Success)
+                            if (res.Result == AddCommonStatResults.Success)
                             {
                                 // Crash stats are cleared only after a successful send, using the
                                 // snapshot that was sent. Otherwise they remain for the next pass.

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using VCUtils;
-using VCDataTypes;
 using System.Reflection;
 
 using BBLogLibraryCore;

@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Drawing;
 using VideoLibrary;
-using VideoLibrary.AVEffects;
 using PrideVex;
 using BBLogLibraryCore;
 using VCUtils;

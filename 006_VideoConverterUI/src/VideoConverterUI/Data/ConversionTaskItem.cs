@@ -8,7 +8,6 @@ using PrideVex;
 using BBCustomControlsNew;
 using BBLogLibraryCore;
 using VCUtils;
-using VCEffects;
 using VideoLibrary;
 
 namespace VideoConverterUI.Data

@@ -14,7 +14,7 @@ using System.Windows.Media;
 using VCUtils;
 using VideoConverterUI.Properties;
 using VideoLibrary;
-using VideoLibrary.AVSubtitles;
+using static VideoLibrary.AVSubtitles;
 using static BBCustomControlsNew.BBProgressDialog;
 
 namespace VideoConverterUI.Data

@@ -19,7 +19,6 @@ using static VideoLibrary.AVHWEncoders;
 using static VideoLibrary.AVUtils;
 using VideoConverterUI.Properties;
 using System.Windows.Threading;
-using VideoConverterUI.Effects;
 using System.Globalization;
 
 namespace VideoConverterUI.Data
@@ -1300,7 +1299,7 @@ namespace VideoConverterUI.Data
 
             curConvTask.Progress = (int)(100 * current / total);
             curConvTask.ConversionKind = this.avLosslessConverter != null || this.avLosslessAudioConverter != null ? 
-                                            ConversionKind.LosslessProgress : ConversionKind.Normal;
+                                            ConversionKind.Lossless : ConversionKind.Normal;
             // The first real progress report stops the timer that nudges the bar up by 1% every 5
             // seconds while the converter is silent.
             this.progressTimer.Stop();

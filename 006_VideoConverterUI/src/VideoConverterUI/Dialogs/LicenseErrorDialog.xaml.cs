@@ -10,42 +10,16 @@ using System.Windows.Controls;
 
 namespace VideoConverterUI.Dialogs
 {
-    public enum LicenseErrorDialogKind
-    {
-        Error = 0,
-        Convert,
-        Merge
-    }
-    public enum LicenseErrorDialogMode
-    {
-        SubscriptionExpired = 0,
-        TrialExpired,
-        TrialLeft,
-        TrialConvert,
-        TrialMerge,
-        AbusedRepeat,
-        SubscriptionPastDueDate,
-    }
-    /// <summary>
-    /// Unhandled is the zero value and means no dialog was shown.
-    /// </summary>
-    public enum LicenseErrorDialogResult
-    {
-        Unhandled = 0,
-        Exit,
-        Continue,
-        Retry,
-    }
     /// <summary>
     /// Interaction logic for LicenseErrorDialog.xaml
     /// </summary>
     public partial class LicenseErrorDialog : BBDialogBase
     {
         /// <summary>
-        /// Mode defaults to 0 (SubscriptionExpired), so a dialog shown without setting Mode shows
-        /// the expired panel.
+        /// Mode defaults to SubscriptionExpired, so a dialog shown without setting Mode shows the
+        /// expired panel.
         /// </summary>
-        public static readonly DependencyProperty ModeProperty = DependencyProperty.Register("Mode", typeof(LicenseErrorDialogMode), typeof(LicenseErrorDialog));
+        public static readonly DependencyProperty ModeProperty = DependencyProperty.Register("Mode", typeof(LicenseErrorDialogMode), typeof(LicenseErrorDialog), new PropertyMetadata(LicenseErrorDialogMode.SubscriptionExpired));
         public static readonly DependencyProperty ExpireDaysRemainProperty = DependencyProperty.Register("ExpireDaysRemain", typeof(Int32), typeof(LicenseErrorDialog));
         public LicenseErrorDialogResult Result { get; private set; }
 
@@ -141,7 +115,8 @@ namespace VideoConverterUI.Dialogs
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
             App app = (App)Application.Current;
 
-            // Stays Unhandled when no branch picks a mode, and then no dialog is shown.
+            // Stays Unhandled when no branch picks a mode for a valid licence; an error with no
+            // mode gives Diagnostics, for the caller's error message. No dialog is shown then.
             LicenseErrorDialogResult result = LicenseErrorDialogResult.Unhandled;
 
             LicenseErrorDialogMode? dialogMode = null;
@@ -199,6 +174,10 @@ namespace VideoConverterUI.Dialogs
                 ld.Mode = (LicenseErrorDialogMode)dialogMode;
                 ld.ShowDialog();
                 result = ld.Result;
+            }
+            else if (verifyRes != CDSLicense.VerifyLicenseResult.Valid)
+            {
+                result = LicenseErrorDialogResult.Diagnostics;
             }
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit with {0}", result);
             return result;

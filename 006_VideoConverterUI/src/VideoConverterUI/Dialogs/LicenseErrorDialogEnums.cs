@@ -28,5 +28,10 @@ namespace VideoConverterUI.Dialogs
         Continue = 1,
         Exit = 2,
         Retry = 3,
+        /// <summary>
+        /// No dialog mode fits the error: the caller shows the licence error message, with its
+        /// diagnostics.
+        /// </summary>
+        Diagnostics = 4,
     }
 }
