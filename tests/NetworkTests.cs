@@ -76,6 +76,8 @@ namespace VideoConverter.Tests
 
             Assert.True(BBUpdate.GetLastUpdate("FBVideoConverter", true, false, out string version, out string url));
             Assert.Equal("2.0.0.0", version);
+            // Not a forced update: the feed offers none.
+            Assert.False(BBUpdate.GetLastUpdate("FBVideoConverter", true, true, out string forcedVersion, out string forcedUrl));
 
             string updatesPath = Path.Combine(folder, "Updates");
             BBUpdate update = new BBUpdate(updatesPath, "FBVideoConverter_v{0}.exe");

@@ -16,8 +16,17 @@ namespace VideoConverter.Tests
     {
         static VCSettingsTests()
         {
-            // The settings live under the user's application data, here a folder of the tests'.
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("vc-appdata").FullName);
+            UseTestAppData();
+        }
+
+        static readonly string sTestAppData = Directory.CreateTempSubdirectory("vc-appdata").FullName;
+
+        /// <summary>
+        /// The settings live under the user's application data, here one folder of the tests'.
+        /// </summary>
+        internal static void UseTestAppData()
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", sTestAppData);
         }
 
         [Fact]

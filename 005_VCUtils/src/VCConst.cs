@@ -8,9 +8,10 @@ namespace VCUtils
     {
         /// <summary>
         /// The VC_SERVER_URL setting, e.g. http://127.0.0.1:5000, replaces the licence, statistics
-        /// and report servers with one stand-in; without it the addresses below are used.
+        /// and report servers with one stand-in; without it the addresses below are used. It is
+        /// read at each use, as the update feed reads it.
         /// </summary>
-        private static readonly string ServerUrl = Environment.GetEnvironmentVariable("VC_SERVER_URL")?.TrimEnd('/');
+        private static string ServerUrl => Environment.GetEnvironmentVariable("VC_SERVER_URL")?.TrimEnd('/');
 
         /// <summary>
         /// Null means the registry has not been read yet; after the first call it holds the cached

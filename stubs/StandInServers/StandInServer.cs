@@ -30,8 +30,11 @@ namespace StandInServers
 
         /// <summary>
         /// The version the update feed offers, with UpdateFile as its installer; none when null.
+        /// UpdateForcedVersion is the one it offers to a query for forced updates (forced=true),
+        /// with the same installer; none when null.
         /// </summary>
         public string UpdateVersion { get; set; }
+        public string UpdateForcedVersion { get; set; }
         public string UpdateFile { get; set; }
 
         /// <summary>
@@ -52,9 +55,9 @@ namespace StandInServers
             builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
             app = builder.Build();
 
-            app.MapGet("/api/updates/{appName}", (string appName) => UpdateVersion == null
+            app.MapGet("/api/updates/{appName}", (string appName, bool? forced) => (forced == true ? UpdateForcedVersion : UpdateVersion) == null
                 ? Results.NotFound()
-                : Results.Json(new { version = UpdateVersion, url = $"{Url}/files/{Path.GetFileName(UpdateFile)}" }));
+                : Results.Json(new { version = forced == true ? UpdateForcedVersion : UpdateVersion, url = $"{Url}/files/{Path.GetFileName(UpdateFile)}" }));
             app.MapGet("/files/{name}", (string name) => UpdateFile != null && name == Path.GetFileName(UpdateFile)
                 ? Results.File(UpdateFile, "application/octet-stream")
                 : Results.NotFound());
@@ -106,7 +109,7 @@ namespace StandInServers
         }
 
         /// <summary>
-        /// StandInServers [--port N] [--reports DIR] [--update-version V --update-file F]
+        /// StandInServers [--port N] [--reports DIR] [--update-version V [--update-forced-version V] --update-file F]
         /// </summary>
         static void Main(string[] args)
         {
@@ -114,6 +117,7 @@ namespace StandInServers
             using (StandInServer server = Start(int.Parse(Arg("--port") ?? "0"), Arg("--reports")))
             {
                 server.UpdateVersion = Arg("--update-version");
+                server.UpdateForcedVersion = Arg("--update-forced-version");
                 server.UpdateFile = Arg("--update-file");
                 Console.WriteLine($"Listening on {server.Url}; reports go to {server.ReportsFolder}. Ctrl+C stops.");
                 using (ManualResetEventSlim stop = new ManualResetEventSlim())

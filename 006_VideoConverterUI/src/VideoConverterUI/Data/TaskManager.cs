@@ -269,7 +269,18 @@ namespace VideoConverterUI.Data
         public bool IsConverting
         {
             get { return _IsConverting; }
-            private set { SetProperty(ref _IsConverting, value); }
+            private set
+            {
+                // A conversion that is still open when the program ends unexpectedly is reported
+                // as a crash while converting at the next start.
+                if (SetProperty(ref _IsConverting, value))
+                {
+                    if (value)
+                        app.crashStat.BeginState(VCAppState.Converting);
+                    else
+                        app.crashStat.EndState(VCAppState.Converting);
+                }
+            }
         }
 
         internal void LoadExportFormats(bool forceLoadFromLocalFile = false)

@@ -120,9 +120,11 @@ namespace VideoConverterUI.Dialogs
             LicenseErrorDialogResult result = LicenseErrorDialogResult.Unhandled;
 
             LicenseErrorDialogMode? dialogMode = null;
-            if (verifyRes == CDSLicense.VerifyLicenseResult.Expired && app.IsLicenseTrial)
+            // A trial licence in force gets the panel of the step that shows it: the start, a
+            // conversion or a merge.
+            if (verifyRes == CDSLicense.VerifyLicenseResult.Valid && app.IsLicenseTrial)
             {
-                if (kind == LicenseErrorDialogKind.Error)
+                if (kind == LicenseErrorDialogKind.Startup)
                 {
                     dialogMode = LicenseErrorDialogMode.TrialLeft;
                 }
