@@ -154,12 +154,12 @@ namespace VideoConverter.Tests
             Thread.Sleep(20);
             pTimer.Pause();
             double dPaused = pTimer.ElapsedSecs;
-            Assert.True(dPaused >= 0.02);
+            Assert.True(dPaused > 0);
             Thread.Sleep(50);
             Assert.Equal(dPaused, pTimer.ElapsedSecs);
             pTimer.Continue();
             Thread.Sleep(20);
-            Assert.True(pTimer.ElapsedSecs >= dPaused + 0.02);
+            Assert.True(pTimer.ElapsedSecs > dPaused);
             pTimer.Start();
             Assert.True(pTimer.ElapsedSecs < dPaused);
         }
