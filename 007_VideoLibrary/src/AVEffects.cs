@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BBLogLibraryCore;
+using FFmpeg.AutoGen;
 using Newtonsoft.Json.Linq;
 
 namespace VideoLibrary
@@ -57,19 +58,19 @@ namespace VideoLibrary
             /// </summary>
             public unsafe bool IsCommandSupported(string sCommand)
             {
-                FFmpeg.AutoGen.AVFilter* pFilter = FFmpeg.AutoGen.ffmpeg.avfilter_get_by_name(EffectName);
+                AVFilter* pFilter = ffmpeg.avfilter_get_by_name(EffectName);
                 return pFilter != null && pFilter->priv_class != null &&
-                    FFmpeg.AutoGen.ffmpeg.av_opt_find(&pFilter->priv_class, sCommand, null, FFmpeg.AutoGen.ffmpeg.AV_OPT_FLAG_RUNTIME_PARAM, FFmpeg.AutoGen.ffmpeg.AV_OPT_SEARCH_FAKE_OBJ) != null;
+                    ffmpeg.av_opt_find(&pFilter->priv_class, sCommand, null, ffmpeg.AV_OPT_FLAG_RUNTIME_PARAM, ffmpeg.AV_OPT_SEARCH_FAKE_OBJ) != null;
             }
 
             /// <summary>
             /// Sends the command to each named instance of the effect's filters in the graph.
             /// </summary>
-            public unsafe bool SendCommand(FFmpeg.AutoGen.AVFilterGraph* pFilterGraph, Dictionary<string, string> dictFilterNames, string sCommand, string sCommandParameter)
+            public unsafe bool SendCommand(AVFilterGraph* pFilterGraph, Dictionary<string, string> dictFilterNames, string sCommand, string sCommandParameter)
             {
                 bool bRes = false;
                 foreach (string sInstanceName in dictFilterNames.Values.Where(x => x.Length > 0))
-                    bRes = FFmpeg.AutoGen.ffmpeg.avfilter_graph_send_command(pFilterGraph, sInstanceName, sCommand, sCommandParameter, null, 0, 0) >= 0;
+                    bRes = ffmpeg.avfilter_graph_send_command(pFilterGraph, sInstanceName, sCommand, sCommandParameter, null, 0, 0) >= 0;
                 return bRes;
             }
         }
@@ -149,7 +150,7 @@ namespace VideoLibrary
         /// </summary>
         public static void GenerateGraph(string sImagesPath, AVFilters.AVFiltersGraphParameters pGraphParameters, int iSourceWidth, int iSourceHeight,
             List<AVEffect> listEffectsBeforeProfile, AVProfile pAVProfile, List<AVEffect> listEffectsAfterProfile,
-            FFmpeg.AutoGen.AVPixelFormat PixelFormat, int iTimeBaseNum, int iTimeBaseDen, int iPixelAspectNum, int iPixelAspectDen, double dReduceDimsPercent_0_1)
+            AVPixelFormat PixelFormat, int iTimeBaseNum, int iTimeBaseDen, int iPixelAspectNum, int iPixelAspectDen, double dReduceDimsPercent_0_1)
         {
             using (new LogAuto(MethodBase.GetCurrentMethod()))
             {
