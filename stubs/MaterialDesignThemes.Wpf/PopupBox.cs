@@ -8,15 +8,16 @@ using System.Windows.Markup;
 namespace MaterialDesignThemes.Wpf
 {
     /// <summary>
-    /// Shows ToggleContent; clicking it opens PopupContent in a popup. The popup content is a
-    /// logical child of the box, so it keeps the box's DataContext and its way up leads to the
-    /// box. The template (of a derived control) holds a ToggleButton bound to IsPopupOpen and a
+    /// Shows ToggleContent, a menu mark (vertical ellipsis) when none is given; clicking it opens
+    /// PopupContent in a popup. The popup content is a logical child of the box, so it keeps the
+    /// box's DataContext and its way up leads to the box. The template (of a derived control) holds a ToggleButton bound to IsPopupOpen and a
     /// Popup presenting PopupContent.
     /// </summary>
     [ContentProperty("PopupContent")]
     public class PopupBox : Control
     {
-        public static readonly DependencyProperty ToggleContentProperty = DependencyProperty.Register("ToggleContent", typeof(object), typeof(PopupBox));
+        public static readonly DependencyProperty ToggleContentProperty = DependencyProperty.Register("ToggleContent", typeof(object), typeof(PopupBox),
+            new PropertyMetadata("\u22EE"));
         public static readonly DependencyProperty PopupContentProperty = DependencyProperty.Register("PopupContent", typeof(object), typeof(PopupBox),
             new PropertyMetadata(null, (d, e) => ((PopupBox)d).OnPopupContentChanged(e.OldValue, e.NewValue)));
         public static readonly DependencyProperty IsPopupOpenProperty = DependencyProperty.Register("IsPopupOpen", typeof(bool), typeof(PopupBox),

@@ -97,7 +97,7 @@ namespace VideoConverterUI.Data
             get
             {
                 if (_AllAllowedExtensions == null)
-                        _AllAllowedExtensions = AVUtilContainers.Select(x => GetFilterDistinctExt(x)).ToArray();
+                        _AllAllowedExtensions = AVUtilContainers.SelectMany(x => GetFilterDistinctExt(x).Split(';')).Distinct().ToArray();
                 return _AllAllowedExtensions;
             }
         }
