@@ -1222,14 +1222,15 @@ namespace VideoConverterUI.Data
                         List<AVEffects.AVEffect> afterEffects = item.Task.EffectsAfterProfile.
                             Where(x => !x.Parameters.ContainsKey(BaseEffectUI.DisabledEffectName)).
                             Select(x => avEffects.CreateEffect(x.Name, x.Parameters)).ToList();
-                        // Hard subtitles use the clip-adjusted temp file when it exists. Otherwise
-                        // the hardsubs effect is dropped.
+                        // Hard subtitles use the clip-adjusted temp file when clips are converted,
+                        // and the effect's own file otherwise. Without a file the hardsubs effect
+                        // is dropped.
                         if(!item.Task.Subtitle.IsSoft)
                         {
                             AVEffects.AVEffect subTitlesEffect = afterEffects.FirstOrDefault(x => x.EffectName == "hardsubs");
                             if (System.IO.File.Exists(tmpSubtitlesPath))
                                 subTitlesEffect.Parameters["subtitles"] = tmpSubtitlesPath;
-                            else
+                            else if (this.curAVClips != null || !System.IO.File.Exists(subTitlesEffect?.Parameters["subtitles"] as string))
                                 afterEffects.Remove(subTitlesEffect);
                         }
 
