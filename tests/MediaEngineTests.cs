@@ -21,7 +21,8 @@ namespace VideoConverter.Tests
         public string FFmpegPath => Path.Combine(Folder, "ffmpeg59") + Path.DirectorySeparatorChar;
         /// <summary>4 s of 320x240 video with an AAC track, and a 2 s stereo second audio track.</summary>
         public string Movie => Path.Combine(Folder, "movie.mkv");
-        /// <summary>2 s of video, no audio, rotated 90 degrees.</summary>
+        /// <summary>2 s of video, no audio, tagged as a phone tags a portrait video: ffprobe gives
+        /// its display matrix as -90 degrees, a quarter turn clockwise.</summary>
         public string Silent => Path.Combine(Folder, "silent.mp4");
         /// <summary>4 s of video with an embedded SubRip track.</summary>
         public string WithSubtitles => Path.Combine(Folder, "subs.mkv");
@@ -45,7 +46,7 @@ namespace VideoConverter.Tests
                 "-map 0 -map 1 -map 2 -c:v libx264 -g 25 -c:a aac \"" + Movie + "\"");
             // FFmpeg 5.1 writes the rotate tag into the display matrix only when copying.
             FFmpeg("-f lavfi -i testsrc=size=320x240:rate=25:duration=2 -c:v libx264 \"" + Silent + ".tmp.mp4\"");
-            FFmpeg("-i \"" + Silent + ".tmp.mp4\" -c copy -metadata:s:v:0 rotate=90 \"" + Silent + "\"");
+            FFmpeg("-i \"" + Silent + ".tmp.mp4\" -c copy -metadata:s:v:0 rotate=-90 \"" + Silent + "\"");
             FFmpeg("-f lavfi -i testsrc=size=320x240:rate=25:duration=4 -i \"" + Path.Combine(Folder, "subs.srt") + "\" -c:v libx264 -c:s srt \"" + WithSubtitles + "\"");
         }
 
@@ -112,6 +113,7 @@ namespace VideoConverter.Tests
             Assert.Equal(AVAudio.ChannelsLayout.AV_CH_LAYOUT_STEREO, streams[2].ChannelsLayout);
             Assert.True(streams.lFileSize > 0);
 
+            // The clockwise turn that shows it upright, as the player's transpose reads it.
             Assert.Equal(90, Video(media.Silent).iRotation);
 
             string sNotAVideo = Output("notavideo.mp4");

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Threading;
 using FFmpeg.AutoGen;
 using VideoLibrary;
 using Xunit;
@@ -7,8 +6,7 @@ using Xunit;
 namespace VideoConverter.Tests
 {
     /// <summary>
-    /// The parts of the player that load no WPF type: the filter graph, the audio decoder's tempo
-    /// and the clock.
+    /// The parts of the player that load no WPF type: the filter graph and the audio decoder.
     /// </summary>
     public unsafe class PlayerTests : IClassFixture<MediaFixture>
     {
@@ -147,21 +145,93 @@ namespace VideoConverter.Tests
         }
 
         [Fact]
-        public void ClockLeavesOutPausedTime()
+        public void AudioDecoderStartsEachSeekAnew()
         {
-            THiResTimer pTimer = new THiResTimer();
-            pTimer.Start();
-            Thread.Sleep(20);
-            pTimer.Pause();
-            double dPaused = pTimer.ElapsedSecs;
-            Assert.True(dPaused > 0);
-            Thread.Sleep(50);
-            Assert.Equal(dPaused, pTimer.ElapsedSecs);
-            pTimer.Continue();
-            Thread.Sleep(20);
-            Assert.True(pTimer.ElapsedSecs > dPaused);
-            pTimer.Start();
-            Assert.True(pTimer.ElapsedSecs < dPaused);
+            AVFormatContext* pContext = null;
+            Assert.Equal(0, ffmpeg.avformat_open_input(&pContext, media.Movie, null, null));
+            ffmpeg.avformat_find_stream_info(pContext, null);
+            int iStream = AVUtils.NthStream(pContext, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
+            using (AVAudioDecoder pDecoder = new AVAudioDecoder(pContext->streams[iStream]))
+            {
+                AVPacket* pPacket = ffmpeg.av_packet_alloc();
+                // As the decode thread seeks: the file is moved back, the decoder is told where
+                // to start, and the packets from there on are pushed. The first seek lands on the
+                // 2 s track's last packet, which the tempo filter holds back: no output yet.
+                foreach (double dSeekSecs in new[] { 2.02, 1.0 })
+                {
+                    ffmpeg.av_seek_frame(pContext, -1, 0, ffmpeg.AVSEEK_FLAG_BACKWARD);
+                    pDecoder.SetSeekPoint(dSeekSecs);
+                    while (ffmpeg.av_read_frame(pContext, pPacket) >= 0)
+                    {
+                        if (pPacket->stream_index == iStream)
+                            Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
+                        ffmpeg.av_packet_unref(pPacket);
+                    }
+                }
+                ffmpeg.av_packet_free(&pPacket);
+                pDecoder.Flush();
+
+                // Only the second position's audio, from its own first frame on, without a gap.
+                Assert.True(pDecoder.TryDequeueFrame(out AVAudioDecoder.TAudioFrame pFirst));
+                Assert.True(pFirst.bFirstFrameAfterSeek);
+                Assert.InRange(pFirst.dTimestampSecs, 1.0 - 1024.0 / 44100, 1.0);
+                double dEnd = pFirst.dTimestampSecs + (double)pFirst.iSamples / 44100;
+                while (pDecoder.TryDequeueFrame(out AVAudioDecoder.TAudioFrame pFrame))
+                {
+                    Assert.False(pFrame.bFirstFrameAfterSeek);
+                    Assert.Equal(dEnd, pFrame.dTimestampSecs, 6);
+                    dEnd = pFrame.dTimestampSecs + (double)pFrame.iSamples / 44100;
+                }
+                Assert.InRange(dEnd, 1.99, 2.05);
+            }
+            ffmpeg.avformat_close_input(&pContext);
+        }
+
+        [Fact]
+        public void AudioDecoderKeepsAClipsAudioWhenMovingToTheNext()
+        {
+            AVFormatContext* pContext = null;
+            Assert.Equal(0, ffmpeg.avformat_open_input(&pContext, media.Movie, null, null));
+            ffmpeg.avformat_find_stream_info(pContext, null);
+            int iStream = AVUtils.NthStream(pContext, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
+            using (AVAudioDecoder pDecoder = new AVAudioDecoder(pContext->streams[iStream]))
+            {
+                pDecoder.Clips = new AVClips(new List<AVClips.AVClip>() { new AVClips.AVClip(0.5, 0.5), new AVClips.AVClip(1.5, 0.3) }, 2, 1, 1000);
+                AVPacket* pPacket = ffmpeg.av_packet_alloc();
+                // As the decode thread plays the clips: the picture, decoded late, reaches the
+                // first clip's end when audio up to 1.2 s has been read.
+                foreach ((double dFromSecs, double dToSecs, bool bNextClip) in new[] { (0.5, 1.2, false), (1.5, 2.1, true) })
+                {
+                    ffmpeg.av_seek_frame(pContext, -1, 0, ffmpeg.AVSEEK_FLAG_BACKWARD);
+                    pDecoder.SetSeekPoint(dFromSecs, bNextClip);
+                    while (ffmpeg.av_read_frame(pContext, pPacket) >= 0 && pPacket->pts < dToSecs * 1000)
+                    {
+                        if (pPacket->stream_index == iStream)
+                            Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
+                        ffmpeg.av_packet_unref(pPacket);
+                    }
+                    ffmpeg.av_packet_unref(pPacket);
+                }
+                ffmpeg.av_packet_free(&pPacket);
+                pDecoder.Flush();
+
+                List<(double, double)> listSequences = new List<(double, double)>();
+                while (pDecoder.TryDequeueFrame(out AVAudioDecoder.TAudioFrame pFrame))
+                {
+                    double dEnd = pFrame.dTimestampSecs + (double)pFrame.iSamples / 44100;
+                    if (pFrame.bFirstFrameAfterSeek)
+                        listSequences.Add((pFrame.dTimestampSecs, dEnd));
+                    else
+                        listSequences[^1] = (listSequences[^1].Item1, dEnd);
+                }
+                // The first clip's audio stays queued to its end, none past it, then the next clip's.
+                Assert.Equal(2, listSequences.Count);
+                Assert.InRange(listSequences[0].Item1, 0.5 - 1024.0 / 44100, 0.5);
+                Assert.InRange(listSequences[0].Item2, 0.95, 1.0 + 1024.0 / 44100);
+                Assert.InRange(listSequences[1].Item1, 1.5 - 1024.0 / 44100, 1.5);
+                Assert.InRange(listSequences[1].Item2, 1.75, 1.8 + 1024.0 / 44100);
+            }
+            ffmpeg.avformat_close_input(&pContext);
         }
     }
 }

@@ -326,6 +326,12 @@ public partial class AVAudioDecoder : IDisposable
       // just drop the packet as it is before the seek timestamp
       return true;
       }
+    // Packets wholly outside the clips are dropped too, so no audio past a clip's end is queued.
+    if (listClips.Clips.Count > 0 && listClips.InsideSecs(pPacket->pts * dTimebaseNum / dTimebaseDen, out double dNextClipStartSecs) < 0 &&
+        (pPacket->pts + pPacket->duration) * dTimebaseNum / dTimebaseDen <= dNextClipStartSecs)
+      {
+      return true;
+      }
     
     bPacketAfterSeekTimestamp= true;
     
@@ -368,17 +374,21 @@ public partial class AVAudioDecoder : IDisposable
   /// <summary>
   /// Order matters. The queue is emptied first so the renderer cannot play stale audio, and the
   /// decoder is flushed so frames from before the seek never reach the queue. This method does not
-  /// take lock(this), unlike ClearFrames.
+  /// take lock(this), unlike ClearFrames. A move to the next clip keeps the queue: it holds the
+  /// end of the clip, which the picture has not reached yet.
   /// </summary>
-  internal unsafe void SetSeekPoint(double dSeekTimestampSecs)
+  internal unsafe void SetSeekPoint(double dSeekTimestampSecs, bool bNextClip = false)
     {
     // clear all the frames from the queue, otherwise Renderer will render old frames
     TAudioFrame pAudioFrame;
-    while(qFrames.TryDequeue(out pAudioFrame));
+    if (!bNextClip)
+      while(qFrames.TryDequeue(out pAudioFrame));
 
     this.dSeekTimestampSecs= dSeekTimestampSecs;
     avcodec_flush_buffers(pdecoder_ctx);
     bFirstFrameAfterSeek= true;
+    // The next decoded frame starts a new sequence, even if the last one gave no output yet.
+    bSequenceStarted= false;
     // Reset so the next Push records the first packet pts after the seek.
     lFirstPacketPTS= AV_NOPTS_VALUE;
     }

@@ -110,13 +110,15 @@ namespace VideoLibrary
             }
         }
 
-        [DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = false)]
+        // kernel32 exports these as RtlMoveMemory and RtlFillMemory; only .NET Framework mapped
+        // the CopyMemory and FillMemory names to them.
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory", CallingConvention = CallingConvention.Winapi, SetLastError = false)]
         public static unsafe extern void CopyMemory(byte* destination,
              byte* source,
              [MarshalAs(UnmanagedType.U4)] uint length
              );
 
-        [DllImport("kernel32.dll", CallingConvention = CallingConvention.Winapi, SetLastError = false)]
+        [DllImport("kernel32.dll", EntryPoint = "RtlFillMemory", CallingConvention = CallingConvention.Winapi, SetLastError = false)]
         public static unsafe extern void FillMemory(byte* destination,
              [MarshalAs(UnmanagedType.U4)] uint length,
              [MarshalAs(UnmanagedType.U1)] byte fill

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -137,15 +138,16 @@ namespace VideoLibrary
 
         /// <summary>
         /// Moves the file, the decoders and the graphs to dSecs. The frames decoded from the
-        /// keyframe before it up to it are not shown.
+        /// keyframe before it up to it are not shown. A move to the next clip keeps the queued
+        /// audio of the clip before it.
         /// </summary>
-        private void SeekFile(double dSecs)
+        private void SeekFile(double dSecs, bool bNextClip = false)
         {
             ffmpeg.av_seek_frame(pifmt_ctx, -1, (long)(dSecs * ffmpeg.AV_TIME_BASE), ffmpeg.AVSEEK_FLAG_BACKWARD);
             ffmpeg.avcodec_flush_buffers(pdecoder_ctx);
             if (pAudioDecoder != null)
             {
-                pAudioDecoder.SetSeekPoint(dSecs);
+                pAudioDecoder.SetSeekPoint(dSecs, bNextClip);
             }
             if (pAVTransposeFilter != null)
             {
@@ -194,6 +196,10 @@ namespace VideoLibrary
                     {
                         listClips = listNewClips;
                         listNewClips = null;
+                        if (pAudioDecoder != null)
+                        {
+                            pAudioDecoder.Clips = listClips;
+                        }
                     }
 
                     if (ffmpeg.av_read_frame(pifmt_ctx, pPacket) < 0)
@@ -245,6 +251,14 @@ namespace VideoLibrary
                     pFrame->pts = pFrame->pkt_dts;
                 }
                 double dTimestampSecs = (double)pFrame->pts * rPacketTimeBase.num / rPacketTimeBase.den;
+                // Frames before the position, from the keyframe a seek lands on, are not shown and
+                // not held against the clips: a clip that starts after its keyframe would seek back
+                // to it again.
+                if (dTimestampSecs < dShowFromSecs - 0.001)
+                {
+                    ffmpeg.av_frame_unref(pFrame);
+                    continue;
+                }
                 if (listClips.Clips.Count > 0 && listClips.InsideSecs(dTimestampSecs, out double dNextClipStartSecs) < 0)
                 {
                     ffmpeg.av_frame_unref(pFrame);
@@ -254,14 +268,11 @@ namespace VideoLibrary
                         return false;
                     }
                     dShowFromSecs = dNextClipStartSecs;
-                    SeekFile(dShowFromSecs);
+                    SeekFile(dShowFromSecs, true);
                     bFirstFrameAfterClipSeek = true;
                     return true;
                 }
-                if (dTimestampSecs >= dShowFromSecs - 0.001)
-                {
-                    ShowFrame(pFrame);
-                }
+                ShowFrame(pFrame);
                 ffmpeg.av_frame_unref(pFrame);
             }
             return true;
@@ -288,6 +299,9 @@ namespace VideoLibrary
                     ffmpeg.av_frame_free(&pSourceRGB24);
                 }
             }
+            // The graph's frames are taken under the mutex and drawn after it: PushFrame waits for
+            // the UI thread, which may be waiting for the mutex to change the filters.
+            List<IntPtr> listFiltered = new List<IntPtr>();
             pAVFiltersMutex.WaitOne();
             try
             {
@@ -296,14 +310,19 @@ namespace VideoLibrary
                     AVFrame* pFiltered;
                     while ((pFiltered = pAVFilters.PullFrame(AVFilters.sMainOutput)) != null)
                     {
-                        PushFrame(ref pFiltered, pSourceBitmap);
-                        ffmpeg.av_frame_free(&pFiltered);
+                        listFiltered.Add((IntPtr)pFiltered);
                     }
                 }
             }
             finally
             {
                 pAVFiltersMutex.ReleaseMutex();
+            }
+            foreach (IntPtr pFilteredPtr in listFiltered)
+            {
+                AVFrame* pFiltered = (AVFrame*)pFilteredPtr;
+                PushFrame(ref pFiltered, pSourceBitmap);
+                ffmpeg.av_frame_free(&pFiltered);
             }
             if (pUpright != pFrame)
             {
