@@ -103,28 +103,45 @@ namespace VideoConverter.Tests
             }
         }
 
+        /// <summary>
+        /// The movie's second audio track, 2 s of stereo, and its decoder, as TAVDecoder opens them.
+        /// </summary>
+        AVAudioDecoder OpenSecondTrack(out AVFormatContext* pContext, out int iStream)
+        {
+            AVFormatContext* pOpened = null;
+            Assert.Equal(0, ffmpeg.avformat_open_input(&pOpened, media.Movie, null, null));
+            ffmpeg.avformat_find_stream_info(pOpened, null);
+            pContext = pOpened;
+            iStream = AVUtils.NthStream(pOpened, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
+            return new AVAudioDecoder(pOpened->streams[iStream]);
+        }
+
+        /// <summary>
+        /// Pushes the track's packets read before dToSecs (the movie counts in milliseconds), as
+        /// the decode thread does.
+        /// </summary>
+        static void PushPackets(AVFormatContext* pContext, int iStream, AVAudioDecoder pDecoder, double dToSecs)
+        {
+            AVPacket* pPacket = ffmpeg.av_packet_alloc();
+            while (ffmpeg.av_read_frame(pContext, pPacket) >= 0 && pPacket->pts < dToSecs * 1000)
+            {
+                if (pPacket->stream_index == iStream)
+                    Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
+                ffmpeg.av_packet_unref(pPacket);
+            }
+            ffmpeg.av_packet_free(&pPacket);
+        }
+
         [Fact]
         public void AudioDecoderStretchesTimeBySpeed()
         {
-            AVFormatContext* pContext = null;
-            Assert.Equal(0, ffmpeg.avformat_open_input(&pContext, media.Movie, null, null));
-            ffmpeg.avformat_find_stream_info(pContext, null);
-            // The second track: 2 s of stereo.
-            int iStream = AVUtils.NthStream(pContext, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
-            using (AVAudioDecoder pDecoder = new AVAudioDecoder(pContext->streams[iStream]))
+            using (AVAudioDecoder pDecoder = OpenSecondTrack(out AVFormatContext* pContext, out int iStream))
             {
                 Assert.True(pDecoder.CanUse);
                 Assert.Equal((2, 44100, 32), (pDecoder.Channels, pDecoder.SampleRate, pDecoder.Bits));
                 // Half speed: the 2 s last 4 s.
                 pDecoder.SpeedMultiplier = 2.0;
-                AVPacket* pPacket = ffmpeg.av_packet_alloc();
-                while (ffmpeg.av_read_frame(pContext, pPacket) >= 0)
-                {
-                    if (pPacket->stream_index == iStream)
-                        Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
-                    ffmpeg.av_packet_unref(pPacket);
-                }
-                ffmpeg.av_packet_free(&pPacket);
+                PushPackets(pContext, iStream, pDecoder, double.MaxValue);
                 pDecoder.Flush();
 
                 long lSamples = 0;
@@ -140,35 +157,24 @@ namespace VideoConverter.Tests
                     bFirst = false;
                 }
                 Assert.InRange(dLastEnd, 3.9, 4.1);
+                ffmpeg.avformat_close_input(&pContext);
             }
-            ffmpeg.avformat_close_input(&pContext);
         }
 
         [Fact]
         public void AudioDecoderStartsEachSeekAnew()
         {
-            AVFormatContext* pContext = null;
-            Assert.Equal(0, ffmpeg.avformat_open_input(&pContext, media.Movie, null, null));
-            ffmpeg.avformat_find_stream_info(pContext, null);
-            int iStream = AVUtils.NthStream(pContext, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
-            using (AVAudioDecoder pDecoder = new AVAudioDecoder(pContext->streams[iStream]))
+            using (AVAudioDecoder pDecoder = OpenSecondTrack(out AVFormatContext* pContext, out int iStream))
             {
-                AVPacket* pPacket = ffmpeg.av_packet_alloc();
                 // As the decode thread seeks: the file is moved back, the decoder is told where
                 // to start, and the packets from there on are pushed. The first seek lands on the
-                // 2 s track's last packet, which the tempo filter holds back: no output yet.
+                // track's last packet, which the tempo filter holds back: no output yet.
                 foreach (double dSeekSecs in new[] { 2.02, 1.0 })
                 {
                     ffmpeg.av_seek_frame(pContext, -1, 0, ffmpeg.AVSEEK_FLAG_BACKWARD);
                     pDecoder.SetSeekPoint(dSeekSecs);
-                    while (ffmpeg.av_read_frame(pContext, pPacket) >= 0)
-                    {
-                        if (pPacket->stream_index == iStream)
-                            Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
-                        ffmpeg.av_packet_unref(pPacket);
-                    }
+                    PushPackets(pContext, iStream, pDecoder, double.MaxValue);
                 }
-                ffmpeg.av_packet_free(&pPacket);
                 pDecoder.Flush();
 
                 // Only the second position's audio, from its own first frame on, without a gap.
@@ -183,36 +189,24 @@ namespace VideoConverter.Tests
                     dEnd = pFrame.dTimestampSecs + (double)pFrame.iSamples / 44100;
                 }
                 Assert.InRange(dEnd, 1.99, 2.05);
+                ffmpeg.avformat_close_input(&pContext);
             }
-            ffmpeg.avformat_close_input(&pContext);
         }
 
         [Fact]
         public void AudioDecoderKeepsAClipsAudioWhenMovingToTheNext()
         {
-            AVFormatContext* pContext = null;
-            Assert.Equal(0, ffmpeg.avformat_open_input(&pContext, media.Movie, null, null));
-            ffmpeg.avformat_find_stream_info(pContext, null);
-            int iStream = AVUtils.NthStream(pContext, AVMediaType.AVMEDIA_TYPE_AUDIO, 1);
-            using (AVAudioDecoder pDecoder = new AVAudioDecoder(pContext->streams[iStream]))
+            using (AVAudioDecoder pDecoder = OpenSecondTrack(out AVFormatContext* pContext, out int iStream))
             {
                 pDecoder.Clips = new AVClips(new List<AVClips.AVClip>() { new AVClips.AVClip(0.5, 0.5), new AVClips.AVClip(1.5, 0.3) }, 2, 1, 1000);
-                AVPacket* pPacket = ffmpeg.av_packet_alloc();
                 // As the decode thread plays the clips: the picture, decoded late, reaches the
                 // first clip's end when audio up to 1.2 s has been read.
                 foreach ((double dFromSecs, double dToSecs, bool bNextClip) in new[] { (0.5, 1.2, false), (1.5, 2.1, true) })
                 {
                     ffmpeg.av_seek_frame(pContext, -1, 0, ffmpeg.AVSEEK_FLAG_BACKWARD);
                     pDecoder.SetSeekPoint(dFromSecs, bNextClip);
-                    while (ffmpeg.av_read_frame(pContext, pPacket) >= 0 && pPacket->pts < dToSecs * 1000)
-                    {
-                        if (pPacket->stream_index == iStream)
-                            Assert.True(pDecoder.Push(pPacket, out bool bAfterSeek));
-                        ffmpeg.av_packet_unref(pPacket);
-                    }
-                    ffmpeg.av_packet_unref(pPacket);
+                    PushPackets(pContext, iStream, pDecoder, dToSecs);
                 }
-                ffmpeg.av_packet_free(&pPacket);
                 pDecoder.Flush();
 
                 List<(double, double)> listSequences = new List<(double, double)>();
@@ -230,8 +224,8 @@ namespace VideoConverter.Tests
                 Assert.InRange(listSequences[0].Item2, 0.95, 1.0 + 1024.0 / 44100);
                 Assert.InRange(listSequences[1].Item1, 1.5 - 1024.0 / 44100, 1.5);
                 Assert.InRange(listSequences[1].Item2, 1.75, 1.8 + 1024.0 / 44100);
+                ffmpeg.avformat_close_input(&pContext);
             }
-            ffmpeg.avformat_close_input(&pContext);
         }
     }
 }
