@@ -10,8 +10,8 @@ namespace MaterialDesignThemes.Wpf
     /// <summary>
     /// Shows ToggleContent, a menu mark (vertical ellipsis) when none is given; clicking it opens
     /// PopupContent in a popup. The popup content is a logical child of the box, so it keeps the
-    /// box's DataContext and its way up leads to the box. The template (of a derived control) holds a ToggleButton bound to IsPopupOpen and a
-    /// Popup presenting PopupContent.
+    /// box's DataContext and its way up leads to the box. The template (of a derived control)
+    /// holds a ToggleButton bound to IsPopupOpen and a Popup presenting PopupContent.
     /// </summary>
     [ContentProperty("PopupContent")]
     public class PopupBox : Control
