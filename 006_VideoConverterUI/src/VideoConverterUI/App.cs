@@ -122,6 +122,8 @@ namespace VideoConverterUI
             {
                 var filePath = Path.Combine(folder, fileName);
                 var exist = File.Exists(filePath);
+                // A missing file asks for a reinstall; a wrong version only for the upgrade.
+                needReinstall |= !exist;
                 if (exist)
                 {
                     FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(filePath);
@@ -141,6 +143,7 @@ namespace VideoConverterUI
             {
                 var filePath = Path.Combine(folder, fileName);
                 var exist = File.Exists(filePath);
+                needReinstall |= !exist;
                 result = result && exist;
                 if (!exist)
                 {

@@ -384,11 +384,14 @@ namespace VideoConverterUI
             generateThumbsTaskToken = new CancellationTokenSource();
             generateThumbsTask = GenerateThumbs(generateThumbsTaskToken.Token);
             // Clears the fields once the task ends so CancelThumbsGeneration has nothing to wait
-            // on. This runs on a pool thread.
+            // on. This runs on a pool thread, and leaves the fields of a newer task alone.
             generateThumbsTask.ContinueWith(t =>
             {
-                generateThumbsTaskToken = null;
-                generateThumbsTask = null;
+                if (generateThumbsTask == t)
+                {
+                    generateThumbsTaskToken = null;
+                    generateThumbsTask = null;
+                }
             });
 
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");

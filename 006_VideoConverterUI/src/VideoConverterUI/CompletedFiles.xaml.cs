@@ -76,9 +76,11 @@ namespace VideoConverterUI
                     break;
                 // Restoring the old text before stopping means the compare in StopEditVideoName
                 // finds no change, so nothing is renamed.
+                // Handled, so the key does not reach the window, which closes on Escape.
                 case Key.Escape:
                     (sender as TextBox).Text = videoNameValue;
                     StopEditVideoName(sender as TextBox);
+                    e.Handled = true;
                     break;
             }
         }
@@ -135,12 +137,20 @@ namespace VideoConverterUI
                     }
                     else
                     {
-                        // Name is set before File.Move, so if the move throws the list shows the
-                        // new name while Path still holds the old file.
-                        item.Name = videoNameValue;
-                        File.Move(item.Path, path);
-                        item.Path = path;
-                        BBLog.Info(MethodBase.GetCurrentMethod(), "File renamed to: {0}", item.Path);
+                        // A file that is locked, in use or read-only keeps its name, and the
+                        // user is told why.
+                        try
+                        {
+                            File.Move(item.Path, path);
+                            item.Name = videoNameValue;
+                            item.Path = path;
+                            BBLog.Info(MethodBase.GetCurrentMethod(), "File renamed to: {0}", item.Path);
+                        }
+                        catch (Exception ex)
+                        {
+                            BBLog.Exception(MethodBase.GetCurrentMethod(), ex);
+                            BBDialog.Show(ex.Message, this.Title, BBMessageBoxButtons.OK, BBMessageBoxIcon.Error);
+                        }
                     }
                 }
                 else

@@ -189,11 +189,15 @@ namespace VideoConverterUI
 
             ProfileItem sel = cbxCopyFromProfile.SelectedItem as ProfileItem;
 
+            var edited = Profile.profile;
             // Setting Profile to null first forces a property change even if the new item compares
             // equal to the old one.
             Profile = null;
-            // Copies from a clone so that edits never touch the format chosen in the list.
+            // Copies from a clone so that edits never touch the format chosen in the list. The
+            // copy keeps the edited format's name and description, so Save writes it back there.
             Profile = new EditProfileItem(sel.profile.Clone() as VCExportProfile, taskManager.ExportFormats);
+            Profile.profile.name = edited.name;
+            Profile.profile.descr = edited.descr;
             
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

@@ -369,6 +369,8 @@ namespace VideoConverterUI
             // merge rules for the new licence state.
             if (!windowClosing) {
                 SetupUI();
+                // LoadSettings restores the stored override, so the one in use now is stored first.
+                app.mainSettings.EditedProfile = EditedProfile?.profile;
                 LoadSettings();
             }
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");

@@ -99,7 +99,7 @@ namespace VideoConverterUI
                 // a copy.
                 if (Profile.IsCustom && profileName.Equals(Profile.Description, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    int index = app.mainSettings.CustomProfiles.IndexOf(sourceProfile);
+                    int index = app.mainSettings.CustomProfiles.FindIndex(x => x.name == sourceProfile.name);
                     app.mainSettings.CustomProfiles[index] = sourceProfile;
                 }
                 else

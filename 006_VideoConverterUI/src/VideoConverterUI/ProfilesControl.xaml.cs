@@ -219,11 +219,11 @@ namespace VideoConverterUI
                 app.mainSettings.CustomProfiles.Remove(pi.profile);
                 UpdateCustomProfiles();
             }
-            else
+            else if (pi.profile != null)
             {
                 // A built-in profile is removed by value from the profile list, and by name from
                 // every group in all four categories, since a profile may be listed in more than
-                // one group.
+                // one group. A group entry whose name matches no profile has nothing to remove.
                 int i = this.taskManager.ExportFormats.profiles.FindIndex(x => x.Equals(pi.profile));
                 this.taskManager.ExportFormats.profiles.RemoveAt(i);
                 foreach (var profileGroup in this.taskManager.ExportFormats.file_types)

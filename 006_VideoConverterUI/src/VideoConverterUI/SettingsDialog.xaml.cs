@@ -47,7 +47,8 @@ namespace VideoConverterUI
 			SetupUI();
 			LoadSettings();
 
-			// These handlers are attached to an object owned by App, not by this dialog.
+			// These handlers are attached to an object owned by App, not by this dialog, so the
+			// Closed handler detaches them.
 			app.CheckForUpdate.Progress += CheckForUpdate_Progress;
 			app.CheckForUpdate.Complete += CheckForUpdate_Complete;
 
@@ -69,6 +70,8 @@ namespace VideoConverterUI
 			// Runs on every close, including the restart-to-update path, so toggle changes are
 			// always saved.
 			SaveSettings();
+			app.CheckForUpdate.Progress -= CheckForUpdate_Progress;
+			app.CheckForUpdate.Complete -= CheckForUpdate_Complete;
 
 			BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
 		}

@@ -182,6 +182,10 @@ namespace VideoConverterUI.Data
 
         private void ParseCurves()
         {
+            // The two moved points start from identity, so a task without a curve, after a reset
+            // or rollback, does not keep the points of an earlier one.
+            CurvesDict[CurvesShadowsPoint] = CurvesShadowsPoint;
+            CurvesDict[CurvesHighlightsPoint] = CurvesHighlightsPoint;
             if (HasCurvesEffect)
             {
                 // An empty or malformed "all" string throws inside this block. The exception is
@@ -352,6 +356,7 @@ namespace VideoConverterUI.Data
             TaskItem.Task.UsePredefinedEffect = backupUsePredefinedEffect;
             TaskItem.Task.PredefinedEffect = backupPredefinedEffect;
             base.Rollback(updateAvPlayer);
+            ParseCurves();
             SignalProperties();
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }
@@ -376,6 +381,7 @@ namespace VideoConverterUI.Data
             // predefined effect.
             TaskItem.Task.PredefinedEffect = "Normal";
             base.ResetToDefault();
+            ParseCurves();
             SignalProperties();
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");
         }

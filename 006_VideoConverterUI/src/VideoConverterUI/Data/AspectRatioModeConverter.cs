@@ -20,12 +20,11 @@ namespace VideoConverterUI.Data
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Unchecking yields None; checking returns the raw parameter string, which is not
-            // parsed into the enum.
+            // Unchecking yields None; checking returns the mode named by the parameter.
             if ((bool)value == false)
                 return AspectRatioMode.None;
             else
-                return parameter;
+                return Enum.Parse(typeof(AspectRatioMode), parameter as string);
         }
         #endregion
     }

@@ -44,9 +44,10 @@ namespace VideoConverterUI.Data
 			{
 				try
 				{
-					// Loads the whole image just to test it. The loaded image is not kept.
-					System.Drawing.Image.FromFile(value as string);
-					return System.Windows.Visibility.Visible;
+					// Loads the whole image just to test it, then disposes it so the file is not
+					// kept locked.
+					using (System.Drawing.Image.FromFile(value as string))
+						return System.Windows.Visibility.Visible;
 				}
 				catch { }
 			}

@@ -235,11 +235,11 @@ namespace VideoConverterUI.Data
                     // fitted rectangle lies within the dragged one.
                     if (destWidth > rect.Width)
                     {
-                        destHeight = rect.Height;
+                        destWidth = rect.Width;
                     }
                     else
                     {
-                        destWidth = rect.Width;
+                        destHeight = rect.Height;
                     }
 
                     // Verify that we are not out of bounds

@@ -447,7 +447,7 @@ namespace VideoConverterUI.Data
                     {
                         var org = new VCAudioSamplerate()
                         {
-                            descr = originalData == null ? VideoConverterUI.Properties.Resources.Original : string.Format("{0}khz ({1})", audioTrack?.Samplerate.value / 1000, VideoConverterUI.Properties.Resources.Original),
+                            descr = audioTrack == null ? VideoConverterUI.Properties.Resources.Original : string.Format("{0}khz ({1})", audioTrack?.Samplerate.value / 1000, VideoConverterUI.Properties.Resources.Original),
                             value = 0
                         };
                         // The "original" entry, value 0, goes first, ahead of the entries with a

@@ -19,12 +19,11 @@ namespace VideoConverterUI.Data
 
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            // Unchecking maps to None; checking returns the parameter string as given, not parsed
-            // to the enum.
+            // Unchecking maps to None; checking returns the mode named by the parameter.
             if ((bool)value == false)
                 return RotateMode.None;
             else
-                return parameter;
+                return Enum.Parse(typeof(RotateMode), parameter as string);
         }
         #endregion
     }

@@ -357,7 +357,7 @@ namespace VideoConverterUI.Data
                     {
                         ContractResolver = new DynamicContractResolver()
                     });
-                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fileName, false, Encoding.ASCII))
+                using (System.IO.StreamWriter sw = new System.IO.StreamWriter(fileName, false, Encoding.UTF8))
                 {
                     sw.Write(json);
                     sw.Flush();
@@ -1443,12 +1443,12 @@ namespace VideoConverterUI.Data
 
             if (this.stopTaskStartNextTask)
             {
-                if (!result && this.curConvMode < ConvertTaskMode.ForceNonHW)
+                if (!result && this.stopTaskAction == StopTaskAction.None && this.curConvMode < ConvertTaskMode.ForceNonHW)
                 {                    
-                    // Failure fallback ladder: a failed run moves Normal to ForceNonLossless to
-                    // ForceNonHW, then gives up. If the failed run was not lossless,
-                    // ForceNonLossless would repeat the same attempt, so it is skipped straight to
-                    // ForceNonHW. The enum order carries this logic, so new modes must be added in
+                    // Failure fallback ladder: a failed run that cancel or delete did not stop
+                    // moves Normal to ForceNonLossless to ForceNonHW, then gives up. If the
+                    // failed run was not lossless, ForceNonLossless would repeat the same
+                    // attempt, so it is skipped straight to ForceNonHW. The enum order carries this logic, so new modes must be added in
                     // escalation order.
                     this.curConvMode++;
                     if (this.curConvMode == ConvertTaskMode.ForceNonLossless && !wasLossless)
@@ -1507,13 +1507,14 @@ namespace VideoConverterUI.Data
                         {
                             if(this.Tasks[i].Task.SourceData.HasVideo)
                             {
-                                // The first element is not re-checked for HasVideo, so a first
-                                // task without video can still seed the value.
+                                // Until a task with video has seeded the value, the first one
+                                // found replaces whatever a first task without video gave.
                                 if (!first ||
                                     this.Tasks[i].Task.SourceData.Dimensions.width > largest.width ||
                                     (this.Tasks[i].Task.SourceData.Dimensions.width == largest.width &&
                                         this.Tasks[i].Task.SourceData.Dimensions.height > largest.height))
                                     largest = this.Tasks[i].Task.SourceData.Dimensions;
+                                first = true;
                             }
                         }
                         foreach (ConversionTaskItem task in this.Tasks)
@@ -1531,6 +1532,7 @@ namespace VideoConverterUI.Data
                                     this.Tasks[i].Task.SourceData.Fps.num / (double)this.Tasks[i].Task.SourceData.Fps.den >
                                         largest.num / (double)largest.den)
                                     largest = this.Tasks[i].Task.SourceData.Fps;
+                                first = true;
                             }
                         }
                         foreach (ConversionTaskItem task in this.Tasks)
@@ -1571,6 +1573,7 @@ namespace VideoConverterUI.Data
                             {
                                 if (!first || bbb.value > largest.value)
                                     largest = bbb;
+                                first = true;
                             }
                         }
                         foreach(ConversionTaskItem task in this.Tasks)
@@ -1590,6 +1593,7 @@ namespace VideoConverterUI.Data
                             {
                                 if(!first || bbb.value > largest.value)
                                     largest = bbb;
+                                first = true;
                             }
                         }
                         foreach(ConversionTaskItem task in this.Tasks)

@@ -670,7 +670,9 @@ namespace VideoConverterUI.Data
             OnPropertyChanged("Font");
             OnPropertyChanged("Foreground");
             OnPropertyChanged("Image");
-            OnPropertyChanged("Opacity");
+            OnPropertyChanged("TextOpacity");
+            OnPropertyChanged("ImageOpacity");
+            OnPropertyChanged("ImageDPIScale");
             OnPropertyChanged("TextScale");
             OnPropertyChanged("TextBoundingBox");
             OnPropertyChanged("ImageScale");
