@@ -80,6 +80,16 @@ namespace VideoConverter.Tests
 
         string Output(string sName) => Path.Combine(media.Folder, sName);
 
+        /// <summary>
+        /// A progress callback that cancels at its first report from dFrom on and agrees with
+        /// every other one, as a caller would whose cancel is answered by the closing report.
+        /// </summary>
+        static Func<double, double, bool> CancelOnceFrom(double dFrom)
+        {
+            bool bCancelled = false;
+            return (current, total) => current < dFrom || bCancelled || !(bCancelled = true);
+        }
+
         AVUtils.TStreamInfo Video(string sFile) => AVUtils.GetFileInfo(media.FFmpegPath, sFile, false).Single(x => x.StreamType == AVUtils.TStreamType.Video);
 
         /// <summary>
@@ -178,6 +188,25 @@ namespace VideoConverter.Tests
             Assert.True(Convert(media.Silent, null, sFilters, listExtraInputs, ProfileOptions, true, -1, 1.0, sOutput));
             AVUtils.ListOfStreamInfo streams = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false);
             Assert.Contains(streams, x => x.StreamType == AVUtils.TStreamType.Audio);
+
+            // The same through a second ffmpeg run that copies the video; an encoder ffmpeg
+            // doesn't have fails it.
+            string sAppended = Output("appended.mkv");
+            Assert.True(AVAudio.AppendSilentAudioTrack(media.FFmpegPath, media.Silent, sAppended, 48000, AVAudio.ChannelsLayout.AV_CH_LAYOUT_STEREO, "aac", null));
+            Assert.Contains(AVUtils.GetFileInfo(media.FFmpegPath, sAppended, false), x => x.StreamType == AVUtils.TStreamType.Audio);
+            Assert.False(AVAudio.AppendSilentAudioTrack(media.FFmpegPath, media.Silent, Output("noencoder.mkv"), 48000, AVAudio.ChannelsLayout.AV_CH_LAYOUT_STEREO, "no_such_encoder", null));
+        }
+
+        [Fact]
+        public void AudioFilterChainStaysOnTheAudio()
+        {
+            // A chain of the caller's with an audio filter the parser knows by name is extended
+            // as audio: the timestamps reset joins it, and the video gets its own.
+            string sOutput = Output("reversed.mp4");
+            Assert.True(Convert(media.Movie, null, "-filter_complex \"[0:a:0]areverse\"", null, ProfileOptions, true, 0, 1.0, sOutput));
+            AVUtils.ListOfStreamInfo streams = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false);
+            Assert.Equal(4, streams.Single(x => x.StreamType == AVUtils.TStreamType.Audio).dDurationSecs, 0);
+            Assert.Equal(4, Video(sOutput).dDurationSecs, 0);
         }
 
         [Fact]
@@ -197,6 +226,20 @@ namespace VideoConverter.Tests
             string sOutput = Output("cancelled.mp4");
             Assert.False(Convert(media.Movie, null, "", null, ProfileOptions, true, 0, 1.0, sOutput, (current, total) => false));
             Assert.False(File.Exists(sOutput));
+
+            // A later report that agrees again does not undo the cancel.
+            string sMkv = Output("cancelled.mkv");
+            Assert.False(Convert(media.Movie, null, "", null, ProfileOptions, true, 0, 1.0, sMkv, new TAVConverter.ConvertProgress(CancelOnceFrom(3.5))));
+            Assert.False(File.Exists(sMkv));
+        }
+
+        [Fact]
+        public void ClipperCutsARangeAndFailsWithoutInput()
+        {
+            string sOutput = Output("clip.mkv");
+            Assert.True(new AVClipper(media.FFmpegPath, media.Movie, 1, 3, sOutput, true, null, null).MakeClipAsync().Result);
+            Assert.Equal(2, Video(sOutput).dDurationSecs, 0);
+            Assert.False(new AVClipper(media.FFmpegPath, Output("nosuchfile.mkv"), 1, 3, Output("noclip.mkv"), true, null, null).MakeClipAsync().Result);
         }
 
         [Fact]
@@ -216,6 +259,8 @@ namespace VideoConverter.Tests
             string sExtracted = Output("extracted.srt");
             Assert.True(new AVSubtitles.Extractor(media.FFmpegPath, media.WithSubtitles, 0, sExtracted, null, null).ExtractAsync().Result);
             Assert.Contains("second", File.ReadAllText(sExtracted));
+            // A movie without subtitles has nothing to extract.
+            Assert.False(new AVSubtitles.Extractor(media.FFmpegPath, media.Movie, 0, Output("none.srt"), null, null).ExtractAsync().Result);
 
             // The clip 2 s to 4 s keeps only the second subtitle, moved to its start.
             AVClips clips = new AVClips(0, 0, 0);
@@ -225,6 +270,7 @@ namespace VideoConverter.Tests
             string sCutText = File.ReadAllText(sCut);
             Assert.DoesNotContain("first", sCutText);
             Assert.Contains("00:00:00,500 --> 00:00:01,500", sCutText);
+            Assert.False(new AVSubtitles.CutterAndMerger(media.FFmpegPath, "", 0, sExtracted, Output("cutcancelled.srt"), clips, new AVSubtitles.Progress(CancelOnceFrom(0)), null).CutAndMergeAsync().Result);
 
             string sMuxed = Output("softsubs.mp4");
             Assert.True(new AVSubtitles.SoftSubs(media.FFmpegPath, media.Silent, sCut, "mov_text", sMuxed).ExecuteAsync().Result);
@@ -242,6 +288,13 @@ namespace VideoConverter.Tests
             AVUtils.TStreamInfo audio = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false).Single();
             Assert.Equal(AVUtils.TAVEncoderID.aac, audio.AVEncoderID);
             Assert.Equal(2, audio.dDurationSecs, 0);
+
+            // Cancelled runs fail, one clip or several, and so does a clip past the end of the
+            // movie, which gives no audio to cut.
+            Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, Output("cancelled.m4a"), new AVLosslessAudioConverter.ConvertProgress(CancelOnceFrom(0)), null).ConvertAsync().Result);
+            Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, null, Output("cancelled1.m4a"), new AVLosslessAudioConverter.ConvertProgress(CancelOnceFrom(0)), null).ConvertAsync().Result);
+            clips.Clips.Add(new AVClips.AVClip(10, 1));
+            Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, Output("pastend.m4a"), (current, total) => true, null).ConvertAsync().Result);
         }
 
         /// <summary>
@@ -276,6 +329,7 @@ namespace VideoConverter.Tests
             Assert.InRange(CountPackets(sOutput)[0], 99, 105);
             AVUtils.TStreamInfo audio = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false).Single(x => x.StreamType == AVUtils.TStreamType.Audio);
             Assert.InRange(audio.dDurationSecs, 3.3, 3.5);
+            Assert.False(new AVLosslessConverterAndMerger(media.FFmpegPath, sSource, 0, clips, Output("cancelled_" + sContainer + "." + sContainer), new AVLosslessConverter.ConvertProgress(CancelOnceFrom(clips.Clips.Count + 0.5)), null).ConvertAsync().Result);
         }
 
         [Fact]

@@ -116,7 +116,7 @@ namespace PrideVex.Social
             try
             {
                 FileInfo sourceFile = new FileInfo(filePath);
-                if (sourceFile == null)
+                if (!sourceFile.Exists)
                 {
                     BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, file not found");
                     return TranscribeClientStatus.Error;

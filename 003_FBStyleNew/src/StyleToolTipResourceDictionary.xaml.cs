@@ -98,14 +98,20 @@ namespace FBStyleNew
         }
 
         /// <summary>
-        /// Each Loaded adds another Opened handler, and the lambda passes the Popup, not the event
-        /// sender, so OpenedHandler sees the Popup.
+        /// A popup loaded again keeps a single Opened handler, which passes the Popup on, so
+        /// OpenedHandler sees the Popup.
         /// </summary>
         private void Popup_Loaded(object sender, RoutedEventArgs e)
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
-            (sender as Popup).Opened += ((object snd, EventArgs evt) => { OpenedHandler(sender, null); });
+            (sender as Popup).Opened -= Popup_Opened;
+            (sender as Popup).Opened += Popup_Opened;
             BBLog.Info(MethodBase.GetCurrentMethod(), "Exit");
+        }
+
+        private void Popup_Opened(object sender, EventArgs e)
+        {
+            OpenedHandler(sender, null);
         }
     }
 }

@@ -318,9 +318,10 @@ namespace VCLogServer
 
         private bool SendLog()
         {
-            // LogCollect.Value throws if LogCollect is null. The dialog path always sets it, but
-            // with NoDialog or Silent it must come from the request JSON.
-            string filePath = PrepareLogFile(sendLogParams.Email, sendLogParams.LogCollect.Value, sendLogParams.AttachedFiles);
+            // The dialog path always sets LogCollect. With NoDialog or Silent it comes from the
+            // request JSON, and a request without it collects the dialog's first choice, the
+            // last two sessions.
+            string filePath = PrepareLogFile(sendLogParams.Email, sendLogParams.LogCollect ?? BBLogCollect.Last2Sessions, sendLogParams.AttachedFiles);
 
             // PrepareLogFile returns "error" on failure and "" when there are no sessions.
             // Anything else is the zip path.

@@ -243,7 +243,9 @@ namespace VCUtils
             if (!String.IsNullOrEmpty(lastPath) && OnUdated != null)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Create file watcher");
-                // This watches only the one file name in its folder, not the whole folder.
+                // This watches only the one file name in its folder, not the whole folder. On a
+                // first run the folder isn't there yet, and the watcher needs it.
+                Path.GetDirectoryName(lastPath).TryCreateDirectory();
                 fileWatcher = new FileSystemWatcher(Path.GetDirectoryName(lastPath), Path.GetFileName(lastPath));
                 fileWatcher.IncludeSubdirectories = false;
                 fileWatcher.Changed += OnFileChanged;

@@ -299,9 +299,10 @@ namespace VideoLibrary
                     // A zero or negative return means failure, and the result stays empty.
                     if (ret > 0)
                     {
-                        // The byte count comes from the return value rather than from a search for
-                        // the terminating zero.
-                        sRet = Encoding.UTF8.GetString(bytes, 0, ret);
+                        // The text ends at the terminating zero: whether the return value counts
+                        // that zero depends on the FFmpeg version, and it may exceed the buffer.
+                        int iLength = Array.IndexOf(bytes, (byte)0);
+                        sRet = Encoding.UTF8.GetString(bytes, 0, iLength < 0 ? bytes.Length : iLength);
                     }
                 }
             }
@@ -357,6 +358,7 @@ namespace VideoLibrary
             using (new LogAuto(MethodBase.GetCurrentMethod()))
             {
                 Task errorTask = null;
+                Process process = null;
 
                 try
                 {
@@ -400,7 +402,7 @@ namespace VideoLibrary
                     BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
                     // Start ffmpeg and get output
-                    Process process = new Process
+                    process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -451,14 +453,17 @@ namespace VideoLibrary
                         }
                     }
 
-                    // A last call at 100 percent; its return value decides the result, so a
-                    // callback that cancels here also makes the method return false.
-                    if (pProgressCallback != null)
+                    process.WaitForExit();
+
+                    // A last call at 100 percent after a run that was not cancelled; its return
+                    // value decides the result, so a callback that cancels here also makes the
+                    // method return false. A failed ffmpeg run fails the method too.
+                    if (bContinue && pProgressCallback != null)
                     {
                         bContinue = pProgressCallback(dTotal, dTotal);
                     }
 
-                    if (bContinue)
+                    if (bContinue && process.ExitCode == 0)
                     {
                         bRet = true;
                     }
@@ -466,6 +471,12 @@ namespace VideoLibrary
                 catch (System.Exception ex)
                 {
                     BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "Exception {0}", ex.ToString());
+                    // A started ffmpeg is ended, so that its error output closes and the wait
+                    // below returns.
+                    if (errorTask != null)
+                    {
+                        process.Kill();
+                    }
                 }
 
                 // Waits for the stderr reader so it does not outlive this call, including after an
@@ -475,6 +486,7 @@ namespace VideoLibrary
                     // ensure the thread has been toerminated
                     errorTask.Wait();
                 }
+                process?.Dispose();
             }
             return bRet;
         }

@@ -85,7 +85,7 @@ namespace VideoLibrary
                     BBLogLibraryCore.BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
                     // Start ffmpeg and get output
-                    Process process = new Process
+                    using Process process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -133,14 +133,17 @@ namespace VideoLibrary
                         }
                     }
 
-                    // The final 100 percent call decides the result in the same way as in
-                    // AppendSilentAudioTrack.
-                    if (pClipProgress != null)
+                    process.WaitForExit();
+
+                    // The final 100 percent call, after a clip that was not cancelled, decides the
+                    // result in the same way as in AppendSilentAudioTrack; so does ffmpeg's exit
+                    // code.
+                    if (bContinue && pClipProgress != null)
                     {
                         bContinue = pClipProgress(dTo - dFrom, dTo - dFrom);
                     }
 
-                    if (bContinue)
+                    if (bContinue && process.ExitCode == 0)
                     {
                         bRet = true;
                     }
@@ -185,7 +188,7 @@ namespace VideoLibrary
                 List<double> retTimestamps = new List<double>();
                 try
                 {
-                    Process process = new Process
+                    using Process process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -194,7 +197,9 @@ namespace VideoLibrary
                             UseShellExecute = false,
                             RedirectStandardOutput = true,
                             CreateNoWindow = true,
-                            RedirectStandardError = true
+                            // Not redirected: an error pipe that nobody reads could fill and
+                            // block ffprobe.
+                            RedirectStandardError = false
                         },
 
                         EnableRaisingEvents = true

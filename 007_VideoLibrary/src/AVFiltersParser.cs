@@ -23,7 +23,10 @@ internal class AVFiltersParser
                                         "atempo",
                                         "acopy",
                                         "anullsrc",
-                                        "atrim" };
+                                        "atrim",
+                                        "afade",
+                                        "areverse",
+                                        "adelay" };
 
 
   enum FilterType : int
@@ -47,14 +50,19 @@ internal class AVFiltersParser
       { get { return sFilterString; } }
 
     /// <summary>
-    /// The fType argument is always overridden: content decides the type. A chain holds no known
-    /// audio filter name and is still audio only when it is a concat with "v=0", meaning zero video
-    /// outputs.
+    /// A chain of unknown type is typed by its content; an audio or video chain added by the
+    /// parser keeps the type it was given. A chain holds no known audio filter name and is still
+    /// audio only when it is a concat with "v=0", meaning zero video outputs.
     /// </summary>
     public FilterStr(FilterType fType, string sFilterString)
       {
       this.fType= fType;
       this.sFilterString= sFilterString;
+
+      if (fType != FilterType.Unknown)
+        {
+        return;
+        }
 
       if (IsAudioByContent())
         {
@@ -313,8 +321,8 @@ internal class AVFiltersParser
 
 
       // Splits only on ';' and not ',', because filter arguments such as fade contain commas.
-      // Empty parts, such as from a trailing ';', still become FilterStr entries.
-      string[] sParts = sFiltersString.Split(new char[] { ';' });
+      // Empty parts, such as from a trailing or doubled ';', are dropped.
+      string[] sParts = sFiltersString.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
       BBLog.Info(MethodBase.GetCurrentMethod(), "There are {0} parts in the filters string", sParts.Length);
       foreach (string sPart in sParts)
         {

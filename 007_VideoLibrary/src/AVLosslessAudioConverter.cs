@@ -179,13 +179,15 @@ namespace VideoLibrary
                         }
 					}
 
-					// Reports 100% at the end; its return value then decides success, so a
-					// callback that returns false here fails the run.
-					if(pConvertProgress != null) {
+					// Reports 100% at the end of a run that was not cancelled; its return value
+					// then decides success, so a callback that returns false here fails the run.
+					if(bContinue && pConvertProgress != null) {
                         bContinue = pConvertProgress(dFullLength, dFullLength);
                     }
 
-					if (bContinue) {
+					// A Stop that killed ffmpeg may have ended its output before the loop saw the
+					// flag.
+					if (bContinue && !bTerminate) {
                         bResult = true;
                     }
 
@@ -214,6 +216,7 @@ namespace VideoLibrary
                 if(tskErrorOutput != null) {
                     tskErrorOutput.Wait();
                 }
+                pFFMPEGProcess?.Dispose();
 
                 // ffmpeg can end its output normally and still report failure on stderr, so a
                 // successful read loop alone does not prove a good file.
@@ -252,6 +255,8 @@ namespace VideoLibrary
         public void Stop()
         {
             using(new LogAuto(MethodBase.GetCurrentMethod())) {
+                // Set before the kill, so the conversion sees it once ffmpeg's output ends.
+                bTerminate = true;
                 try {
 
                     if (pFFMPEGProcess != null) {
@@ -261,7 +266,6 @@ namespace VideoLibrary
                 catch (Exception ex) {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Exception {0}", ex.Message);
                 }
-                bTerminate = true;
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -59,6 +60,7 @@ namespace VideoLibrary
             {
                 bool bRet = false;
                 Task pddd = null;
+                Process process = null;
                 List<string> pDeleteFiles = new List<string>();
                 string sConcat = "";
                 try
@@ -92,6 +94,8 @@ namespace VideoLibrary
                         double dDuration = pClips.Clips.Count + 1;
                         double dCurrent = 0.0;
                         bool bContinue = true;
+                        bool bCutsDone = true;
+                        bool bJoined = false;
                         for (int i = 0; i < pClips.Clips.Count; i++)
                         {
                             // Temporary names reuse the output's extension so the pieces stay in
@@ -109,12 +113,14 @@ namespace VideoLibrary
                                 sTempFile,
                                 null,
                                 null);
-                            // A failed cut is only logged. The loop carries on, and its file stays
-                            // in the concat list.
+                            // A failed cut fails the whole result, so no join is made with a
+                            // piece missing.
                             if (pAVLosslessAudioConverter.ConvertTask() == false)
                             {
                                 BBLog.Error(MethodBase.GetCurrentMethod(), "pAVLosslessAudioConverter.ConvertTask error {0}, {1}:{2}",
                                     sInputFile, pClips.Clips[i].StartSecs, pClips.Clips[i].LengthSecs);
+                                bCutsDone = false;
+                                break;
                             }
 
                             if (pConvertProgress != null)
@@ -137,7 +143,7 @@ namespace VideoLibrary
                             }
                         }
 
-                        if (bContinue)
+                        if (bContinue && bCutsDone)
                         {
                             sConcat = sOutputFile + ".txt";
 
@@ -165,7 +171,7 @@ namespace VideoLibrary
                             sArgs += string.Format(NumberFormatInfo.InvariantInfo, "-f concat -async 1 -safe 0 -i \"{0}\" -acodec copy -vcodec copy \"{1}\"", sConcat, sOutputFile);
                             BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
-                            Process process = new Process()
+                            process = new Process()
                             {
                                 StartInfo = new ProcessStartInfo()
                                 {
@@ -195,9 +201,9 @@ namespace VideoLibrary
                                 // https://stackoverflow.com/questions/10473800/formatting-a-number-with-invariant-culture-using-standard-format-strings
                                 BBLog.Info(MethodBase.GetCurrentMethod(), "ffmpeg.exe {0}", sLine);
 
-                                // -progress pipe:1 writes key=value lines to stdout. Each
-                                // out_time_us line advances the counter by one, so during the join
-                                // it can pass dDuration before the final 4/4 style report.
+                                // -progress pipe:1 writes key=value lines to stdout. The join's
+                                // out_time_us, over the length of all clips, fills its single
+                                // unit before the final 4/4 style report.
                                 if (sLine.StartsWith("out_time_us="))
                                 {
                                     long lTime = 0;
@@ -208,7 +214,7 @@ namespace VideoLibrary
 
                                         if (pConvertProgress != null)
                                         {
-                                            bContinue = pConvertProgress(++dCurrent, dDuration);
+                                            bContinue = pConvertProgress(dCurrent + Math.Min(dT / pClips.Clips.Sum(x => x.LengthSecs), 1.0), dDuration);
                                         }
                                     }
                                 }
@@ -226,17 +232,22 @@ namespace VideoLibrary
                                     process.Kill();
                                 }
                             }
+
+                            // A failed join, such as a missing piece or an output that can't be
+                            // written, ends with a non-zero exit code.
+                            process.WaitForExit();
+                            bJoined = process.ExitCode == 0;
                         }
 
-                        // The final full-scale report is always sent, even after a cancel. Its
+                        // The final full-scale report is sent unless the run was cancelled. Its
                         // return value decides the result, so a callback answering false here
                         // makes the whole run return false.
-                        if (pConvertProgress != null)
+                        if (bContinue && pConvertProgress != null)
                         {
                             bContinue = pConvertProgress(dDuration, dDuration);
                         }
 
-                        if (bContinue == true)
+                        if (bContinue == true && bCutsDone && bJoined)
                         {
                             bRet = true;
                         }
@@ -271,6 +282,7 @@ namespace VideoLibrary
                 {
                     pddd.Wait();
                 }
+                process?.Dispose();
 
                 // The end callback runs on the worker thread after cleanup, with the same value
                 // ConvertAsync returns.

@@ -163,10 +163,11 @@ namespace VideoLibrary
         {
           bool bResult = false;
           Task TaskReadErrorOutput = null;
+          Process process = null;
           try
           {
             BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
-            Process process = new Process
+            process = new Process
             {
               StartInfo = new ProcessStartInfo
               {
@@ -223,9 +224,10 @@ namespace VideoLibrary
           finally
           {
             // This waits for the stderr reader before returning, so no logging from that thread
-            // outlives the call. It runs on exceptions too.
+            // outlives the call, and only then releases the process. It runs on exceptions too.
             if (TaskReadErrorOutput != null)
               TaskReadErrorOutput.Wait();
+            process?.Dispose();
           }
           return bResult;
         }
@@ -265,10 +267,11 @@ namespace VideoLibrary
       {
         bool bResult = false;
         Task TaskReadErrorOutput = null;
+        Process process = null;
         try
         {
           BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
-          Process process = new Process
+          process = new Process
           {
             StartInfo = new ProcessStartInfo
             {
@@ -320,6 +323,7 @@ namespace VideoLibrary
         {
           if (TaskReadErrorOutput != null)
             TaskReadErrorOutput.Wait();
+          process?.Dispose();
         }
         return bResult;
       }
@@ -411,7 +415,7 @@ namespace VideoLibrary
               if (sFile.Length > 0)
               {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "'{0}'", sFile);
-                outputFile.WriteLine(string.Format("file '{0}'", sFile));
+                outputFile.WriteLine(string.Format("file '{0}'", AVUtils.QuoteString(sFile)));
               }
             }
           }

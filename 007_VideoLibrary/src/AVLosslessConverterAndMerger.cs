@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 
@@ -58,6 +59,7 @@ namespace VideoLibrary
             {
                 bool bRet = false;
                 Task pddd = null;
+                Process process = null;
                 List<string> pDeleteFiles = new List<string>();
                 string sConcat = "";
                 try
@@ -89,6 +91,7 @@ namespace VideoLibrary
                         double dCurrent = 0.0;
                         bool bContinue = true;
                         bool bCutsDone = true;
+                        bool bJoined = false;
                         for (int i = 0; i < pClips.Clips.Count; i++)
                         {
                             // Pieces are always .mkv so any mix of streams can be stored without
@@ -160,7 +163,7 @@ namespace VideoLibrary
                             sArgs += string.Format(NumberFormatInfo.InvariantInfo, "-f concat -async 1 -safe 0 -i \"{0}\" -acodec copy -vcodec copy \"{1}\"", sConcat, sOutputFile);
                             BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
-                            Process process = new Process()
+                            process = new Process()
                             {
                                 StartInfo = new ProcessStartInfo()
                                 {
@@ -189,9 +192,8 @@ namespace VideoLibrary
                                 // https://stackoverflow.com/questions/10473800/formatting-a-number-with-invariant-culture-using-standard-format-strings
                                 BBLog.Info(MethodBase.GetCurrentMethod(), "ffmpeg.exe {0}", sLine);
 
-                                // Each out_time_us progress line adds one step. The join can
-                                // therefore report more than its single reserved unit before the
-                                // closing full-scale call.
+                                // The join's out_time_us, over the length of all clips, fills
+                                // its single reserved unit before the closing full-scale call.
                                 if (sLine.StartsWith("out_time_us="))
                                 {
                                     long lTime = 0;
@@ -202,7 +204,7 @@ namespace VideoLibrary
 
                                         if (pConvertProgress != null)
                                         {
-                                            bContinue = pConvertProgress(++dCurrent, dDuration);
+                                            bContinue = pConvertProgress(dCurrent + Math.Min(dT / pClips.Clips.Sum(x => x.LengthSecs), 1.0), dDuration);
                                         }
                                     }
                                 }
@@ -220,16 +222,21 @@ namespace VideoLibrary
                                     process.Kill();
                                 }
                             }
+
+                            // A failed join, such as a missing piece or an output that can't be
+                            // written, ends with a non-zero exit code.
+                            process.WaitForExit();
+                            bJoined = process.ExitCode == 0;
                         }
 
-                        if (pConvertProgress != null)
+                        if (bContinue && pConvertProgress != null)
                         {
-                            // This last report is made even after cancellation, and if the
+                            // This last report is made unless the run was cancelled, and if the
                             // callback returns false the result is false.
                             bContinue = pConvertProgress(dDuration, dDuration);
                         }
 
-                        if (bContinue == true && bCutsDone && File.Exists(sOutputFile))
+                        if (bContinue == true && bCutsDone && bJoined && File.Exists(sOutputFile))
                         {
                             bRet = true;
                         }
@@ -263,6 +270,7 @@ namespace VideoLibrary
                 {
                     pddd.Wait();
                 }
+                process?.Dispose();
 
                 if (pEndOfConvert != null)
                 {

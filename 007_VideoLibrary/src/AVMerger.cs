@@ -85,6 +85,7 @@ namespace VideoLibrary
             {
                 bool bResult = false;
                 Task taskErrorOutput = null;
+                Process process = null;
                 String sFileClips = "";
 
                 try
@@ -135,7 +136,7 @@ namespace VideoLibrary
 
                         BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
-                        Process process = new Process
+                        process = new Process
                         {
                             StartInfo = new ProcessStartInfo
                             {
@@ -185,17 +186,19 @@ namespace VideoLibrary
                             }
                         }
 
-                        if (pMergeProgress != null)
+                        process.WaitForExit();
+
+                        if (bContinue && pMergeProgress != null)
                         {
-                            // A final call reports 100%; its return value also decides the result,
-                            // so returning false here marks the merge failed even after the
-                            // converter has finished.
+                            // A final call reports 100% unless the merge was cancelled; its return
+                            // value also decides the result, so returning false here marks the
+                            // merge failed even after the converter has finished.
                             bContinue = pMergeProgress(dTotalTime, dTotalTime);
                         }
 
-                        // The converter exit code is not checked; success means only that no
-                        // exception occurred and the last progress call did not cancel.
-                        if (bContinue)
+                        // Success means that no exception occurred, the last progress call did
+                        // not cancel and the converter exited with code 0.
+                        if (bContinue && process.ExitCode == 0)
                         {
                             bResult = true;
                         }
@@ -208,6 +211,12 @@ namespace VideoLibrary
                 catch (Exception e)
                 {
                     BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Exception {0}", e.Message);
+                    // A started converter is ended, so that its error output closes and the wait
+                    // below returns.
+                    if (taskErrorOutput != null)
+                    {
+                        process.Kill();
+                    }
                 }
                 finally
                 {
@@ -223,6 +232,7 @@ namespace VideoLibrary
                     // after an exception.
                     taskErrorOutput.Wait();
                 }
+                process?.Dispose();
 
                 if (pEndOfMerge != null)
                 {

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using BBLogLibraryCore;
 
 namespace VideoLibrary
@@ -525,8 +526,11 @@ namespace VideoLibrary
 
                         // When audio is present, video waits until the audio thread has seen its
                         // first queued frame, so both streams start together after opening or
-                        // seeking.
-                        if (this.pAudioPlayer != null && this.bPlayAudioThreadStarted == false)
+                        // seeking. A full queue or the end of the stream stops the decoder
+                        // reading on, so no audio can come any more (audio that ends before the
+                        // position): the video then plays alone.
+                        if (this.pAudioPlayer != null && this.bPlayAudioThreadStarted == false &&
+                            pAVDecoder.qFrames.Count < TAVDecoder.iMAX_FRAMES_IN_QUEUE && !pAVDecoder.qFrames.Contains(null))
                         {
                             continue;
                         }

@@ -55,6 +55,7 @@ namespace VideoLibrary {
                     bool bResult = false;
 
                     Task pTaskReadOutput = null;
+                    Process process = null;
 
                     try {
 
@@ -68,7 +69,7 @@ namespace VideoLibrary {
                             sMovieName, iSubtitlesStreamOrder,
                             sSubtilesFilename);
                         BBLog.Info (MethodInfo.GetCurrentMethod (), "sArgs: {0}", sArgs);
-                        Process process = new Process {
+                        process = new Process {
                             StartInfo = new ProcessStartInfo {
                                 FileName = sFFMPEGPath + "ffmpeg.exe",
                                 Arguments = sArgs,
@@ -103,8 +104,7 @@ namespace VideoLibrary {
                                     double dT = (double)llTemp / 1000000.0;
                                     if (pExtractProgress != null) {
                                         // A false return from the callback stops the job: the
-                                        // process is killed below and the result is false unless
-                                        // the final callback call returns true.
+                                        // process is killed below and the result is false.
                                         bContinue = pExtractProgress.Invoke (dT, dMl);
                                     }
                                 }
@@ -123,13 +123,14 @@ namespace VideoLibrary {
                                 process.Kill ();
                             }
                         }
-                        // After the output closes, progress is reported as complete (length of
-                        // length), and this call's return value alone decides the result,
-                        // overriding any earlier false from the loop.
-                        if (pExtractProgress != null) {
+                        process.WaitForExit ();
+                        // After the output closes, progress of a job that was not stopped is
+                        // reported as complete (length of length), and this call's return value
+                        // decides the result together with ffmpeg's exit code.
+                        if (bContinue && pExtractProgress != null) {
                             bContinue = pExtractProgress.Invoke (dMl, dMl);
                         }
-                        if (bContinue) {
+                        if (bContinue && process.ExitCode == 0) {
                             bResult = true;
                         }
                     } catch (Exception ex) {
@@ -141,6 +142,7 @@ namespace VideoLibrary {
                     if (pTaskReadOutput != null) {
                         pTaskReadOutput.Wait ();
                     }
+                    process?.Dispose ();
                     // The end callback runs on every path, including after an exception, with the
                     // same value that is returned.
                     if (pEndOfExtract != null) {
@@ -263,8 +265,9 @@ namespace VideoLibrary {
                                 long llTemp = 0L;
                                 if (long.TryParse (sSplitted[1], NumberStyles.Any, CultureInfo.InvariantCulture, out llTemp)) {
                                     double dT = (double)llTemp / 1000000.0;
+                                    // Progress is measured against the length of the cut.
                                     if (pCutProgress != null) {
-                                        bContinue = pCutProgress.Invoke (dT, dMl);
+                                        bContinue = pCutProgress.Invoke (dT, dLengthSecs);
                                     }
                                 }
                             }
@@ -277,12 +280,13 @@ namespace VideoLibrary {
                                 process.Kill ();
                             }
                         }
-                        if (pCutProgress != null) {
-                            // Same as in Extractor: the final callback return alone decides
-                            // bResult.
-                            bContinue = pCutProgress.Invoke (dMl, dMl);
+                        process.WaitForExit ();
+                        if (bContinue && pCutProgress != null) {
+                            // Same as in Extractor: the final callback return and the exit code
+                            // decide bResult.
+                            bContinue = pCutProgress.Invoke (dLengthSecs, dLengthSecs);
                         }
-                        if (bContinue) {
+                        if (bContinue && process.ExitCode == 0) {
                             bResult = true;
                         }
                     } catch (Exception ex) {
@@ -440,7 +444,7 @@ namespace VideoLibrary {
 
                                     // The concat demuxer reads lines of the form file 'path'; a
                                     // piece is listed only after its cut succeeded.
-                                    pSW.WriteLine (String.Format ("file '{0}'", sNewSubtilesFilename2));
+                                    pSW.WriteLine (String.Format ("file '{0}'", AVUtils.QuoteString (Path.GetFullPath (sNewSubtilesFilename2))));
                                 }
                             }
 
@@ -502,14 +506,13 @@ namespace VideoLibrary {
                                         process.Kill ();
                                     }
                                 }
-                                if (pCutProgress != null) {
-                                    // As in the other jobs, this last callback return alone
-                                    // decides the result of the join.
+                                process.WaitForExit ();
+                                if (bContinue && pCutProgress != null) {
+                                    // As in the other jobs, this last callback return and the
+                                    // exit code decide the result of the join.
                                     bContinue = pCutProgress.Invoke (dML, dML);
                                 }
-                                if (bContinue) {
-                                    bResult = true;
-                                }
+                                bResult = bContinue && process.ExitCode == 0;
                             }
                         }
                     } catch (Exception ex) {

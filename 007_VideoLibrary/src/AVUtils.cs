@@ -407,9 +407,10 @@ namespace VideoLibrary
             double dYDiff = Math.Min(path_points[0].Y, path_points[1].Y);
 
             mtxRotate = new Matrix();
-            // Inverse of RotateBack: rotates the other way, then moves the result so the rotated
-            // canvas starts at (0,0). Only multiples of 360 skip the transform.
-            mtxRotate.RotateAt(-iRotation, iCanvasWidth / 2.0, iCanvasHeight / 2.0);
+            // Inverse of RotateBack: rotates by the angle that RotateBack undoes, then moves the
+            // result so the rotated canvas starts at (0,0). Only multiples of 360 skip the
+            // transform.
+            mtxRotate.RotateAt(iRotation, iCanvasWidth / 2.0, iCanvasHeight / 2.0);
             mtxRotate.Translate(-dXDiff, -dYDiff);
 
             Point pStart = new Point(iLeft, iTop);
@@ -771,7 +772,7 @@ namespace VideoLibrary
                 string sTest = String.Format("-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"{0}\"", sMovieFilename);
 
                 //Create a new Process, not yet is running
-                Process process = new Process
+                using Process process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {
@@ -780,7 +781,9 @@ namespace VideoLibrary
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
-                        RedirectStandardError = true
+                        // Not redirected: an error pipe that nobody reads could fill and block
+                        // ffprobe.
+                        RedirectStandardError = false
                     },
                     EnableRaisingEvents = true
                 };
@@ -867,6 +870,7 @@ namespace VideoLibrary
                         {
                             task.Wait();
                             task = null;
+                            process.Dispose();
 
                             //http://trac.ffmpeg.org/ticket/2048
                             if (sErrorOutputResult.Contains("Could not find ref with POC") || sErrorOutputResult.Contains("Conversion failed!") || sErrorOutputResult.Contains("error while decoding"))
@@ -1014,6 +1018,7 @@ namespace VideoLibrary
 
 
                 Task task = null;
+                Process process = null;
 
                 try
                 {
@@ -1034,7 +1039,7 @@ namespace VideoLibrary
                     BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
                     //Create a new Process, not yet is running
-                    Process process = new Process
+                    process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -1078,6 +1083,7 @@ namespace VideoLibrary
                 // only when the stream reaches end.
                 if(task!=null)
                     task.Wait();
+                process?.Dispose();
 
                 if (csdsResult == CheckSupportedDimensionsStatus.Success)
                 {
@@ -1174,12 +1180,13 @@ namespace VideoLibrary
                 string sLocalStandardError = "";
 
                 Task task = null;
+                Process process = null;
                 try
                 {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
                     //Create a new Process, not yet is running
-                    Process process = new Process
+                    process = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -1240,7 +1247,7 @@ namespace VideoLibrary
                     {
                         task.Wait();
                     }
-
+                    process?.Dispose();
                 }
                
                 sStandardError = sLocalStandardError;

@@ -513,14 +513,17 @@ namespace VideoLibrary
                             process.Kill();
                         }
                     }
-                    if (pConvertProgress != null)
+                    if (bContinue == true && pConvertProgress != null)
                     {
-                        // A final full-progress call is made after the stream ends. Its return
-                        // value decides success, so a callback can still reject the export here.
+                        // A final full-progress call is made after the stream ends, unless the
+                        // export was stopped. Its return value decides success, so a callback can
+                        // still reject the export here.
                         bContinue = pConvertProgress(dTotalLengthSecs, dTotalLengthSecs);
                     }
 
-                    if (bContinue == true)
+                    // A Stop that killed the encoder may have ended the stream before the loop
+                    // saw the flag.
+                    if (bContinue == true && bTerminate == false)
                     {
                         bResult = true;
                     }
@@ -551,6 +554,7 @@ namespace VideoLibrary
                 // "Conversion failed" check could read partial text.
                 if (taskErrorOutput != null)
                     taskErrorOutput.Wait();
+                pFFMPEGProcess?.Dispose();
 
                 if (bResult == true)
                 {
@@ -605,7 +609,7 @@ namespace VideoLibrary
                 List<double> listResult = new List<double>();
                 try
                 {
-                    System.Diagnostics.Process process = new System.Diagnostics.Process();
+                    using System.Diagnostics.Process process = new System.Diagnostics.Process();
                     process.StartInfo = new System.Diagnostics.ProcessStartInfo(
                         sFFMPEGPath + @"ffprobe.exe",
                         arguments: @"-skip_frame nokey -select_streams v -show_frames -show_entries frame=pts_time,pict_type """ + sMovieFilename + @""""
@@ -614,7 +618,9 @@ namespace VideoLibrary
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
-                        RedirectStandardError = true
+                        // Not redirected: an error pipe that nobody reads could fill and block
+                        // ffprobe.
+                        RedirectStandardError = false
                     };
                     process.EnableRaisingEvents = true;
                     process.Start();
@@ -655,6 +661,9 @@ namespace VideoLibrary
         {
             using (new LogAuto(MethodBase.GetCurrentMethod()))
             {
+                // The flag is set before the kill, so the conversion sees it once the encoder's
+                // output ends.
+                this.bTerminate = true;
                 try
                 {
                     if (pFFMPEGProcess != null)
@@ -666,7 +675,6 @@ namespace VideoLibrary
                 {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "Exception {0}", ex.Message);
                 }
-                this.bTerminate = true;
             }
         }
     }

@@ -534,6 +534,13 @@ namespace VideoLibrary
                     if(pAVFilters.Create(pGraphParameters) == false)
                     {
                         BBLog.Error(MethodInfo.GetCurrentMethod(), "pAVFilters.Create error");
+                        // A failed effect graph is dropped for the copy-only graph below. A failed
+                        // copy-only graph is kept, so the fallback never recurses.
+                        if(pGraphParameters.lFiltersSequence[0].sName != "copy")
+                        {
+                            pAVFilters.Dispose();
+                            pAVFilters = null;
+                        }
                     }
                 }
 
@@ -542,7 +549,7 @@ namespace VideoLibrary
                 if(pAVFilters == null)
                 {
                     // This recursion passes a non-empty sequence. It reacquires the Mutex, which
-                    // is reentrant on the same thread, and a second failure would recurse again.
+                    // is reentrant on the same thread.
                     SetEmptyFilter();
                 }
 
@@ -616,10 +623,11 @@ namespace VideoLibrary
                     bRes = true;
                 }
 
-                // A graph that cannot be used is discarded, and ApplyTransposeFilter then passes
-                // frames through unrotated.
+                // A graph that cannot be used is released and discarded, and ApplyTransposeFilter
+                // then passes frames through unrotated.
                 if(pAVTransposeFilter.CanUse == false)
                 {
+                    pAVTransposeFilter.Dispose();
                     pAVTransposeFilter = null;
                 }
 
@@ -760,7 +768,7 @@ namespace VideoLibrary
         /// Guard value for maximum video frames to be cached/batched
         /// ограничение на размер очереди видеокадров
         /// </summary>
-        static int iMAX_FRAMES_IN_QUEUE = 5;
+        internal static int iMAX_FRAMES_IN_QUEUE = 5;
 
         /// <summary>
         /// Structure outlining a single packet, keeping the AVPacket structure as a value.<br>
