@@ -330,6 +330,9 @@ namespace VideoConverter.Tests
             AVUtils.TStreamInfo audio = AVUtils.GetFileInfo(media.FFmpegPath, sOutput, false).Single(x => x.StreamType == AVUtils.TStreamType.Audio);
             Assert.InRange(audio.dDurationSecs, 3.3, 3.5);
             Assert.False(new AVLosslessConverterAndMerger(media.FFmpegPath, sSource, 0, clips, Output("cancelled_" + sContainer + "." + sContainer), new AVLosslessConverter.ConvertProgress(CancelOnceFrom(clips.Clips.Count + 0.5)), null).ConvertAsync().Result);
+            // A clip past the end of the source can't be cut, and the merge fails with it.
+            clips.Clips.Add(new AVClips.AVClip(10, 1));
+            Assert.False(new AVLosslessConverterAndMerger(media.FFmpegPath, sSource, 0, clips, Output("pastend_" + sContainer + "." + sContainer), (current, total) => true, null).ConvertAsync().Result);
         }
 
         [Fact]
