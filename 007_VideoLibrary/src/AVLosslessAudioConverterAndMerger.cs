@@ -247,7 +247,7 @@ namespace VideoLibrary
                             bContinue = pConvertProgress(dDuration, dDuration);
                         }
 
-                        if (bContinue == true && bCutsDone && bJoined)
+                        if (bContinue == true && bJoined)
                         {
                             bRet = true;
                         }

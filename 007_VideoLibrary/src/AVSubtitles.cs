@@ -228,8 +228,6 @@ namespace VideoLibrary {
                         String sArgs = "-y -progress pipe:1 ";    // -y znamena "overwrite output file"
                                                                           // -progress pipe:1 znamena "pipe to standard output"
 
-                        // nejdriv zjistim delku celeho filmu, abych na jeji zaklade mohl odhadovat postup v % ukazovany uzivateli
-                        double dMl = AVUtils.GetMovieLength (sSubtilesFilename, sFFMPEGPath);
                         // Invariant formatting keeps a decimal point in the seconds, e.g. 14.5 is
                         // written as "-ss 14.5", whatever the current culture; with a comma ffmpeg
                         // would misread the value.

@@ -1448,8 +1448,8 @@ namespace VideoConverterUI.Data
                     // Failure fallback ladder: a failed run that cancel or delete did not stop
                     // moves Normal to ForceNonLossless to ForceNonHW, then gives up. If the
                     // failed run was not lossless, ForceNonLossless would repeat the same
-                    // attempt, so it is skipped straight to ForceNonHW. The enum order carries this logic, so new modes must be added in
-                    // escalation order.
+                    // attempt, so it is skipped straight to ForceNonHW. The enum order carries
+                    // this logic, so new modes must be added in escalation order.
                     this.curConvMode++;
                     if (this.curConvMode == ConvertTaskMode.ForceNonLossless && !wasLossless)
                         this.curConvMode++;
