@@ -22,7 +22,7 @@ namespace BBLogLibraryCore {
 	};
     public enum BBLogNotify {
         /// <summary>
-        /// Explicit values 9 and 10, likely matched against numbers exchanged with the server.
+        /// Fixed at 9 and 10: the host sends the number to the log server.
         /// </summary>
         ServerStop = 9, ServerSendLog = 10,
         /// <summary>
