@@ -35,9 +35,9 @@ namespace PrideVex.Social
         public override void Cancel()
         {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
-            if (cancellationToken != null)
+            if (cancellationTokenSource != null)
             {
-                cancellationToken.Cancel();
+                cancellationTokenSource.Cancel();
             }
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -111,7 +111,7 @@ namespace PrideVex.Social
             SRT = null;
 
             // A new source per call, so a Cancel from an earlier run does not stop this one.
-            cancellationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
             FBV6SubtitleResult res = null;
             try
             {
@@ -173,7 +173,7 @@ namespace PrideVex.Social
                     try
                     {
                         // upload the whole file
-                        HttpResponseMessage msg = await httpClient.PutAsync(res.Url, sc, cancellationToken.Token);
+                        HttpResponseMessage msg = await httpClient.PutAsync(res.Url, sc, cancellationTokenSource.Token);
                         if (!msg.IsSuccessStatusCode)
                         {
                             BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, failed uploading file");
@@ -188,7 +188,7 @@ namespace PrideVex.Social
                         // This cancel request is awaited before the token is checked. If the
                         // request throws, the outer catch runs instead.
                         await GetAsync<FBV6SubtitleResult>("fbv6subtitle.ashx", "mode=cancel&id=" + res.Id);
-                        if (cancellationToken.IsCancellationRequested)
+                        if (cancellationTokenSource.IsCancellationRequested)
                         {
                             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, cancelled");
                             return TranscribeClientStatus.Cancelled;
@@ -211,14 +211,14 @@ namespace PrideVex.Social
                 }
                 // The loop also ends when the state leaves Process or the Result turns into an
                 // error. The checks after the loop sort out which case it was.
-                while (!cancellationToken.IsCancellationRequested && (res.Result == FBV6SubtitleErrorCodes.Success && res.State == FBOFBV6SubtitleState.Process))
+                while (!cancellationTokenSource.IsCancellationRequested && (res.Result == FBV6SubtitleErrorCodes.Success && res.State == FBOFBV6SubtitleState.Process))
                 {
                     res = await GetAsync<FBV6SubtitleResult>("fbv6subtitle.ashx", "mode=state&id=" + res.Id);
                     try
                     {
                         // A cancel throws out of Delay. The exception is swallowed, and the loop
                         // condition then sees the cancel.
-                        await Task.Delay(1000, cancellationToken.Token);
+                        await Task.Delay(1000, cancellationTokenSource.Token);
                         RaiseProgressEvent(TranscribeClientStatus.Processing, -1);
                     }
                     catch
@@ -227,7 +227,7 @@ namespace PrideVex.Social
                     }
                 }
                 // Check status for errors
-                if (cancellationToken.IsCancellationRequested)
+                if (cancellationTokenSource.IsCancellationRequested)
                 {
                     await GetAsync<FBV6SubtitleResult>("fbv6subtitle.ashx", "mode=cancel&id=" + res.Id);
                     BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit, cancelled");
@@ -310,7 +310,7 @@ namespace PrideVex.Social
             public string Id { get; set; }
             public string Url { get; set; }
         }
-        private CancellationTokenSource cancellationToken = null;
+        private CancellationTokenSource cancellationTokenSource = null;
         private string user;
         private string license;
         private string hid;

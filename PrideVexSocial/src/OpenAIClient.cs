@@ -24,9 +24,9 @@ namespace PrideVex.Social
         public override void Cancel()
         {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
-            if (cancellationToken != null)
+            if (cancellationTokenSource != null)
             {
-                cancellationToken.Cancel();
+                cancellationTokenSource.Cancel();
             }
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Exit");
         }
@@ -37,7 +37,7 @@ namespace PrideVex.Social
             // remains.
             SRT = null;
 
-            cancellationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
             try
             {
                 FileInfo sourceFile = new FileInfo(filePath);
@@ -78,7 +78,7 @@ namespace PrideVex.Social
                     // The response is asked for in SRT form, so it is read as a plain string.
                     content.Add(new StringContent("srt"), "response_format");
 
-                    SRT = await PostAsync<string>("audio/transcriptions", content, null, cancellationToken.Token);
+                    SRT = await PostAsync<string>("audio/transcriptions", content, null, cancellationTokenSource.Token);
                 }
                 if (SRT == null)
                 {
@@ -106,6 +106,6 @@ namespace PrideVex.Social
             return TranscribeClientStatus.Error;
         }
 
-        private CancellationTokenSource cancellationToken = null;
+        private CancellationTokenSource cancellationTokenSource = null;
     }
 }
