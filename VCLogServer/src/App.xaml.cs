@@ -292,10 +292,10 @@ namespace VCLogServer
                                 // bSendingReport then stays true until ReportSender_Complete or
                                 // ReportSender_Error clears it. Silent sends subscribe no
                                 // handlers, so nothing clears or reports them.
-                                bool bSND = SendLog();
+                                bool bSendStarted = SendLog();
                                 if (!sendLogParams.Silent)
                                 {
-                                    bSendingReport = bSND;
+                                    bSendingReport = bSendStarted;
                                     if (!bSendingReport)
                                         sendReportWindow = null;
                                     if (!bSendingReport && threadExitReceived)
@@ -429,7 +429,7 @@ namespace VCLogServer
 
                 string fileName = "VCLogReport_from_" + ToFileNamePart(fromEmail) + ".zip";
                 string zipPath = Path.Combine(System.IO.Path.GetTempPath(), fileName);
-                if (File.Exists(System.IO.Path.Combine(zipPath)))
+                if (File.Exists(zipPath))
                 {
                     try { File.Delete(zipPath); }
                     catch  { }
@@ -437,7 +437,7 @@ namespace VCLogServer
                 int uniquenessCounter = 0;
                 // If an old zip could not be deleted, _1, _2, … is appended until a free name is
                 // found. For example, "VCLogReport_from_x_1.zip".
-                while (File.Exists(System.IO.Path.Combine(zipPath)))
+                while (File.Exists(zipPath))
                     zipPath = Path.Combine(System.IO.Path.GetTempPath(), Path.GetFileNameWithoutExtension(fileName) + "_" + (++uniquenessCounter).ToString() + Path.GetExtension(fileName));
 
                 // log 
@@ -450,27 +450,27 @@ namespace VCLogServer
                     }
 
                     // VC settings
-                    string filterdLogPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), VCUtils.VCConst.CompanyName, VCUtils.VCConst.AppNameLongNS);
-                    if (Directory.Exists(filterdLogPath))
+                    string settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), VCUtils.VCConst.CompanyName, VCUtils.VCConst.AppNameLongNS);
+                    if (Directory.Exists(settingsPath))
                     {
-                        IEnumerable<string> filesXml = Directory.EnumerateFiles(filterdLogPath, "*.xml", SearchOption.TopDirectoryOnly);
-                        IEnumerable<string> filesTmp = Directory.EnumerateFiles(filterdLogPath, "*.tmp", SearchOption.TopDirectoryOnly);
-                        IEnumerable<string> filesJson = Directory.EnumerateFiles(filterdLogPath, "*.json", SearchOption.TopDirectoryOnly);
-                        IEnumerable<string> filesBak = Directory.EnumerateFiles(filterdLogPath, "*.bak", SearchOption.TopDirectoryOnly);
+                        IEnumerable<string> filesXml = Directory.EnumerateFiles(settingsPath, "*.xml", SearchOption.TopDirectoryOnly);
+                        IEnumerable<string> filesTmp = Directory.EnumerateFiles(settingsPath, "*.tmp", SearchOption.TopDirectoryOnly);
+                        IEnumerable<string> filesJson = Directory.EnumerateFiles(settingsPath, "*.json", SearchOption.TopDirectoryOnly);
+                        IEnumerable<string> filesBak = Directory.EnumerateFiles(settingsPath, "*.bak", SearchOption.TopDirectoryOnly);
 
                         // Union drops any path matched by more than one pattern. Settings files go
                         // to the zip root, and one that fails is logged and skipped rather than
                         // failing the report.
                         var files = filesXml.Union(filesTmp).Union(filesJson).Union(filesBak);
-                        foreach (string filterdLogFile in files)
+                        foreach (string settingsFile in files)
                         {
                             try
                             {
-                                AddFileToZip(archive, "", filterdLogFile);
+                                AddFileToZip(archive, "", settingsFile);
                             }
                             catch (Exception ex)
                             {
-                                BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed adding file {0}", filterdLogFile);
+                                BBLog.Error(MethodInfo.GetCurrentMethod(), "Failed adding file {0}", settingsFile);
                                 BBLog.Exception(MethodInfo.GetCurrentMethod(), ex);
                             }
                         }
@@ -549,8 +549,8 @@ namespace VCLogServer
             {
                 // Trailing backslashes are trimmed first, so GetFileName does not return an empty
                 // name.
-                string test = System.IO.Path.GetFileName(folder.Trim('\\'));
-                scan += new string('\t', level) + test + @"\" + "\r\n";
+                string folderName = System.IO.Path.GetFileName(folder.Trim('\\'));
+                scan += new string('\t', level) + folderName + @"\" + "\r\n";
                 ScanFolder(ref scan, folder, level + 1);
             }
 
@@ -575,8 +575,7 @@ namespace VCLogServer
                 }
                 catch { }
 
-                var str = "";
-                scan += new string('\t', level) + string.Format("{0} (size: {1}{2}{3})\r\n", System.IO.Path.GetFileName(file), fileSize, fileVersion, str);
+                scan += new string('\t', level) + string.Format("{0} (size: {1}{2})\r\n", System.IO.Path.GetFileName(file), fileSize, fileVersion);
             }
 
             return true;
