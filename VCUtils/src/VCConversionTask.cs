@@ -92,26 +92,22 @@ namespace VCUtils
 
             for (int i = 0; i < Clips.Count; i++)
             {
-                VCClip clip = Clips[i];
-                task.Clips.Add(clip);
+                task.Clips.Add(Clips[i]);
             }
 
             for (int i = 0; i < SubtitlesExternal.Count; i++)
             {
-                VCSubtitleBase subtitle = SubtitlesExternal[i];
-                task.SubtitlesExternal.Add(subtitle);
+                task.SubtitlesExternal.Add(SubtitlesExternal[i]);
             }
 
             for (int i = 0; i < SubtitlesEmbedded.Count; i++)
             {
-                VCSubtitleBase subtitle = SubtitlesEmbedded[i];
-                task.SubtitlesEmbedded.Add(subtitle);
+                task.SubtitlesEmbedded.Add(SubtitlesEmbedded[i]);
             }
 
             for (int i = 0; i < AudioTracksEmbedded.Count; i++)
             {
-                VCAudioTrack audio = AudioTracksEmbedded[i];
-                task.AudioTracksEmbedded.Add(audio);
+                task.AudioTracksEmbedded.Add(AudioTracksEmbedded[i]);
             }
 
             // clone thumb file
@@ -207,7 +203,7 @@ namespace VCUtils
             EncoderParameters jpegEncParams = new EncoderParameters(1);
             jpegEncParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 80L);
 
-            // Width 640 with height 0, presumably keeping the aspect ratio, at JPEG quality 80.
+            // Width 640 with height 0 keeps the aspect ratio, at JPEG quality 80.
             BBUtils.ResizeImageFile(bmpPath, GetThumbPath(), 640, 0, ImageFormat.Jpeg, jpegEncParams);
 
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Exit");

@@ -67,7 +67,7 @@ namespace VCUtils
         {
             BBLog.Info(MethodBase.GetCurrentMethod(), "Enter");
 
-            VCCommonSettings settings = (VCCommonSettings)VCSettings.Load(SettingsPath, typeof(VCCommonSettings), (string)null);
+            VCCommonSettings settings = (VCCommonSettings)VCSettings.Load(SettingsPath, typeof(VCCommonSettings), null);
 
             settings.Version = PrideVex.BBUtils.GetApplicationVersion();
 

@@ -116,7 +116,7 @@ namespace VCUtils
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            VCMainSettings settings = (VCMainSettings)VCSettings.Load(SettingsPath, typeof(VCMainSettings), (string)null);
+            VCMainSettings settings = (VCMainSettings)VCSettings.Load(SettingsPath, typeof(VCMainSettings), null);
 
             settings.Version = BBUtils.GetApplicationVersion();
 

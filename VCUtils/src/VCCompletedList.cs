@@ -90,7 +90,7 @@ namespace VCUtils
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            VCCompletedList cache = (VCCompletedList)VCSettings.Load(SettingsPath, typeof(VCCompletedList), (string)null);
+            VCCompletedList cache = (VCCompletedList)VCSettings.Load(SettingsPath, typeof(VCCompletedList), null);
 
             // Cleanup runs against the loaded Files, so it must come after Load; running it on an
             // empty list would delete every thumbnail.

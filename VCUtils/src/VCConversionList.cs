@@ -134,7 +134,7 @@ namespace VCUtils
         {
             BBLog.Info(MethodInfo.GetCurrentMethod(), "Enter");
 
-            VCConversionList cache = (VCConversionList)VCSettings.Load(SettingsPath, typeof(VCConversionList), (string)null);
+            VCConversionList cache = (VCConversionList)VCSettings.Load(SettingsPath, typeof(VCConversionList), null);
 
             // Must run after loading so the saved tasks protect their files; the version is
             // stamped afterwards and reaches disk only on the next Save.

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace VCUtils
 {
@@ -25,7 +24,6 @@ namespace VCUtils
         /// Every Equals in these types first requires the exact runtime type, so a boxed value of
         /// another type never compares equal.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCVideoEncoder))
@@ -61,7 +59,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCAudioEncoder))
@@ -131,7 +128,6 @@ namespace VCUtils
                 return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCVideoDimensions))
@@ -168,7 +164,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCVideoQuality))
@@ -202,7 +197,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCVideoFps))
@@ -237,7 +231,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCBitrate))
@@ -269,7 +262,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCAudioChannels))
@@ -299,7 +291,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCAudioSamplerate))
@@ -351,7 +342,6 @@ namespace VCUtils
             return descr;
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCExportProfile))
@@ -395,7 +385,6 @@ namespace VCUtils
             Parameters = new System.Collections.Generic.Dictionary<string, object>();
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public override bool Equals(object obj)
         {
             if (obj != null && obj.GetType() == typeof(VCConversionEffect))

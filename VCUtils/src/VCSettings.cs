@@ -16,7 +16,7 @@ namespace VCUtils
     /// </summary>
     public class VCSettings : IDisposable
     {
-        private VCSettingsUpdatedHandler OnUdated;
+        private VCSettingsUpdatedHandler OnUpdated;
 
         private FileSystemWatcher fileWatcher;
         private System.Threading.Timer fileWatcherTimer;
@@ -35,7 +35,7 @@ namespace VCUtils
             // burst began.
             bool externChanged = !savingFileOnTimer;
             args = new VCSettingsUpdatedArgs(externChanged);
-            handler = OnUdated;
+            handler = OnUpdated;
 
             if (handler != null)
             {
@@ -82,20 +82,20 @@ namespace VCUtils
         {
             add
             {
-                OnUdated += value;
+                OnUpdated += value;
                 UpdateFileWatcher();
             }
 
             remove
             {
-                OnUdated -= value;
+                OnUpdated -= value;
                 UpdateFileWatcher();
             }
         }
 
-        protected void raise_Updated(object sender, VCSettingsUpdatedArgs e)
+        protected void RaiseUpdated(object sender, VCSettingsUpdatedArgs e)
         {
-            VCSettingsUpdatedHandler handler = OnUdated;
+            VCSettingsUpdatedHandler handler = OnUpdated;
 
             if (handler != null)
             {
@@ -221,26 +221,18 @@ namespace VCUtils
             if (fileWatcherTimer != null)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Delete file watcher timer");
-                IDisposable disposable = fileWatcherTimer;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                fileWatcherTimer.Dispose();
                 fileWatcherTimer = null;
             }
 
             if (fileWatcher != null)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Delete file watcher");
-                IDisposable disposable = fileWatcher;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                fileWatcher.Dispose();
                 fileWatcher = null;
             }
 
-            if (!String.IsNullOrEmpty(lastPath) && OnUdated != null)
+            if (!String.IsNullOrEmpty(lastPath) && OnUpdated != null)
             {
                 BBLog.Info(MethodBase.GetCurrentMethod(), "Create file watcher");
                 // This watches only the one file name in its folder, not the whole folder. On a
