@@ -838,7 +838,7 @@ namespace VideoConverterUI.Data
                         curConvTask.Progress = 0;
                     else
                     {
-                        double progress = curConvTask.Task.Clips[curConvClip].StartLocal / (double)curConvTask.Task.Clips[curConvTask.Task.Clips.Count - 1].EndLocal;
+                        double progress = curConvTask.Task.Clips[curConvClip].StartLocal / curConvTask.Task.Clips[curConvTask.Task.Clips.Count - 1].EndLocal;
                         curConvTask.Progress = (int)(progress * 100.0);
                     }
                 }
@@ -880,7 +880,7 @@ namespace VideoConverterUI.Data
 
         private string curDestinationFile = null;
 
-        private string CreateFBWatermak(ConversionTaskItem item, AVEffects avEffects, List<AVEffects.AVEffect> listEffects)
+        private string CreateFBWatermark(ConversionTaskItem item, AVEffects avEffects, List<AVEffects.AVEffect> listEffects)
         {
             BBLogLibraryCore.BBLog.Info(System.Reflection.MethodInfo.GetCurrentMethod(), "Enter");
 
@@ -1016,8 +1016,8 @@ namespace VideoConverterUI.Data
                 var dimensionsLimit = VideoLibrary.AVUtils.CheckSupportedDimensions(FFMpegPath, vEncoder.id, 
                     this.curConvMode != ConvertTaskMode.ForceNonHW ? this.GetH264HWEncoder() : "",
                     this.curConvMode != ConvertTaskMode.ForceNonHW ? this.GetHEVCHWEncoder() : "",
-                    (int)prf.user.video_settings.dimensions.width,
-                    (int)prf.user.video_settings.dimensions.height);
+                    prf.user.video_settings.dimensions.width,
+                    prf.user.video_settings.dimensions.height);
 
                 if (dimensionsLimit != CheckSupportedDimensionsStatus.Success)
                 {
@@ -1235,7 +1235,7 @@ namespace VideoConverterUI.Data
                         }
 
                         if (app.IsLicenseLimitedFor(VCLimitation.FBWatermark))
-                            tmpFBWatermarkPath = CreateFBWatermak(item, avEffects, afterEffects);
+                            tmpFBWatermarkPath = CreateFBWatermark(item, avEffects, afterEffects);
 
                         effects = AVEffects.GenerateCommandLineArguments(EffectImagesPath, avEffects, item.Task.SourceData.Dimensions.width, item.Task.SourceData.Dimensions.height, preEffects,
                             userJObject, exportFormatsJObject, System.Windows.Media.Colors.Black, afterEffects, out extraInputs);
@@ -1341,7 +1341,7 @@ namespace VideoConverterUI.Data
             this.avLosslessConverter = null;
             this.avLosslessAudioConverter = null;
 
-            //Delete tmp FB watemark
+            //Delete tmp FB watermark
             if (System.IO.File.Exists(this.tmpFBWatermarkPath))
                 PrideVex.BBUtils.TryDeleteFile(this.tmpFBWatermarkPath);
             this.tmpFBWatermarkPath = null;

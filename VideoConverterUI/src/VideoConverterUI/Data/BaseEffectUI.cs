@@ -353,7 +353,7 @@ namespace VideoConverterUI.Data
                     changed |= !GetEffectByName(name).Equals(backupEffects[name]);
                 }
 
-                #region CLEAR_EDAULT_EFFECTS
+                #region CLEAR_DEFAULT_EFFECTS
                 var profileList = definedEffects[name].IsBeforeList
                     ? TaskItem.Task.EffectsBeforeProfile
                     : TaskItem.Task.EffectsAfterProfile;

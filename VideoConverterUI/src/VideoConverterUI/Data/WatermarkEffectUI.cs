@@ -169,7 +169,7 @@ namespace VideoConverterUI.Data
 
         private BBColor ColorFromString(string value)
         {
-            return new BBColor((Color)ColorConverter.ConvertFromString((string)value));
+            return new BBColor((Color)ColorConverter.ConvertFromString(value));
         }
 
         private string ColorToString(BBColor value)
@@ -187,7 +187,7 @@ namespace VideoConverterUI.Data
                 {
                     // fore color
 
-                    _Foreground = ColorFromString((string)(HasOverlayEffect ? OverlayEffect.Parameters["_vc_foreground"] : ((VCConversionEffect)GetDefaultEffectByName(OverlayName)).Parameters["_vc_foreground"]));
+                    _Foreground = ColorFromString((string)(HasOverlayEffect ? OverlayEffect.Parameters["_vc_foreground"] : GetDefaultEffectByName(OverlayName).Parameters["_vc_foreground"]));
                     // Alpha or colour edits on the cached colour are written back to the effect
                     // through this handler.
                     _Foreground.PropertyChanged += Color_PropertyChanged;
@@ -285,7 +285,7 @@ namespace VideoConverterUI.Data
         }
 
         /// <summary>
-        /// Must be called whenever a property that influnces the size of the text block is changed
+        /// Must be called whenever a property that influences the size of the text block is changed
         /// ie. Text, Font, FontSize, etc
         /// </summary>
         private void UpdateTextBoundingBox()
@@ -741,7 +741,7 @@ namespace VideoConverterUI.Data
                         string path = Path.Combine(VCConversionList.GetOverlaysPath(), Guid.NewGuid().ToString() + ".png");
                         using (FileStream fileStream = File.OpenWrite(path))
                         {
-                            bmp.Save((Stream)fileStream);
+                            bmp.Save(fileStream);
                         }
 
                         Int32Rect bb = TextBoundingBox;

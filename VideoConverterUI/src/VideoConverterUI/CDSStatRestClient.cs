@@ -38,7 +38,7 @@ namespace VideoConverterUI
         public string HardwareId { get; set; }
 
         ///<Summary>
-        /// Getor set Version
+        /// Get or set Version
         ///<Summary>
         public string Version { get; set; }
         
@@ -144,7 +144,7 @@ namespace VideoConverterUI
         public string HardwareId { get; set; }
 
         ///<Summary>
-        /// Getor set Version
+        /// Get or set Version
         ///<Summary>
         public string Version { get; set; }
 

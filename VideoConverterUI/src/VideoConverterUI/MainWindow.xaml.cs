@@ -633,7 +633,7 @@ namespace VideoConverterUI
         private void Subtitle_Click(object sender, RoutedEventArgs e) {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
             RadioButton rb = sender as RadioButton;
-            FBPopupBox popup = BBUtils.FindParent<FBPopupBox>(rb) as FBPopupBox;
+            FBPopupBox popup = BBUtils.FindParent<FBPopupBox>(rb);
             ConversionTaskItem item = popup.DataContext as ConversionTaskItem;
 
             SubtitleItem si = rb.DataContext as SubtitleItem; 
@@ -783,7 +783,7 @@ namespace VideoConverterUI
         private void AudioTrack_Click(object sender, RoutedEventArgs e) {
             BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "Enter");
             RadioButton rb = sender as RadioButton;
-            FBPopupBox popup = BBUtils.FindParent<FBPopupBox>(rb) as FBPopupBox;
+            FBPopupBox popup = BBUtils.FindParent<FBPopupBox>(rb);
             ConversionTaskItem item = popup.DataContext as ConversionTaskItem;
 
             AudioItem ai = rb.DataContext as AudioItem;

@@ -242,11 +242,11 @@ namespace VideoConverterUI.Data
             switch (encoderID)
             {
                 // Id 0 maps to an empty name, which callers treat as an unsupported input encoder.
-                case (AVUtils.TAVEncoderID)0:
+                case AVUtils.TAVEncoderID.unknown:
                     return "";
                 // Mapped to "h265" so it compares equal to the profile's encoder name; other ids
                 // use the enum's own name.
-                case (AVUtils.TAVEncoderID)173://HEVC
+                case AVUtils.TAVEncoderID.hevc://HEVC
                     return "h265";
                 default:
                     return encoderID.ToString();
