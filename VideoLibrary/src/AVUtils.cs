@@ -314,35 +314,35 @@ namespace VideoLibrary
             return false;
         }
 
-        public static unsafe void GetActualAspectRatio(ref int SampleAspectRationNum, ref int SampleAspectRationDen, int iSampleWidth, int iSampleHeight, out int iActualAspectRationNum, out int iActualAspectRationDen)
+        public static unsafe void GetActualAspectRatio(ref int SampleAspectRatioNum, ref int SampleAspectRatioDen, int iSampleWidth, int iSampleHeight, out int iActualAspectRatioNum, out int iActualAspectRatioDen)
         {
-            if ((SampleAspectRationNum == 0) || (SampleAspectRationDen == 0))
+            if ((SampleAspectRatioNum == 0) || (SampleAspectRatioDen == 0))
             {
-                SampleAspectRationNum = 1;
-                SampleAspectRationDen = 1;
+                SampleAspectRatioNum = 1;
+                SampleAspectRatioDen = 1;
             }
 
-            fixed (int* num = &iActualAspectRationNum, den = &iActualAspectRationDen)
+            fixed (int* num = &iActualAspectRatioNum, den = &iActualAspectRatioDen)
             {
                 // Display aspect = (width*SAR.num) : (height*SAR.den), reduced with terms up to
                 // 1048576. Example: 720x576 with SAR 16:15 gives 11520:8640 = 4:3. A SAR with a
                 // zero term is treated as 1:1, and the caller's ref arguments are changed to
                 // match.
-                ffmpeg.av_reduce(num, den, iSampleWidth * SampleAspectRationNum, iSampleHeight * SampleAspectRationDen, 1024 * 1024);
+                ffmpeg.av_reduce(num, den, iSampleWidth * SampleAspectRatioNum, iSampleHeight * SampleAspectRatioDen, 1024 * 1024);
             }
         }
 
-        public static void GetActualWidthAndHeight(int iWidth, int iHeight, int iAspectRationNum, int iAspectRatioDen, out int iActualWidth, out int iActualHeight)
+        public static void GetActualWidthAndHeight(int iWidth, int iHeight, int iAspectRatioNum, int iAspectRatioDen, out int iActualWidth, out int iActualHeight)
         {
             iActualHeight = iHeight;
             // Keeps the height and widens to the aspect ratio; if that would be narrower than the
             // stored width, keeps the width and grows the height instead. Example: 720x576 at 4:3
             // gives 768x576. A zero aspect term divides by zero.
-            iActualWidth = iActualHeight * iAspectRationNum / iAspectRatioDen;
+            iActualWidth = iActualHeight * iAspectRatioNum / iAspectRatioDen;
             if (iActualWidth < iWidth)
             {
                 iActualWidth = iWidth;
-                iActualHeight = iActualWidth * iAspectRatioDen / iAspectRationNum;
+                iActualHeight = iActualWidth * iAspectRatioDen / iAspectRatioNum;
             }
         }
 
@@ -470,7 +470,7 @@ namespace VideoLibrary
             {
                 get
                 {
-                    return Marshal.PtrToStringAnsi(new System.IntPtr((void*)pAVOutputFormat->name));
+                    return Marshal.PtrToStringAnsi(new System.IntPtr(pAVOutputFormat->name));
                 }
             }
 
@@ -478,7 +478,7 @@ namespace VideoLibrary
             {
                 get
                 {
-                    return Marshal.PtrToStringAnsi(new System.IntPtr((void*)pAVOutputFormat->long_name));
+                    return Marshal.PtrToStringAnsi(new System.IntPtr(pAVOutputFormat->long_name));
                 }
             }
 
@@ -486,7 +486,7 @@ namespace VideoLibrary
             {
                 get
                 {
-                    return Marshal.PtrToStringAnsi(new System.IntPtr((void*)pAVOutputFormat->extensions));
+                    return Marshal.PtrToStringAnsi(new System.IntPtr(pAVOutputFormat->extensions));
                 }
             }
 
@@ -534,7 +534,7 @@ namespace VideoLibrary
             {
                 get
                 {
-                    return Marshal.PtrToStringAnsi(new System.IntPtr((void*)pCodec->name));
+                    return Marshal.PtrToStringAnsi(new System.IntPtr(pCodec->name));
                 }
             }
 
@@ -542,7 +542,7 @@ namespace VideoLibrary
             {
                 get
                 {
-                    return Marshal.PtrToStringAnsi(new System.IntPtr((void*)pCodec->long_name));
+                    return Marshal.PtrToStringAnsi(new System.IntPtr(pCodec->long_name));
                 }
             }
 
@@ -941,7 +941,7 @@ namespace VideoLibrary
             }
         }
 
-        public static string GetDefautEncoderByCodecCommonName(string sCodecCommonName)
+        public static string GetDefaultEncoderByCodecCommonName(string sCodecCommonName)
         {
             using (new LogAuto(MethodBase.GetCurrentMethod()))
             {

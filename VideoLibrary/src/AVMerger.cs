@@ -45,11 +45,11 @@ namespace VideoLibrary
                 this.sAdditionalInputs = "";
                 if (listAdditionalInputs != null)
                 {
-                    foreach (String sAdtInpit in listAdditionalInputs)
+                    foreach (String sAdditionalInput in listAdditionalInputs)
                     {
                         // Each extra input becomes its own -i option in list order, so its input
                         // index is its position plus one after the concat list at 0.
-                        sAdditionalInputs += String.Format(" -i \"{0}\" ", sAdtInpit);
+                        sAdditionalInputs += String.Format(" -i \"{0}\" ", sAdditionalInput);
                     }
                 }
                 this.sFiltersParameters = sFiltersParameters;

@@ -95,11 +95,11 @@ namespace VideoLibrary
                 JToken jsonVideoSettings = jsonUser["video_settings"];
                 JToken jsonDimensions = jsonVideoSettings["dimensions"];
                 JToken jsonFPS = jsonVideoSettings["fps"];
-                JToken jsonBitreate = jsonVideoSettings["bitrate"];
+                JToken jsonBitrate = jsonVideoSettings["bitrate"];
                 JToken jsonQuality = jsonVideoSettings["quality"];
 
                 JToken jsonAudioSettings = jsonUser["audio_settings"];
-                JToken jsonAudioBitreate = jsonAudioSettings["bitrate"];
+                JToken jsonAudioBitrate = jsonAudioSettings["bitrate"];
                 JToken jsonAudioSamplerate = jsonAudioSettings["samplerate"];
 
                 // Get video encoder id
@@ -136,10 +136,10 @@ namespace VideoLibrary
                 int iFPSNum = jsonFPS["num"].Value<int>();
                 int iFPSDen = jsonFPS["den"].Value<int>();
 
-                int iBitreateModeValue = jsonBitreate["value"].Value<int>();
+                int iBitrateModeValue = jsonBitrate["value"].Value<int>();
                 int iQualityModeValue = jsonQuality["value"].Value<int>();
 
-                int iBitreateAudioValue = jsonAudioBitreate["value"].Value<int>();
+                int iBitrateAudioValue = jsonAudioBitrate["value"].Value<int>();
                 int iAudioSamplerateValue = jsonAudioSamplerate["value"].Value<int>();
 
                 // "options_overriders" must be present; a missing value makes the Contains calls
@@ -155,16 +155,16 @@ namespace VideoLibrary
                     // A positive bitrate takes precedence over quality. Quality is used only when
                     // bitrate is zero or less and quality is zero or more; with neither, no "-b:v"
                     // is emitted.
-                    if (iBitreateModeValue > 0)
+                    if (iBitrateModeValue > 0)
                     {
-                        BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "bitrate mode {0}", iBitreateModeValue);
-                        strVideoBitrateOption += String.Format(" -b:v {0}k", iBitreateModeValue);
+                        BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "bitrate mode {0}", iBitrateModeValue);
+                        strVideoBitrateOption += String.Format(" -b:v {0}k", iBitrateModeValue);
                     }
                     else if (iQualityModeValue > -1)
                     {
                         BBLog.Info(System.Reflection.MethodBase.GetCurrentMethod(), "quality mode {0}", iQualityModeValue);
-                        int iBitreateKbps = AVUtils.GetBitrateKbpsByQuality(iWidth, iHeight, iFPSNum, iFPSDen, iQualityModeValue);
-                        strVideoBitrateOption += String.Format(" -b:v {0}k", iBitreateKbps);
+                        int iBitrateKbps = AVUtils.GetBitrateKbpsByQuality(iWidth, iHeight, iFPSNum, iFPSDen, iQualityModeValue);
+                        strVideoBitrateOption += String.Format(" -b:v {0}k", iBitrateKbps);
                     }
                 }
                 if (!sOptionsOverriders.Contains("-b:a"))
@@ -172,7 +172,7 @@ namespace VideoLibrary
                     // The audio bitrate is appended to the video bitrate string, so
                     // strAudioBitrateOption stays empty and its slot in the format string is
                     // blank.
-                    if (iBitreateAudioValue > 0) strVideoBitrateOption += String.Format(" -b:a {0}k", iBitreateAudioValue);
+                    if (iBitrateAudioValue > 0) strVideoBitrateOption += String.Format(" -b:a {0}k", iBitrateAudioValue);
                 }
 
                 string strFPSOption = "";

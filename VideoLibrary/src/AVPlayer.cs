@@ -15,7 +15,7 @@ namespace VideoLibrary
 {
     public class AVPlayer
     {
-        public delegate void OnNewFrame(double dTimestampeSecs, bool bFirstFrameAfterSeek);
+        public delegate void OnNewFrame(double dTimestampSecs, bool bFirstFrameAfterSeek);
         public delegate void OnPauseContinue(bool bPaused);
         public delegate void OnLastFrame();
 

@@ -85,8 +85,8 @@ internal class AVFiltersParser
       {
       // A chain counts as having an output when its trimmed text ends in ']'. A chain that ends in
       // a filter argument has no output label.
-      string sTestForOuput= sFilterString.Trim();
-      if (sTestForOuput.EndsWith("]"))
+      string sTestForOutput= sFilterString.Trim();
+      if (sTestForOutput.EndsWith("]"))
         {
         return true;
         }

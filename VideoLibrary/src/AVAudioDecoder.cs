@@ -105,7 +105,7 @@ public partial class AVAudioDecoder : IDisposable
     public unsafe bool Push(AVFrame* pAVFrameIn)
       {
       bool bResult= false;
-      int iRes = av_buffersrc_add_frame_flags(pInputBufferContext, pAVFrameIn, (int)(AV_BUFFERSRC_FLAG_PUSH | AV_BUFFERSRC_FLAG_KEEP_REF));
+      int iRes = av_buffersrc_add_frame_flags(pInputBufferContext, pAVFrameIn, AV_BUFFERSRC_FLAG_PUSH | AV_BUFFERSRC_FLAG_KEEP_REF);
       if (iRes < 0)
         {
         BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "av_buffersrc_add_frame_flags error {0}", iRes);

@@ -381,7 +381,7 @@ namespace VideoLibrary
             IntPtr pBuffer;               
             int iStride;
             // Create bitmap and lockingBits it
-            WriteableBitmap retWritebleBitmap = pCreateWriteableBitmapAndLock(pFrameRGB24->width, pFrameRGB24->height, 96, 96, System.Windows.Media.PixelFormats.Rgb24, out pBuffer, out iStride, bSrcBitmap);
+            WriteableBitmap retWriteableBitmap = pCreateWriteableBitmapAndLock(pFrameRGB24->width, pFrameRGB24->height, 96, 96, System.Windows.Media.PixelFormats.Rgb24, out pBuffer, out iStride, bSrcBitmap);
 
             // copy ffmpeg 'RGB24' frame into unmanaged bitmap 'RGB24'
             int iBytesCount = Math.Min( pFrameRGB24->linesize[0], iStride);
@@ -400,9 +400,9 @@ namespace VideoLibrary
 
             // The bitmap has to be unlocked before it leaves this method, so that its pixels are
             // flushed and the bitmap can be shown.
-            pUnlockWriteableBitmap(retWritebleBitmap, pFrameRGB24->width, pFrameRGB24->height);
+            pUnlockWriteableBitmap(retWriteableBitmap, pFrameRGB24->width, pFrameRGB24->height);
 
-            return retWritebleBitmap;
+            return retWriteableBitmap;
         }
 
         /// <summary>
