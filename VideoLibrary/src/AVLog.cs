@@ -14,7 +14,7 @@ namespace VideoLibrary
         private static byte[] aFFMPEGLogBuffer = new byte[8192];
         private static bool bFFMPEGLogToString = false;
         private static String sFFMPEGLogString = "";
-        static private av_log_set_callback_callback av_Log_Set_Callback_Callback = null;
+        static private av_log_set_callback_callback pLogCallback = null;
 
         public static String GetFFMPEGErrorString(int iError)
         {
@@ -32,21 +32,21 @@ namespace VideoLibrary
             int iStrLen = 0;
             // The native text is zero-terminated; scan to the first zero so trailing buffer bytes
             // are not decoded. A full buffer with no zero yields all 8192 bytes.
-            for (iStrLen = 0; iStrLen < 8192; iStrLen++)
+            for (iStrLen = 0; iStrLen < aErrorBuffer.Length; iStrLen++)
             {
                 if (aErrorBuffer[iStrLen] == 0)
                 {
                     break;
                 }
             }
-            return Encoding.ASCII.GetString(aErrorBuffer, 0, iStrLen); ;
+            return Encoding.ASCII.GetString(aErrorBuffer, 0, iStrLen);
         }
 
-        public static unsafe void FFMPEGLogCallBack(void* p0, int p1, string p2, byte* p3)
+        public static unsafe void FFMPEGLogCallBack(void* pAVClass, int iLevel, string sFormat, byte* pArgs)
         {
             // Only info and error messages are kept; every other level is dropped before taking
             // the lock.
-            if ((p1 != ffmpeg.AV_LOG_INFO) && (p1 != ffmpeg.AV_LOG_ERROR))
+            if ((iLevel != ffmpeg.AV_LOG_INFO) && (iLevel != ffmpeg.AV_LOG_ERROR))
             {
                 return;
             }
@@ -64,11 +64,11 @@ namespace VideoLibrary
                     // line starts with a prefix.
                     int iPrintNewLine = 1;
 
-                    ffmpeg.av_log_format_line(p0, p1, p2, p3, (byte*)(void*)buffer_handle.AddrOfPinnedObject(), aFFMPEGLogBuffer.Length, &iPrintNewLine);
+                    ffmpeg.av_log_format_line(pAVClass, iLevel, sFormat, pArgs, (byte*)buffer_handle.AddrOfPinnedObject(), aFFMPEGLogBuffer.Length, &iPrintNewLine);
                     buffer_handle.Free();
 
                     int iStrLen = 0;
-                    for (iStrLen = 0; iStrLen < 8192; iStrLen++)
+                    for (iStrLen = 0; iStrLen < aFFMPEGLogBuffer.Length; iStrLen++)
                     {
                         if (aFFMPEGLogBuffer[iStrLen] == 0)
                         {
@@ -78,7 +78,7 @@ namespace VideoLibrary
 
                     String sNewLine = Encoding.ASCII.GetString(aFFMPEGLogBuffer, 0, iStrLen);
 
-                    if (p1 == ffmpeg.AV_LOG_ERROR)
+                    if (iLevel == ffmpeg.AV_LOG_ERROR)
                     {
                         BBLog.Error(System.Reflection.MethodBase.GetCurrentMethod(), "{0}", sNewLine);
                     }
@@ -98,8 +98,8 @@ namespace VideoLibrary
         {
             // Kept in a static field so the delegate stays alive while native code holds a pointer
             // to it; a collected delegate would crash the next log call.
-            av_Log_Set_Callback_Callback = new av_log_set_callback_callback(FFMPEGLogCallBack);
-            ffmpeg.av_log_set_callback(av_Log_Set_Callback_Callback);
+            pLogCallback = new av_log_set_callback_callback(FFMPEGLogCallBack);
+            ffmpeg.av_log_set_callback(pLogCallback);
         }
 
         public static void EnableLog()
