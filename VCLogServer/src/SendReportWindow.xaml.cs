@@ -25,13 +25,13 @@ namespace VCLogServer
             for (int i = 0; i < cbxLogsToSend.Items.Count && i < logCollectCount.Length; i++)
             {
                 ComboBoxItem item = cbxLogsToSend.Items[i] as ComboBoxItem;
-                string who = logCollectCount[i] == 1 ? Properties.Resources.one_session : string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
+                string sessionsText = logCollectCount[i] == 1 ? Properties.Resources.one_session : string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
                 switch ((BBLogCollect)i)
                 {
-                    case BBLogCollect.Last2Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, who); break;
-                    case BBLogCollect.Today: item.Content = string.Format(Properties.Resources.Last_day_p, who); break;
-                    case BBLogCollect.Last2Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, who); break;
-                    case BBLogCollect.Last5Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, who); break;
+                    case BBLogCollect.Last2Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, sessionsText); break;
+                    case BBLogCollect.Today: item.Content = string.Format(Properties.Resources.Last_day_p, sessionsText); break;
+                    case BBLogCollect.Last2Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, sessionsText); break;
+                    case BBLogCollect.Last5Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, sessionsText); break;
                 }
             }
         }

@@ -118,18 +118,18 @@ namespace VideoConverterUI
 					BBLogCollect logCollect = (BBLogCollect)i;
 					if (logCollect >= 0 && i < logCollectCount.Length)
 					{
-						string who = "";
+						string sessionsText = "";
 						if (logCollectCount[i] == 1)
-							who = Properties.Resources.one_session;
+							sessionsText = Properties.Resources.one_session;
 						else
-							who = string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
+							sessionsText = string.Format(Properties.Resources.n_sessions, logCollectCount[i]);
 
 						switch (logCollect)
 						{
-							case BBLogCollect.Last2Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, who); break;
-							case BBLogCollect.Today: item.Content = string.Format(Properties.Resources.Last_day_p, who); break;
-							case BBLogCollect.Last2Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, who); break;
-							case BBLogCollect.Last5Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, who); break;
+							case BBLogCollect.Last2Sessions: item.Content = string.Format(Properties.Resources.Last_two_sessions_p, sessionsText); break;
+							case BBLogCollect.Today: item.Content = string.Format(Properties.Resources.Last_day_p, sessionsText); break;
+							case BBLogCollect.Last2Days: item.Content = string.Format(Properties.Resources.Last_2_days_p, sessionsText); break;
+							case BBLogCollect.Last5Days: item.Content = string.Format(Properties.Resources.Last_5_days_p, sessionsText); break;
 						}
 					}
 				}

@@ -428,9 +428,8 @@ namespace VideoConverterUI.Data
                 {
                     if (value)
                     {
-                        // Calling this adds the vflip effect; the local variable itself is not
-                        // used.
-                        var Effect = GetEffectByName(VFlipName);
+                        // Calling this adds the vflip effect.
+                        GetEffectByName(VFlipName);
                     }
                     else
                     {
