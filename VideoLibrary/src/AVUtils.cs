@@ -769,7 +769,7 @@ namespace VideoLibrary
 
                 // ffprobe prints only the bare container duration in seconds, one number per line,
                 // which the loop below parses.
-                string sTest = String.Format("-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"{0}\"", sMovieFilename);
+                string sArgs = String.Format("-v error -show_entries format=duration -of default=noprint_wrappers=1:nokey=1 \"{0}\"", sMovieFilename);
 
                 //Create a new Process, not yet is running
                 using Process process = new Process
@@ -777,7 +777,7 @@ namespace VideoLibrary
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = String.Format("{0}ffprobe.exe",sFFMPEGPath),
-                        Arguments = sTest,
+                        Arguments = sArgs,
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         CreateNoWindow = true,
@@ -833,9 +833,9 @@ namespace VideoLibrary
 
                     foreach (string test in asTests)
                     {
-                        string sSecond = String.Format(NumberFormatInfo.InvariantInfo, test, dFrameTimestampSecs, sMovieFilename, iVideoStreamIndex, sImageFilename);
+                        string sArgs = String.Format(NumberFormatInfo.InvariantInfo, test, dFrameTimestampSecs, sMovieFilename, iVideoStreamIndex, sImageFilename);
 
-                        BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sSecond);
+                        BBLog.Info(MethodBase.GetCurrentMethod(), "sArgs: {0}", sArgs);
 
                         //Create a new Process, not yet is running
                         Process process = new Process
@@ -843,7 +843,7 @@ namespace VideoLibrary
                             StartInfo = new ProcessStartInfo
                             {
                                 FileName = String.Format("{0}ffmpeg.exe", sFFMPEGPath),
-                                Arguments = sSecond,
+                                Arguments = sArgs,
                                 UseShellExecute = false,
                                 RedirectStandardOutput = true,
                                 CreateNoWindow = true,
