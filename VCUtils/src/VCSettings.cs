@@ -272,7 +272,7 @@ namespace VCUtils
 
                 try
                 {
-                    string backupFilePath;
+                    string tmpFilePath;
                     string jsonResult = Newtonsoft.Json.JsonConvert.SerializeObject(obj, Newtonsoft.Json.Formatting.Indented);
 
                     if (!String.IsNullOrEmpty(cryptoKey))
@@ -282,10 +282,10 @@ namespace VCUtils
 
                     // The data is written to a .tmp file next to the target first, so a failed
                     // write never truncates the existing settings file.
-                    backupFilePath = Path.ChangeExtension(filePath, ".tmp");
-                    Path.GetDirectoryName(backupFilePath).TryCreateDirectory();
+                    tmpFilePath = Path.ChangeExtension(filePath, ".tmp");
+                    Path.GetDirectoryName(tmpFilePath).TryCreateDirectory();
 
-                    using (StreamWriter sw = new StreamWriter(backupFilePath, false, System.Text.Encoding.UTF8))
+                    using (StreamWriter sw = new StreamWriter(tmpFilePath, false, System.Text.Encoding.UTF8))
                     {
                         sw.Write(jsonResult);
                         sw.Flush();
@@ -297,13 +297,13 @@ namespace VCUtils
                         // The verification load uses defaultOnFail false. An unreadable .tmp then
                         // gives null, with no fallback, no error copy and no change of lastPath,
                         // and the existing file is kept.
-                        object obj2 = Load(backupFilePath, obj.GetType(), cryptoKey, false);
+                        object obj2 = Load(tmpFilePath, obj.GetType(), cryptoKey, false);
 
                         if (obj2 != null)
                         {
                             // After a verified save, the target and the .bak both hold the same
                             // content. The .bak is what LoadFromPath falls back to.
-                            File.Copy(backupFilePath, filePath, true);
+                            File.Copy(tmpFilePath, filePath, true);
                             string backupJsonFilePath = Path.ChangeExtension(filePath, ".bak");
 
                             if (File.Exists(backupJsonFilePath))
@@ -311,7 +311,7 @@ namespace VCUtils
                                 File.Delete(backupJsonFilePath);
                             }
 
-                            File.Move(backupFilePath, backupJsonFilePath);
+                            File.Move(tmpFilePath, backupJsonFilePath);
                             success = true;
                         }
                         else
@@ -328,7 +328,7 @@ namespace VCUtils
                             File.Delete(filePath);
                         }
 
-                        File.Move(backupFilePath, filePath);
+                        File.Move(tmpFilePath, filePath);
                         success = true;
                     }
 
