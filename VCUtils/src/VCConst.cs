@@ -45,7 +45,7 @@ namespace VCUtils
                 }
                 // Any non-zero DWORD turns on the test server; for example 1 or -1 both select the
                 // test addresses.
-                bUseTestSiteURL = (int)val != 0;
+                bUseTestSiteURL = ((int)val != 0) ? true : false;
                 if ((bool)bUseTestSiteURL)
                 {
                     BBLog.Info(MethodBase.GetCurrentMethod(), "CDSUrl test server");
