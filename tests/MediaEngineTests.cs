@@ -290,9 +290,10 @@ namespace VideoConverter.Tests
             Assert.Equal(2, audio.dDurationSecs, 0);
 
             // Cancelled runs fail, one clip or several, and so does a clip past the end of the
-            // movie, which gives no audio to cut.
+            // movie, which gives no audio to cut. The single copy can end before its kill, so
+            // there the cancel holds for every later report too.
             Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, Output("cancelled.m4a"), new AVLosslessAudioConverter.ConvertProgress(CancelOnceFrom(0)), null).ConvertAsync().Result);
-            Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, null, Output("cancelled1.m4a"), new AVLosslessAudioConverter.ConvertProgress(CancelOnceFrom(0)), null).ConvertAsync().Result);
+            Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, null, Output("cancelled1.m4a"), (current, total) => false, null).ConvertAsync().Result);
             clips.Clips.Add(new AVClips.AVClip(10, 1));
             Assert.False(new AVLosslessAudioConverterAndMerger(media.FFmpegPath, media.Movie, 0, clips, Output("pastend.m4a"), (current, total) => true, null).ConvertAsync().Result);
         }
