@@ -270,7 +270,9 @@ namespace VideoConverter.Tests
             string sCutText = File.ReadAllText(sCut);
             Assert.DoesNotContain("first", sCutText);
             Assert.Contains("00:00:00,500 --> 00:00:01,500", sCutText);
-            Assert.False(new AVSubtitles.CutterAndMerger(media.FFmpegPath, "", 0, sExtracted, Output("cutcancelled.srt"), clips, new AVSubtitles.Progress(CancelOnceFrom(0)), null).CutAndMergeAsync().Result);
+            // A cancelled cut and merge fails. ffmpeg reports a subtitle file twice almost at once and
+            // can end before its kill, so the cancel holds for every report.
+            Assert.False(new AVSubtitles.CutterAndMerger(media.FFmpegPath, "", 0, sExtracted, Output("cutcancelled.srt"), clips, (current, total) => false, null).CutAndMergeAsync().Result);
 
             string sMuxed = Output("softsubs.mp4");
             Assert.True(new AVSubtitles.SoftSubs(media.FFmpegPath, media.Silent, sCut, "mov_text", sMuxed).ExecuteAsync().Result);
