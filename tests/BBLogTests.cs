@@ -89,11 +89,12 @@ namespace VideoConverter.Tests
             BBLog.Notify(BBLogNotify.ServerSendLog, json);
             BBLog.Notify(BBLogNotify.Refresh);
             Assert.True(WaitFor(() => states.Count == 2));
-            Assert.Equal(json, states.First().Msg);
-            BBSendLogParams sent = Newtonsoft.Json.JsonConvert.DeserializeObject<BBSendLogParams>(states.First().Msg);
+            // Each Notify goes over its own connection, so the two states may come in either order.
+            BBLogLibStateEventArgs sendLog = Assert.Single(states, e => e.Msg != null);
+            Assert.Equal(json, sendLog.Msg);
+            BBSendLogParams sent = Newtonsoft.Json.JsonConvert.DeserializeObject<BBSendLogParams>(sendLog.Msg);
             Assert.Equal(BBLogCollect.Today, sent.LogCollect);
             Assert.All(states, e => Assert.Equal(BBLogLibState.SendReport, e.State));
-            Assert.Null(states.Last().Msg);
             Assert.Equal(0, BBLog.CheckClients());
         }
 
